@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using System.Globalization;
 using System.Threading.Tasks;
-using Dranera;
 using Messenger.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Authorization;
@@ -19,7 +18,6 @@ using Microsoft.Extensions.Configuration;
 using System.Data;
 using System.Collections.Generic;
 using System.Linq;
-using Dranera.Extensions;
 
 namespace Messenger.Controllers
 {
@@ -34,7 +32,7 @@ namespace Messenger.Controllers
         public static string Encrypt(string pass) {
             // Uses the 2b salt revision with the library's default work factor. Each call returns
             // a different hash for the same password.
-            string PasswordHash = BCrypt.Net.BCrypt.HashPassword(pass, BCrypt.Net.SaltRevision.Revision2B);
+            string PasswordHash = BCrypt.Net.BCrypt.HashPassword(pass, BCrypt.Net.BCrypt.GenerateSalt(11, 'b'));
              return PasswordHash;
         }
     }

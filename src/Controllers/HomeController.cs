@@ -1,6 +1,5 @@
 using Messenger.Areas.Identity.Data;
 using Messenger.Data;
-using Messenger.Extention;
 using Messenger.Models;
 using Messenger.Services;
 using System.Data;
@@ -12,7 +11,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System.Web;
 using Newtonsoft.Json;
-using Messenger.Areas.Identity.Pages.Account;
 using Messenger.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Messenger.Hubs;
@@ -761,7 +759,7 @@ namespace Messenger.Controllers
                 await rep.CallLogUpdate(dataInut.Status, dataInut.ToUser,
                     dataInut.IsVideo, dataInut.duration, uid);
                 var lastChangeOfUser = DateTime.Parse(dataInut.lastChangeOfUser);
-                var data = await rep.GetDataForOffline(uid, dataInut.minId, lastChangeOfUser, dataInut.MinIdOfBody,null,calllogOnly :true);
+                var data = await rep.GetDataForOffline(uid, dataInut.minId, lastChangeOfUser, dataInut.MinIdOfBody,null,calllogupdate :true);
 
                 return Json(data);
             }
@@ -790,7 +788,7 @@ namespace Messenger.Controllers
                 MessengerRepository rep = new MessengerRepository(_logger, _messengerContext, _cs,
                     _hostingEnvironment, _serviceProvider);
                 string uid = GetUserId();
-                return await rep.CallLogUpdate(Status, ToUser, IsVideo, duration, uid);
+                return Json(await rep.CallLogUpdate(Status, ToUser, IsVideo, duration, uid));
 
 
 

@@ -1,4 +1,3 @@
-using Messenger.BLL.Common.Class;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using System.Threading.Tasks;

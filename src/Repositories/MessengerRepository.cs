@@ -225,7 +225,7 @@ namespace Messenger.Repositories
             }
             return "";
         }
-        public async Task<(int Id, string Title, string GroupIcon, string GroupBio)?> GetUserNotifData(MessengerUser user,string wPass)
+        public async Task<(int showInboxNotif, string lastSeen, string isLocationStatus, string status)?> GetUserNotifData(MessengerUser user,string wPass)
         {
             if (wPass != null && wPass == "CHANGE_ME_MOBILE_PASSWORD" && user!=null)
             {

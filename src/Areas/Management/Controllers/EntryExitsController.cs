@@ -85,7 +85,7 @@ namespace Messenger.Areas.Management.Controllers
             // flag that triggers a search.
             dataParam ??= new EntryExitParamDto() { TopCount = -1 };
             EntryExitIndexDto data = new();
-            ShallowConvert(dataParam, data);
+            ShallowConvertClass.ShallowConvert(dataParam, data);
             data.EntryExitList = model;
             // Only active, non-deleted users are listed, with display text "First
             // Last-PersonnelNo", for example "Ana Ruiz-1042".

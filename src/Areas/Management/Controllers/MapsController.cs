@@ -64,7 +64,7 @@ namespace Messenger.Areas.Management.Controllers
                 dataInput.UsersIds = dataInput.UsersIds ?? new List<string>();
                 // Selected user ids are sent as one comma-joined string, so an id containing a
                 // comma would split; an empty selection becomes an empty string.
-                var val = await _messengerContext.LogAddresses.SelectQuery<LogAddress>("sp_getUserAddresses",
+                var val = await _messengerContext.LogAddresses.SelectQuery("sp_getUserAddresses",
                     new { FromDate = dataInput.FromDate, ToDate = dataInput.ToDate, UsersIds = String.Join(",", dataInput.UsersIds), ManagerId = managerId },
                     CommandType.StoredProcedure
                     );

@@ -1079,11 +1079,7 @@ namespace Messenger.Areas.Management.Controllers
 
             QRCodeData _qrCodeData = _qrCode.CreateQrCode(QRCode, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
 
-            QRCode qrCode = new QRCode(_qrCodeData);
-
-            Bitmap qrCodeImage = qrCode.GetGraphic(20);
-
-            byte[] qrCodeAsByteArr = GetByteArray(qrCodeImage);
+            byte[] qrCodeAsByteArr = new PngByteQRCode(_qrCodeData).GetGraphic(20);
 
             ViewBag.Base64EncodeImage =
             String.Format("data:image/png;base64,{0}", Convert.ToBase64String(qrCodeAsByteArr));

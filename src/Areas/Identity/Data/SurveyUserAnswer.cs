@@ -1,0 +1,10 @@
+using Messenger.Data;
+
+namespace Messenger.Areas.Identity.Data;
+
+/// <summary>
+/// A user's answer to a survey.
+/// </summary>
+public class SurveyUserAnswer : BaseEntity
+{
+}
