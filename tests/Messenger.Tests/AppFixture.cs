@@ -1,4 +1,10 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+using Messenger.Areas.Identity.Data;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Data.SqlClient;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -61,6 +67,41 @@ public sealed class AppFixture : WebApplicationFactory<Startup>
         }));
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         return client;
+    }
+
+    /// <summary>
+    /// Creates an active user as the admin would, in a role (the chat lists only users with a role
+    /// other than Guards), and returns its id.
+    /// </summary>
+    public async Task<string> CreateUser(string email, string firstName, string lastName, string password = AdminPassword, string role = "Administrator")
+    {
+        using var scope = Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<UserManager<MessengerUser>>();
+        var user = new MessengerUser { UserName = email, Email = email, FirstName = firstName, LastName = lastName, IsActive = true };
+        var result = await users.CreateAsync(user, password);
+        Assert.True(result.Succeeded, string.Join(" ", result.Errors.Select(e => e.Description)));
+        await users.AddToRoleAsync(user, role);
+        return user.Id;
+    }
+
+    /// <summary>Signs in through api/Mobile/Login; the client then carries the Token and UserName headers.</summary>
+    public async Task<(HttpClient Client, string Token, string UserId)> MobileSignIn(string email = AdminEmail, string password = AdminPassword)
+    {
+        var client = NewClient();
+        var response = await client.PostAsJsonAsync("/api/Mobile/Login", new { UserName = email, Password = password, WSPass = "<WS_PASSWORD>" });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var data = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
+        var token = data.GetProperty("token").GetString();
+        client.DefaultRequestHeaders.Add("Token", token);
+        client.DefaultRequestHeaders.Add("UserName", email);
+        return (client, token, data.GetProperty("userId").GetString());
+    }
+
+    /// <summary>One value straight from the app's database, to see what a job stored.</summary>
+    public async Task<object> Scalar(string sql, object parameters = null)
+    {
+        await using var connection = new SqlConnection(ConnectionString);
+        return await connection.ExecuteScalarAsync(sql, parameters);
     }
 
     public static string Token(string html) =>
