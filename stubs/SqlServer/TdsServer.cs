@@ -427,6 +427,9 @@ internal sealed class TdsConnection(IEngine engine, Stream stream)
                 mark = _w.Length;
                 switch (o)
                 {
+                    case ResultSetOutcome { Columns.Count: 0 } rs:
+                        pending = (DoneCount, 0, rs.Rows.Count);
+                        break;
                     case ResultSetOutcome rs:
                         WriteResultSet(rs);
                         pending = (DoneCount, CmdSelect, rs.Rows.Count);

@@ -457,7 +457,7 @@ internal static class TdsTypes
         {
             o.U32(0);
             int at = o.Length - 4;
-            int room = 1 << 30;
+            int room = o.PacketRoom();
             int n = Math.Min(b.Length - i, unicode && room > 1 ? room & ~1 : room);
             o.PatchU32(at, (uint)n);
             o.Bytes(b.AsSpan(i, n));
