@@ -9,6 +9,9 @@ public class StartAndSignInTests(AppFixture app)
     [Fact]
     public async Task SetupAdminSignsInReachesManagementAndSignsOut()
     {
+        Assert.Equal(427, await app.Scalar("select count(*) from Reaction"));
+        Assert.Equal(5, await app.Scalar("select count(*) from RelationShip where Id <= 5"));
+        Assert.True((int)await app.Scalar("select count(*) from sys.objects where type = 'P'") >= 39);
         var client = await app.SignIn();
         var page = await client.GetAsync("/Management/Groups/AddEdit");
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
