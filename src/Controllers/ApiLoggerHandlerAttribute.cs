@@ -360,8 +360,8 @@ namespace Messenger.Controllers
             // mobile token's cached JSON has no FK_Building and deserializes it as 0.
             var queryParam = new
             {
-                QRCode = dataInput.Code,
-                UserId= userLoginObb.Id
+                Code = dataInput.Code,
+                guardUserId= userLoginObb.Id
                 ,BuildingId= loginData.FK_Building
             };
 

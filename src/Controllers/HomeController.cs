@@ -293,8 +293,8 @@ namespace Messenger.Controllers
                    new
                    {
 
-                       uid = uid,
-                       groupId = groupId,
+                       userid = uid,
+                       grpId = groupId,
                    }
                , System.Data.CommandType.StoredProcedure);
 
@@ -1251,7 +1251,7 @@ namespace Messenger.Controllers
 
 
 
-            return null;
+            return Ok();
         }
 
 

@@ -113,6 +113,7 @@ public class MessengerContext : IdentityDbContext<MessengerUser, MessengerRole, 
         // LastChangeDate also starts equal to CreatedDate. Any later change has to be written by
         // the caller.
         builder.Entity<Message>().Property(x => x.LastChangeDate).HasColumnType("datetime").HasDefaultValueSql("getdate()");
+        builder.Entity<Message>().Property(x => x.IsGroup).HasDefaultValue(false);
         builder.Entity<MessageFileHelper>().Property(x => x.CreatedDate).HasColumnType("datetime").HasDefaultValueSql("getdate()");
         builder.Entity<MessageAccess>().Property(x => x.CreatedDate).HasColumnType("datetime").HasDefaultValueSql("getdate()");
         builder.Entity<MessageAccess>().Property(x => x.LastChangeDate).HasColumnType("datetime").HasDefaultValueSql("getdate()");

@@ -1885,6 +1885,419 @@ BEGIN
 END
 ";
 
+        public static string GetSurveyInChatSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getSurveyInChat')  
+DROP PROCEDURE sp_getSurveyInChat  
+";
+
+        public static string GetSurveyInChatSP => @"
+CREATE PROCEDURE [dbo].[sp_getSurveyInChat]
+	@userid varchar(36),
+	@toUseridOrGroupId varchar(36)
+AS
+BEGIN
+	-- the group's active surveys for a member, with the member's answer; then their results
+	SET NOCOUNT ON;
+
+	select s.Id,s.Question,s.Answer1,s.Answer2,s.Answer3,s.Answer4,s.Answer5,s.Answer6,s.CountOfAnswer,s.ShowResultToUser,
+		a.AnswerIndex,cast(case when a.Id is null then 0 else 1 end as bit) IsDone
+	from Survey s with(nolock)
+	left join SurveyUserAnswer a with(nolock) on a.SurveyId=s.Id and a.UserId=@userid and a.IsDeleted=0
+	where s.IsDeleted=0 and s.IsActive=1 and (s.StartTime is null or s.StartTime<=getdate())
+	and ','+isnull(s.ToGroups,'')+',' like '%,'+@toUseridOrGroupId+',%'
+	and exists(select 1 from [Group] g with(nolock) join GroupUser gu with(nolock) on gu.GroupId=g.Id
+		where cast(g.GroupUniqueeId as varchar(36))=@toUseridOrGroupId and gu.GroupUserId=@userid and g.IsDeleted=0 and gu.IsDeleted=0)
+	order by s.Id
+
+	select s.Id SurveyId,
+		cast(sum(case when a.AnswerIndex=1 then 1 else 0 end) as int) FirstRes,
+		cast(sum(case when a.AnswerIndex=2 then 1 else 0 end) as int) SecondRes,
+		cast(sum(case when a.AnswerIndex=3 then 1 else 0 end) as int) ThirdRes,
+		cast(sum(case when a.AnswerIndex=4 then 1 else 0 end) as int) FourthRes,
+		cast(sum(case when a.AnswerIndex=5 then 1 else 0 end) as int) FifthRes,
+		cast(sum(case when a.AnswerIndex=6 then 1 else 0 end) as int) SixthRes,
+		cast(count(a.Id) as int) CountAll
+	from Survey s with(nolock)
+	left join SurveyUserAnswer a with(nolock) on a.SurveyId=s.Id and a.IsDeleted=0
+	where s.IsDeleted=0 and s.IsActive=1 and (s.StartTime is null or s.StartTime<=getdate())
+	and (s.ShowResultToUser=1 or s.UserId=@userid)
+	and ','+isnull(s.ToGroups,'')+',' like '%,'+@toUseridOrGroupId+',%'
+	and exists(select 1 from [Group] g with(nolock) join GroupUser gu with(nolock) on gu.GroupId=g.Id
+		where cast(g.GroupUniqueeId as varchar(36))=@toUseridOrGroupId and gu.GroupUserId=@userid and g.IsDeleted=0 and gu.IsDeleted=0)
+	group by s.Id
+END
+";
+
+        public static string SetSurveyResultSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'SetSurveyResult')  
+DROP PROCEDURE SetSurveyResult  
+";
+
+        public static string SetSurveyResultSP => @"
+CREATE PROCEDURE [dbo].[SetSurveyResult]
+	@uid varchar(36),
+	@surveyId int,
+	@choiceIndex int
+AS
+BEGIN
+	-- a user answers an active survey once
+	SET NOCOUNT ON;
+
+	if(exists(select 1 from Survey with(nolock) where Id=@surveyId and IsDeleted=0 and IsActive=1)
+		and not exists(select 1 from SurveyUserAnswer with(nolock) where SurveyId=@surveyId and UserId=@uid and IsDeleted=0))
+		insert into SurveyUserAnswer(SurveyId,AnswerIndex,UserId,IsDeleted,CreatedDate)
+		values(@surveyId,@choiceIndex,@uid,0,getdate())
+END
+";
+
+        public static string GetSurveysResultSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getSurveysResult')  
+DROP PROCEDURE sp_getSurveysResult  
+";
+
+        public static string GetSurveysResultSP => @"
+CREATE PROCEDURE [dbo].[sp_getSurveysResult]
+	@uid varchar(36)=null,
+	@surveyId int
+AS
+BEGIN
+	-- the survey, then each answer with who gave it (when results are shown to users, or to its creator or an administrator)
+	SET NOCOUNT ON;
+
+	select Id,IsActive,ShowResultToUser,Question,Title,UserId,Answer1,Answer2,Answer3,Answer4,Answer5,Answer6,CountOfAnswer
+	from Survey with(nolock)
+	where Id=@surveyId and IsDeleted=0
+
+	select a.AnswerIndex,u.PersonnelNo,isnull(u.FirstName,'')+' '+isnull(u.LastName,'') FullName,a.CreatedDate
+	from SurveyUserAnswer a with(nolock)
+	join Survey s with(nolock) on s.Id=a.SurveyId
+	join AspNetUsers u with(nolock) on u.Id=a.UserId
+	where a.SurveyId=@surveyId and a.IsDeleted=0 and s.IsDeleted=0
+	and (s.ShowResultToUser=1 or s.UserId=@uid or exists(select 1 from AspNetUserRoles ur with(nolock)
+		join AspNetRoles r with(nolock) on r.Id=ur.RoleId where ur.UserId=@uid and r.Name='Administrator'))
+	order by a.Id
+END
+";
+
+        public static string GetSurveysSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getSurveys')  
+DROP PROCEDURE sp_getSurveys  
+";
+
+        public static string GetSurveysSP => @"
+CREATE PROCEDURE [dbo].[sp_getSurveys]
+AS
+BEGIN
+	SET NOCOUNT ON;
+
+	select * from Survey with(nolock)
+	where IsDeleted=0
+	order by Id desc
+END
+";
+
+        public static string GetUserSurveysSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getUserSurveys')  
+DROP PROCEDURE sp_getUserSurveys  
+";
+
+        public static string GetUserSurveysSP => @"
+CREATE PROCEDURE [dbo].[sp_getUserSurveys]
+	@uid varchar(36)
+AS
+BEGIN
+	-- the surveys the user made, to edit them
+	SET NOCOUNT ON;
+
+	select * from Survey with(nolock)
+	where UserId=@uid and IsDeleted=0
+	order by Id desc
+END
+";
+
+        public static string AddEditSurvaySPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_addEditSurvay')  
+DROP PROCEDURE sp_addEditSurvay  
+";
+
+        public static string AddEditSurvaySP => @"
+CREATE PROCEDURE [dbo].[sp_addEditSurvay]
+	@Id int,
+	@uid varchar(36),
+	@Title nvarchar(4000),
+	@Question nvarchar(4000),
+	@Answer1 nvarchar(4000),
+	@Answer2 nvarchar(4000),
+	@Answer3 nvarchar(4000),
+	@Answer4 nvarchar(4000),
+	@Answer5 nvarchar(4000),
+	@Answer6 nvarchar(4000),
+	@CountOfAnswer int,
+	@ShowResultToUser bit,
+	@IsActive bit,
+	@StartTime datetime=null,
+	@EndTime datetime=null,
+	@ToGroups nvarchar(4000)
+AS
+BEGIN
+	-- Id 0 adds a survey; otherwise the user's own survey is edited (a null StartTime keeps it)
+	SET NOCOUNT ON;
+
+	if(@Id=0)
+	begin
+		insert into Survey(Title,Question,Answer1,Answer2,Answer3,Answer4,Answer5,Answer6,CountOfAnswer,ShowResultToUser,IsActive,StartTime,EndTime,ToGroups,UserId,IsDeleted,CreatedDate)
+		values(@Title,@Question,@Answer1,@Answer2,@Answer3,@Answer4,@Answer5,@Answer6,@CountOfAnswer,@ShowResultToUser,@IsActive,@StartTime,@EndTime,@ToGroups,@uid,0,getdate())
+
+		select cast(SCOPE_IDENTITY() as int)
+	end
+	else
+	begin
+		update Survey
+		set Title=@Title,Question=@Question,Answer1=@Answer1,Answer2=@Answer2,Answer3=@Answer3,Answer4=@Answer4,Answer5=@Answer5,Answer6=@Answer6,
+			CountOfAnswer=@CountOfAnswer,ShowResultToUser=@ShowResultToUser,IsActive=@IsActive,StartTime=isnull(@StartTime,StartTime),EndTime=@EndTime,ToGroups=@ToGroups
+		where Id=@Id and UserId=@uid and IsDeleted=0
+
+		select @Id
+	end
+END
+";
+
+        public static string GetAnnouncementSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getAnnouncement')  
+DROP PROCEDURE sp_getAnnouncement  
+";
+
+        public static string GetAnnouncementSP => @"
+CREATE PROCEDURE [dbo].[sp_getAnnouncement]
+	@uid varchar(36)
+AS
+BEGIN
+	SET NOCOUNT ON;
+
+	select * from Announcement with(nolock)
+	where IsDeleted=0
+	order by Id desc
+END
+";
+
+        public static string GetNextAnnouncementSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getNextAnnouncement')  
+DROP PROCEDURE sp_getNextAnnouncement  
+";
+
+        public static string GetNextAnnouncementSP => @"
+CREATE PROCEDURE [dbo].[sp_getNextAnnouncement]
+AS
+BEGIN
+/*
+	Each recipient row not yet pushed gets a SendDate: its ShowDate, or 3 seconds ahead once it is due
+	(or when its SendDate passed more than 3 seconds ago unhandled), so the first call only plans the timer.
+	Rows whose SendDate has come are handed out with their ToUserId and marked sent; the others come
+	back without ToUserId, their SendDate as ShowDate, for the timer.
+*/
+	SET NOCOUNT ON;
+	declare @now datetime=getdate()
+
+	update au
+	set SendDate=case when a.ShowDate>@now then a.ShowDate else dateadd(second,3,@now) end
+	from AnnouncementUser au
+	join Announcement a on a.Id=au.AnnouncementId
+	where au.IsSent=0 and au.IsSeen=0 and au.IsDeleted=0 and a.IsDeleted=0
+	and (au.SendDate is null or au.SendDate<dateadd(second,-3,@now))
+
+	select a.Id,a.CreatedDate,a.UserId,a.Title,a.MessegeBody,a.DurationInSecond,a.IsFile,au.SendDate ShowDate,
+		case when au.SendDate<=@now then au.ToUserId end ToUserId,au.AnnouncementId,newid() GuidKey
+	from AnnouncementUser au
+	join Announcement a on a.Id=au.AnnouncementId
+	where au.IsSent=0 and au.IsSeen=0 and au.IsDeleted=0 and a.IsDeleted=0
+	order by au.SendDate
+
+	update au
+	set IsSent=1
+	from AnnouncementUser au
+	join Announcement a on a.Id=au.AnnouncementId
+	where au.IsSent=0 and au.IsSeen=0 and au.IsDeleted=0 and a.IsDeleted=0 and au.SendDate<=@now
+END
+";
+
+        public static string GetReactionReportSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getReactionReport')  
+DROP PROCEDURE sp_getReactionReport  
+";
+
+        public static string GetReactionReportSP => @"
+CREATE PROCEDURE [dbo].[sp_getReactionReport]
+	@uid varchar(36),
+	@messid int
+AS
+BEGIN
+	-- who reacted to a message, and with what
+	SET NOCOUNT ON;
+
+	select mr.CreatedDate,mr.Reaction EmjName,isnull(u.FirstName,'')+' '+isnull(u.LastName,'') FullName,u.ProfilePic
+	from MessageReaction mr with(nolock)
+	join AspNetUsers u with(nolock) on u.Id=mr.UserId
+	where mr.MessegeAccessId=@messid and mr.IsDeleted=0
+	order by mr.Id desc
+END
+";
+
+        public static string SendEmojiSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_sendEmoji')  
+DROP PROCEDURE sp_sendEmoji  
+";
+
+        public static string SendEmojiSP => @"
+CREATE PROCEDURE [dbo].[sp_sendEmoji]
+	@uid varchar(36),
+	@messid int,
+	@emj nvarchar(100)
+AS
+BEGIN
+	-- adds the user's reaction to a message, removes it when the same one is sent again, or changes it;
+	-- returns the message's sender
+	SET NOCOUNT ON;
+	declare @reactionId int=(select top 1 Id from MessageReaction with(nolock) where MessegeAccessId=@messid and UserId=@uid and IsDeleted=0 order by Id desc)
+
+	if(@reactionId is null)
+		insert into MessageReaction(MessegeAccessId,Reaction,UserId,IsDeleted,CreatedDate,LastChange)
+		values(@messid,@emj,@uid,0,getdate(),getdate())
+	else if(exists(select 1 from MessageReaction with(nolock) where Id=@reactionId and Reaction=@emj))
+		update MessageReaction set IsDeleted=1,LastChange=getdate() where Id=@reactionId
+	else
+		update MessageReaction set Reaction=@emj,LastChange=getdate() where Id=@reactionId
+
+	select cast(UserId as varchar(36)) UserId from MessageAccess with(nolock) where Id=@messid
+END
+";
+
+        public static string GetContactEmojiSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getContactEmoji')  
+DROP PROCEDURE sp_getContactEmoji  
+";
+
+        public static string GetContactEmojiSP => @"
+CREATE PROCEDURE [dbo].[sp_getContactEmoji]
+	@uid varchar(36),
+	@selecteduserid varchar(36)
+AS
+BEGIN
+	-- the reactions on the messages of a conversation with a user, or of a group the user is in
+	SET NOCOUNT ON;
+
+	select mr.Reaction Emoji,mr.UserId,cast(case when mr.UserId=@uid then 1 else 0 end as bit) IsSender,mr.MessegeAccessId MessageAccessId
+	from MessageReaction mr with(nolock)
+	join MessageAccess ma with(nolock) on ma.Id=mr.MessegeAccessId and ma.IsDeleted=0
+	where mr.IsDeleted=0 and ((ma.UserId=@uid and ma.ToUser=@selecteduserid) or (ma.UserId=@selecteduserid and ma.ToUser=@uid)
+		or (ma.ToUser=@selecteduserid and exists(select 1 from [Group] g with(nolock) join GroupUser gu with(nolock) on gu.GroupId=g.Id
+			where cast(g.GroupUniqueeId as varchar(36))=@selecteduserid and gu.GroupUserId=@uid and g.IsDeleted=0 and gu.IsDeleted=0)))
+	order by mr.Id
+END
+";
+
+        public static string GetOfflineNotificationSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getOfflineNotification')  
+DROP PROCEDURE sp_getOfflineNotification  
+";
+
+        public static string GetOfflineNotificationSP => @"
+CREATE PROCEDURE [dbo].[sp_getOfflineNotification]
+	@uid varchar(36),
+	@lastChangeOfUser datetime=null
+AS
+BEGIN
+	-- mobile sync: the user's notifications since a date
+	SET NOCOUNT ON;
+
+	select n.Id,n.CreatedDate,n.MessageBody,n.LinkUrl,n.IsWindow
+	from Notification n with(nolock)
+	where n.IsDeleted=0 and (@lastChangeOfUser is null or n.CreatedDate>@lastChangeOfUser)
+	and exists(select 1 from NotificationAccess na with(nolock) where na.NotificationId=n.Id and na.ToUserId=@uid and na.IsDeleted=0)
+	order by n.Id
+END
+";
+
+        public static string GetOfflineMessageReactionsSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getOfflineMessageReactions')  
+DROP PROCEDURE sp_getOfflineMessageReactions  
+";
+
+        public static string GetOfflineMessageReactionsSP => @"
+CREATE PROCEDURE [dbo].[sp_getOfflineMessageReactions]
+	@uid varchar(36),
+	@lastChangeOfUser datetime=null
+AS
+BEGIN
+	-- mobile sync: reactions added, changed or removed since a date on the user's messages and groups
+	SET NOCOUNT ON;
+
+	select mr.Id,mr.CreatedDate,mr.IsDeleted,mr.UserId,mr.MessegeAccessId,mr.Reaction
+	from MessageReaction mr with(nolock)
+	join MessageAccess ma with(nolock) on ma.Id=mr.MessegeAccessId
+	where (@lastChangeOfUser is null or mr.LastChange>@lastChangeOfUser)
+	and (ma.UserId=@uid or ma.ToUser=@uid or exists(select 1 from [Group] g with(nolock) join GroupUser gu with(nolock) on gu.GroupId=g.Id
+		where cast(g.GroupUniqueeId as varchar(36))=ma.ToUser and gu.GroupUserId=@uid and g.IsDeleted=0 and gu.IsDeleted=0))
+	order by mr.Id
+END
+";
+
+        public static string GetOfflineSurveysSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getOfflineSurveys')  
+DROP PROCEDURE sp_getOfflineSurveys  
+";
+
+        public static string GetOfflineSurveysSP => @"
+CREATE PROCEDURE [dbo].[sp_getOfflineSurveys]
+	@uid varchar(36),
+	@lastChangeOfUser datetime=null
+AS
+BEGIN
+	-- mobile sync: active surveys of the user's groups (or made by the user) new or answered since a date
+	SET NOCOUNT ON;
+
+	select s.*,isnull(a.AnswerIndex,0) AnswerIndex,cast(case when a.Id is null then 0 else 1 end as bit) IsDone
+	from Survey s with(nolock)
+	left join SurveyUserAnswer a with(nolock) on a.SurveyId=s.Id and a.UserId=@uid and a.IsDeleted=0
+	where s.IsDeleted=0 and s.IsActive=1
+	and (@lastChangeOfUser is null or s.CreatedDate>@lastChangeOfUser or s.StartTime>@lastChangeOfUser or a.CreatedDate>@lastChangeOfUser)
+	and (s.UserId=@uid or exists(select 1 from [Group] g with(nolock) join GroupUser gu with(nolock) on gu.GroupId=g.Id
+		where gu.GroupUserId=@uid and g.IsDeleted=0 and gu.IsDeleted=0 and ','+isnull(s.ToGroups,'')+',' like '%,'+cast(g.GroupUniqueeId as varchar(36))+',%'))
+	order by s.Id
+END
+";
+
+        public static string GetOfflineSurveyResultsSPExist => @"
+IF EXISTS (SELECT * FROM sys.objects WHERE type = 'P' AND name = 'sp_getOfflineSurveyResults')  
+DROP PROCEDURE sp_getOfflineSurveyResults  
+";
+
+        public static string GetOfflineSurveyResultsSP => @"
+CREATE PROCEDURE [dbo].[sp_getOfflineSurveyResults]
+	@uid varchar(36),
+	@lastChangeOfUser datetime=null
+AS
+BEGIN
+	-- mobile sync: answer counts of the surveys above whose results the user may see, answered since a date
+	SET NOCOUNT ON;
+
+	select s.Id SurveyId,
+		cast(sum(case when a.AnswerIndex=1 then 1 else 0 end) as int) FirstRes,
+		cast(sum(case when a.AnswerIndex=2 then 1 else 0 end) as int) SecondRes,
+		cast(sum(case when a.AnswerIndex=3 then 1 else 0 end) as int) ThirdRes,
+		cast(sum(case when a.AnswerIndex=4 then 1 else 0 end) as int) FourthRes,
+		cast(sum(case when a.AnswerIndex=5 then 1 else 0 end) as int) FifthRes,
+		cast(sum(case when a.AnswerIndex=6 then 1 else 0 end) as int) SixthRes,
+		cast(count(a.Id) as int) CountAll
+	from Survey s with(nolock)
+	join SurveyUserAnswer a with(nolock) on a.SurveyId=s.Id and a.IsDeleted=0
+	where s.IsDeleted=0 and s.IsActive=1 and (s.ShowResultToUser=1 or s.UserId=@uid)
+	and exists(select 1 from SurveyUserAnswer n with(nolock) where n.SurveyId=s.Id and n.IsDeleted=0 and (@lastChangeOfUser is null or n.CreatedDate>@lastChangeOfUser))
+	and (s.UserId=@uid or exists(select 1 from [Group] g with(nolock) join GroupUser gu with(nolock) on gu.GroupId=g.Id
+		where gu.GroupUserId=@uid and g.IsDeleted=0 and gu.IsDeleted=0 and ','+isnull(s.ToGroups,'')+',' like '%,'+cast(g.GroupUniqueeId as varchar(36))+',%'))
+	group by s.Id
+END
+";
+
         public static string insert_msh_not_exists => @"
 insert into MessageFileHelper (MessegeId,FileUniqueId,Extension,isdeleted)--values(@messId,newid(), @ext)
 select top 10 m.id, newid(),'.'+reverse(left(reverse(body), charindex('.', reverse(body)) - 1)),0

@@ -982,7 +982,7 @@ namespace Messenger.Hubs
             lastChangeUserAccess();
             var callingUser = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
             var contactAndImage = await getContactName(callingUser);
-            await Clients.Group(groupname).ReceiveMessageFromGroup(guid,groupname.ToLower(),HttpUtility.HtmlEncode(message), contactAndImage);
+            await Clients.Group(groupname.ToLower()).ReceiveMessageFromGroup(guid,groupname.ToLower(),HttpUtility.HtmlEncode(message), contactAndImage);
         }
 
         private async Task<string> getContactName(UserDto whoSendThisMess)
@@ -1052,7 +1052,7 @@ namespace Messenger.Hubs
             var callingUser = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
             if (callingUser != null)
             {
-                var pars = new { userId = callingUser.UserId, senderId = senderid };
+                var pars = new { userId = callingUser.UserId, contactId = senderid };
                 var mr = await _messengerContext.Messeges.SelectQuery("sp_seen_mess", pars, CommandType.StoredProcedure);
             }
 
@@ -1076,10 +1076,10 @@ namespace Messenger.Hubs
                 dynamic pars = null;
                 if (messId!="all")
                 {
-                    pars = new { userId = callingUser.UserId, messId = int.Parse(messId) };
+                    pars = new { GroupUserId = callingUser.UserId, MessegeAccessId = int.Parse(messId), groupuid = groupid };
                 }else
                 {
-                    pars = new { userId = callingUser.UserId, groupId = groupid };
+                    pars = new { GroupUserId = callingUser.UserId, groupuid = groupid };
                 }
                 var groupusers = await _messengerContext.GroupUserSeens.SelectQuery("sp_seenInGroup", pars, CommandType.StoredProcedure);
                 

@@ -135,19 +135,19 @@ namespace Messenger.Repositories
         }
         public async Task<List<Message>> SetFCMToken(string token, string uid)
         {
-            var u = new { uid, token };
+            var u = new { userId = uid, token };
             var res = await _messengerContext.Messeges.SelectQuery("sp_setFCMToken", u, CommandType.StoredProcedure);
             return res;
         }
         public async Task<List<Message>> SeenMessege(string contactId, string uid)
         {
-            var u = new { uid, contactId };
+            var u = new { userId = uid, contactId };
             var res = await _messengerContext.Messeges.SelectQuery("sp_seen_mess", u, CommandType.StoredProcedure);
             return res;
         }
         public async Task<List<Message>> GetSearchContent(string searchKey, string uid)
         {
-            var u = new { uid, searchKey };
+            var u = new { userId = uid, searchKey };
             var res = await _messengerContext.Messeges.SelectQuery("sp_searchContent", u, CommandType.StoredProcedure);
             return res;
         }
@@ -166,7 +166,7 @@ namespace Messenger.Repositories
             }
             else
             {
-                var par = new { uid = uid, ToUser = ToUser, isAnswer = (Status > 1), duration = duration };
+                var par = new { userid = uid, touserid = ToUser, isAnswer = (Status > 1), duration = duration };
                 var data = await _messengerContext.CallLogs.SelectQuery("sp_updateCallLog", par, CommandType.StoredProcedure);
                 var res = new { data };
                 return res;
@@ -201,7 +201,7 @@ namespace Messenger.Repositories
             {
                 mess = mess + "||" + caption;
             }
-            var u = new { uid, contactId, mess, isfile, replyId, forwardId, editId };
+            var u = new { userId = uid, toUserId = contactId, mess, isfile, replyId, forwardId, editId };
             var res = await _messengerContext.Messeges.SelectQuery("sp_addMess", u, CommandType.StoredProcedure);
             return res;
         }
@@ -212,7 +212,7 @@ namespace Messenger.Repositories
             {
                 try
                 {
-                    var u = new { uid, notifId };
+                    var u = new { userId = uid, notifId };
                     var res = await _messengerContext.Messeges.SelectQuery("sp_seen_notif", u, CommandType.StoredProcedure);
                     return "";
                 }
@@ -262,7 +262,7 @@ namespace Messenger.Repositories
 
         public async Task<List<Message>> GetAccounts(string searchKey, string userid)
         {
-            var par = new { uid = userid, searchKey };
+            var par = new { userid, searchKey };
             var messAccess = await _messengerContext.Messeges.SelectQuery("sp_getAccounts", par, CommandType.StoredProcedure);
             return messAccess;
 
@@ -284,9 +284,9 @@ namespace Messenger.Repositories
             var possibleFileName = FileService.GetFiles(audio_data.ToList(), folderName);
             var parpp = new
             {
-                uid = uid,
-                user = user,
-                possibleFileName,
+                userId = uid,
+                toUserId = user,
+                mess = possibleFileName,
                 isfile = true
             };
 
@@ -378,7 +378,7 @@ namespace Messenger.Repositories
         {
             var par = new
             {
-                uid,
+                userId = uid,
                 messid
             };
             var response = "[sp_delMessage]";
@@ -444,12 +444,12 @@ namespace Messenger.Repositories
             }
             var par = new
             {
-                uid = uid,
+                userId = uid,
                
-                startRow = startRow,
+                minimumId = startRow,
                
 
-                endRow = Count,
+                topCount = Count,
                 
                 contactId,
                 messAccId,
@@ -510,7 +510,7 @@ namespace Messenger.Repositories
         }
         public async Task<List<SeenMessDto>> GetSeenListMess(int messId, string userid)
         {
-            var par = new { uid = userid, messId };
+            var par = new { userid, messId };
             
             var response = "sp_getSeenListMess";
 
@@ -544,7 +544,7 @@ namespace Messenger.Repositories
         public async Task DeleteChat(string contactId, string userId)
         {
             var response = "sp_deleteChat";
-            var par = new { uid = userId, contactId };
+            var par = new { userId, contactId };
             var messages = await _messengerContext.Messeges.SelectQuery(response, par, CommandType.StoredProcedure);
         }
         public async Task<DateTime?> UserLastSeen(string contactId, string userid)
@@ -561,7 +561,7 @@ namespace Messenger.Repositories
         public async Task<ProfileDTO> Profile(string uid, int? minimumId, bool IsGroup, string userid)
         {
             var response = "[sp_getProfileData]";
-            var values = new { uid = userid, contactId = uid, minimumId, IsGroup };
+            var values = new { userId = userid, contactId = uid, minimumId, IsGroup };
             var res = await _messengerContext.Messeges.SelectQuery(response, values, CommandType.StoredProcedure);
             List<DateTime> lastSeen = null;
             if (!IsGroup)
@@ -570,7 +570,7 @@ namespace Messenger.Repositories
                     .GetQuery<DateTime>("select top 1 DateAdded from tblLogger with(nolock)where UserId = @contactId order by LoggerId desc", values, CommandType.Text);
             }
             ProfileDTO myData = new ProfileDTO();
-            var user = await _messengerContext.Users
+            var user = await _messengerContext.Users.Include(r => r.CurrentCompany)
                 .Where(r => r.IsDeleted == false && r.IsActive)
                 .FirstOrDefaultAsync(r => r.Id == uid);
             if (!IsGroup)
@@ -769,7 +769,7 @@ namespace Messenger.Repositories
             var parpp = new
             {
                 uid,
-                minIdOfBody,
+                minId = minIdOfBody,
                 lastChangeOfUser,
                 editId
 
@@ -784,7 +784,7 @@ namespace Messenger.Repositories
             var d1 = await _messengerContext.Messeges.GetQuery<OfflineMessegeDto>("[sp_getOfflineMessege]", parpp, CommandType.StoredProcedure);
             var d2 = await _messengerContext.MessageAccesses.SelectQuery("[sp_getOfflineMessegeAccess]", par, CommandType.StoredProcedure);
             var d3 = await _messengerContext.MessageAccesses.GetQuery<ContactAndGroupDto>("[sp_getOfflineContactAndGroups]", new { uid, lastChangeOfUser }, CommandType.StoredProcedure);
-            var d4 = await _messengerContext.MessageAccesses.GetQuery<OfflineCallLogDto>("[sp_getOfflineCallLog]", new { uid, lastChangeOfUser, nest = true }, CommandType.StoredProcedure);
+            var d4 = await _messengerContext.MessageAccesses.GetQuery<OfflineCallLogDto>("[sp_getOfflineCallLog]", new { uid, lastChangeOfUser, lastcalllogUpdate = true }, CommandType.StoredProcedure);
             var contact = d3.SingleOrDefault(r => r.Id == uid);
             if (contact != null)
             {
@@ -821,7 +821,7 @@ namespace Messenger.Repositories
         }
         public async Task<int> GetMessegeidByMessegeAccessId(int messaccid)
         {
-            var res = await _messengerContext.Messeges.GetQuery<int>("select id from message m join messageaccess ma on ma.messageid=m.id where ma.id=@messaccid", new { messaccid }, CommandType.Text);
+            var res = await _messengerContext.Messeges.GetQuery<int>("select m.id from message m join messageaccess ma on ma.messageid=m.id where ma.id=@messaccid", new { messaccid }, CommandType.Text);
             return res.First();
         }
         public async Task<UserSimpleData> GetUserSimpleByUid(string userid)

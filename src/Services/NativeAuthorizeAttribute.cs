@@ -119,8 +119,8 @@ namespace Messenger.Services
                         Guid guid = Guid.Parse(headerToken);
                         var isMobileValid = await _messengerContext.MobileSessionDatas.GetQuery<MobileSessionData>("sp_getMobileSessionByUidOrToken",new
                         {
-                            uid,
-                            token=guid,
+                            userid = uid,
+                            tokendata=guid,
                         }, CommandType.StoredProcedure);
 
                         if (isMobileValid != null && isMobileValid.Count>0)

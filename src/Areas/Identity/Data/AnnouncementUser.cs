@@ -13,6 +13,12 @@ public class AnnouncementUser : BaseEntity
     public bool IsSeen { get; set; }
     public DateTime? SeenDate { get; set; }
 
+    /// <summary>
+    /// When sp_getNextAnnouncement hands this row out to be pushed, and whether it has.
+    /// </summary>
+    public DateTime? SendDate { get; set; }
+    public bool IsSent { get; set; }
+
     [NotMapped]
     public string FullName { get; set; }
 }

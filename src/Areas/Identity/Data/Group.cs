@@ -19,7 +19,7 @@ public class Group : BaseEntity
     /// Member ids posted by the forms; the members are GroupUser rows.
     /// </summary>
     [NotMapped]
-    public List<string> GroupUserIds { get; set; }
+    public List<string> GroupUserIds { get; set; } = new();
 
     [NotMapped]
     public SelectList Users { get; set; }

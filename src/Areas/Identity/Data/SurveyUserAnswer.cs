@@ -7,4 +7,10 @@ namespace Messenger.Areas.Identity.Data;
 /// </summary>
 public class SurveyUserAnswer : BaseEntity
 {
+    public int SurveyId { get; set; }
+
+    /// <summary>
+    /// The chosen answer, 1 to 6.
+    /// </summary>
+    public int AnswerIndex { get; set; }
 }

@@ -197,7 +197,7 @@ namespace Messenger.Areas.Management.Controllers
             var announcement = await _context.Announcements.Get(id);
             if (announcement != null)
             {
-                announcement.IsDeleted = true;
+                await _context.Announcements.Remove(announcement);
             }
             
             await _context.SaveChangesAsync();

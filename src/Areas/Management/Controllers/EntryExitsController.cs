@@ -71,9 +71,9 @@ namespace Messenger.Areas.Management.Controllers
                 var model1 = await _messengerContext.EntryExits.GetQuery<EntryExitDto>("sp_getEntryExitData",
                             new
                             {
-                                UserIdFilter = UserIdFilter,
-                                FDate = dataParam.FromDate,
-                                TDate = dataParam.ToDate,
+                                UserIds = UserIdFilter,
+                                fromDate = dataParam.FromDate,
+                                toDate = dataParam.ToDate,
                                 BuildingId = buildingId,
                                 TopCount = TopCount
                             },

@@ -65,7 +65,7 @@ namespace Messenger.Areas.Management.Controllers
                 // Selected user ids are sent as one comma-joined string, so an id containing a
                 // comma would split; an empty selection becomes an empty string.
                 var val = await _messengerContext.LogAddresses.SelectQuery("sp_getUserAddresses",
-                    new { FromDate = dataInput.FromDate, ToDate = dataInput.ToDate, UsersIds = String.Join(",", dataInput.UsersIds), ManagerId = managerId },
+                    new { FromDate = dataInput.FromDate, ToDate = dataInput.ToDate, UserId = String.Join(",", dataInput.UsersIds), CurrentUserId = managerId },
                     CommandType.StoredProcedure
                     );
 

@@ -81,12 +81,12 @@ namespace Messenger.Areas.Management.Controllers
 
                     var parameters1 = new
                     {
-                       fromuserid= dataParam.FromUser,
-                       touserid= dataParam.ToUser,
-                        Inext = Inext,
-                        Ipage_size=Ipage_size ,
+                       userId= dataParam.FromUser,
+                       contactId= dataParam.ToUser,
+                        minimumId = Inext,
+                        topCount=Ipage_size ,
                         IsGroup=IsGroup,
-                       rv=lastrow 
+                       messAccId=lastrow 
                     };
                     var procedureName1 = "[sp_getContactMessageForAdmin]";
 
@@ -150,7 +150,7 @@ namespace Messenger.Areas.Management.Controllers
 
                     dynamic parameters = new
                     {
-                        fromuserid = dataParam.FromUser
+                        userId = dataParam.FromUser
                     };
 
                     List<Message> messegelist = await _messengerContext.Messeges.SelectQuery("sp_getContactsWithLastMessegeCountForAdmin", parameters, CommandType.StoredProcedure);

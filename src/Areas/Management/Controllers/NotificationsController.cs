@@ -43,7 +43,7 @@ namespace Messenger.Areas.Management.Controllers
         public async Task<IActionResult> MonitorNotification(int NotificationId)
         {
             var UserId = User.FindFirstValue(ClaimTypes.NameIdentifier);
-            dynamic parms = new { NotificationId = NotificationId, UserId = UserId };
+            dynamic parms = new { NotificationId = NotificationId, uid = UserId };
             var resultGeneral = new NotificationMonitorDto();
             var notifData = await _messengerContext.Notifications.Get(NotificationId);
             resultGeneral.Id = notifData.Id;
@@ -58,7 +58,7 @@ namespace Messenger.Areas.Management.Controllers
                 {
                     isClicked = item.IsClicked,
                     isSeen = item.IsSeen,
-                    UserId = item.UserId,
+                    UserId = item.ToUserId,
                     Username = item.UserName
                 });
             }
@@ -85,7 +85,7 @@ namespace Messenger.Areas.Management.Controllers
             }).ToListAsync(), "Id", "UserName");
             dynamic parms = new
             {
-                UserId = User.FindFirstValue(ClaimTypes.NameIdentifier)
+                uid = User.FindFirstValue(ClaimTypes.NameIdentifier)
             };
             var result = await _messengerContext.Notifications.SelectQuery("sp_monitorNotification", parms, System.Data.CommandType.StoredProcedure);
 

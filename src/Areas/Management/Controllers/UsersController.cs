@@ -259,7 +259,7 @@ namespace Messenger.Areas.Management.Controllers
                             var orgfilename = item.ProfilePic.Split(new string[] { ";;;" }, StringSplitOptions.None)[0];
                             item.ProfilePic = orgfilename;
 
-                            FileService.SetThumbnailsForProfilePic(Path.Combine(_hostingEnvironment.WebRootPath, "ProfilePics"), orgfilename);
+                            FileService.SetThumbnailsForProfilePic(_hostingEnvironment.WebRootPath, orgfilename);
 
 
                         }
@@ -753,6 +753,8 @@ namespace Messenger.Areas.Management.Controllers
                 user.OrderIdInChatList = Input.OrderIdInChatList;
                 user.SOS = Input.SOS;
                 user.CompanyId = Input.CompanyId;
+                user.RelatedToId = Input.RelatedToId;
+                user.RelationShip = Input.RelationShipId;
                 user.Position = Input.Position;
                 user.PhoneNumber = Input.PhoneNumber;
                 user.FirstName = Input.FirstName;

@@ -1,0 +1,193 @@
+// The chat page (Home/Index) over HomeController's actions and ConnectionHub; the bio form of Home/Profile.
+$(function () {
+    $('#bio').on('submit', function (e) {
+        e.preventDefault();
+        $.ajax({ url: '/Home/SetBio', type: 'POST', contentType: 'application/json', data: JSON.stringify({ Bio: $('#bioText').val() }) })
+            .done(function (r) { $('#bioSaved').text(r.success ? 'Saved' : 'Not saved'); });
+    });
+
+    var chat = $('#chat');
+    if (!chat.length) return;
+    var me = chat.data('user'), current = null, replyId = '', editId = '', forwardId = '';
+    var hub = new signalR.HubConnectionBuilder().withUrl('/ConnectionHub').withAutomaticReconnect().build();
+
+    function guid() { return 'xxxxxxxx-xxxx-4xxx-yxxx-xxxxxxxxxxxx'.replace(/[xy]/g, function () { return (Math.random() * 16 | 0).toString(16); }); }
+    function same(a, b) { return String(a || '').toLowerCase() === String(b || '').toLowerCase(); }
+    function decode(s) { var t = document.createElement('textarea'); t.innerHTML = s || ''; return t.value; }
+    function contact(id) { return $('#contacts li').filter(function () { return same($(this).data('id'), id); }); }
+    // Notifications and announcements carry the admin's HTML; as any hub client can send such a body, only its text is shown.
+    function notice(html, link) {
+        var li = $('<li>').text(new DOMParser().parseFromString(html.replace('{Understand}', ''), 'text/html').body.textContent + ' ');
+        if (/^https?:\/\//i.test(link || '')) li.append($('<a>').attr('href', link).text(link), ' ');
+        $('#notifications').prepend(li.append('<button type="button" class="understand">OK</button>'));
+    }
+    $('#notifications').on('click', '.understand', function () { $(this).closest('li').remove(); });
+
+    // Puts a contact (or group) in the list if it is missing; returns its item.
+    function addContact(id, name, group) {
+        var li = contact(id);
+        if (li.length) return li;
+        li = $('<li>').attr('data-id', id).attr('data-group', group ? 'true' : '')
+            .append($('<a href="#" class="open">').text(name), ' <span class="online"></span> <span class="last"></span> unread: <span class="unread">0</span>');
+        $('#contacts').prepend(li);
+        if (!name && !group) $.get('/Home/GetUserSimpleByUid', { uid: id }).done(function (u) { li.find('.open').text(u.name); });
+        return li;
+    }
+
+    function fileLink(name) { return '/Home/GetFile?fileType=up&fileName=' + encodeURIComponent(name); }
+
+    function render(m) {
+        var body = decode(m.body), li = $('<li>').attr('data-id', m.id), note = '';
+        var cut = body.indexOf(',;,');
+        if (cut >= 0) {
+            note = body.substring(0, cut);
+            note = note.indexOf('FF>>') === 0 ? 'forwarded from ' + note.substring(4).split(',@,')[0] : 'reply to: ' + note;
+            body = body.substring(cut + 3);
+        }
+        var announcement = body.indexOf('@@@announcementData:') === 0;
+        if (announcement) { note = 'announcement'; body = body.replace(/^@@@announcementData:[^:]*:/, '').replace('{Understand}', ''); }
+        li.append($('<small>').text((m.isReciver ? 'me' : m.grpContactName || current.name) + ', ' + m.createdDate + (note ? ', ' + note : '') + ': '));
+        if (m.isFile) {
+            var parts = body.split('||'), name = parts[0];
+            var link = $('<a>').attr('href', fileLink(name)).text(name);
+            if (/\.(jpg|jpeg|bmp|png|gif|tiff|pdf|doc|docx)$/i.test(name)) link.prepend($('<img>').attr('src', fileLink(name) + '&th=true').attr('alt', ''), ' ');
+            li.append(link, parts[1] ? $('<span>').text(' ' + parts[1]) : '');
+        } else {
+            li.append(announcement ? $('<span>').html(body) : $('<span>').text(body));
+        }
+        if (m.isReciver) li.append(' ' + (m.isSeen ? '(seen)' : m.isDevilerd ? '(delivered)' : ''));
+        if (m.id > 0) {
+            li.append(' ', $('<a href="#">reply</a>').on('click', function () { replyId = m.id; editId = ''; pending('Replying to ' + body); return false; }));
+            li.append(' ', $('<a href="#">forward</a>').on('click', function () { forwardId = m.id; pending('Forwarding; open a chat and press Send'); return false; }));
+            if (m.isReciver && !m.isFile) li.append(' ', $('<a href="#">edit</a>').on('click', function () { editId = m.id; replyId = ''; $('#text').val(body); pending('Editing'); return false; }));
+            if (m.isReciver) li.append(' ', $('<a href="#">delete</a>').on('click', function () { $.post('/Home/DelMess', { messid: m.id }).done(load); return false; }));
+        }
+        return li;
+    }
+
+    function pending(text) { $('#pending').text(text || ''); }
+
+    function load() {
+        return $.post('/Home/GetContactMessage', { minId: '0', contactId: current.id, IsGroup: current.group }).done(function (list) {
+            $('#messages').empty().append($.map($.isArray(list) ? list.slice().reverse() : [], render));
+        });
+    }
+
+    function open(id, name, group) {
+        current = { id: id, name: name, group: !!group };
+        replyId = editId = '';
+        pending(forwardId ? 'Forwarding; press Send' : '');
+        $('#contactName').text(name);
+        $('#profile').attr('href', '/Home/Profile?uid=' + encodeURIComponent(id) + '&IsGroup=' + current.group);
+        $('#conversation').prop('hidden', false);
+        addContact(id, name, group).find('.unread').text('0');
+        load().done(function (list) {
+            $.post('/Home/SeenMessege', { contactId: id });
+            if (current.group) return hub.invoke('SeenMessegeForGroup', guid(), 'all', 'all', id);
+            var last = $.grep($.isArray(list) ? list : [], function (m) { return !m.isReciver && m.id > 0; })[0];
+            if (last) hub.invoke('SeenMessege', guid(), String(last.id), id);
+        });
+    }
+
+    // Tells the other side, in the body format HubOnBackend uses: <CreatedDate>;;;<UserId>;;;<body>;;;<Id>;;;
+    function announce(m, text) {
+        var body = (m ? m.createdDate : new Date().toISOString()) + ';;;' + me + ';;;' + text + ';;;' + (m ? m.id : '') + ';;;';
+        contact(current.id).find('.last').text(text);
+        return current.group ? hub.invoke('SendMessageToGroup', guid(), current.id, body) : hub.invoke('SendMessage', guid(), current.id, body);
+    }
+
+    function sent(list, text) {
+        replyId = editId = forwardId = '';
+        pending();
+        load().done(function (all) {
+            var m = $.grep($.isArray(list) && list.length ? list : all, function (x) { return x.isReciver && x.id > 0; })[0];
+            announce(m, text);
+        });
+    }
+
+    $('#send').on('submit', function (e) {
+        e.preventDefault();
+        var text = $('#text').val();
+        if (!current || (!text && !forwardId)) return;
+        $.post('/Home/sendMess', { mess: text, contactId: current.id, replyId: replyId, forwardId: forwardId, editId: editId })
+            .done(function (list) { $('#text').val(''); sent(list, text || 'forwarded message'); });
+    });
+
+    $('#upload').on('submit', function (e) {
+        e.preventDefault();
+        if (!current) return;
+        var data = new FormData(this);
+        data.append('contactId', current.id);
+        data.append('replyId', replyId);
+        $.ajax({ url: '/Home/UploadFiles', type: 'POST', data: data, processData: false, contentType: false })
+            .done(function (name) { e.target.reset(); sent(null, name); });
+    });
+
+    $('#chat').on('click', '.open', function () {
+        var li = $(this).closest('li');
+        open(li.data('id'), $(this).text(), li.data('group'));
+        return false;
+    });
+
+    $('#openContact').on('click', function () {
+        var o = $('#allContacts option:selected');
+        if (o.length) open(o.val(), o.text(), o.data('group'));
+    });
+
+    $('#status').on('change', function () { $.post('/Home/SetStatus', { status: this.value }); });
+
+    $('#createGroup').on('submit', function (e) {
+        e.preventDefault();
+        $.post(this.action, $(this).serialize()).done(function () { location.reload(); });
+    });
+
+    $.get('/Home/AllContact').done(function (list) {
+        $.each(list || [], function (i, u) {
+            $('#allContacts').append($('<option>').val(u.id).text(u.name).attr('data-group', u.isGroup ? 'true' : ''));
+            if (!u.isGroup) $('#createGroup select').append($('<option>').val(u.id).text(u.name));
+        });
+    });
+
+    function received(group, message, from) {
+        var parts = decode(message).split(';;;');
+        if (parts[0].indexOf('customNotif:') === 0) { notice(parts[2], parts[4]); return; }
+        var text = parts[2] || '', sender = parts[1], id = group || sender;
+        if (text.indexOf('@@@announcementData:') === 0) {
+            notice(text.replace(/^@@@announcementData:[^:]*:/, ''));
+            text = 'announcement';
+        } else if (same(sender, me)) return;
+        if (current && same(current.id, id)) {
+            load();
+            if (!group) hub.invoke('SeenMessege', guid(), parts[3], sender);
+            return;
+        }
+        var li = addContact(id, '', !!group);
+        if (group && !li.find('.open').text()) li.find('.open').text(group);
+        li.find('.last').text((from ? from + ': ' : '') + text);
+        li.find('.unread').text(+li.find('.unread').text() + 1);
+        if (text !== 'announcement') notice('New message' + (from ? ' from ' + from : ''));
+    }
+
+    hub.on('ReceiveMessage', function (g, message) { received(null, message); });
+    hub.on('ReceiveMessageFromGroup', function (g, group, message, who) { received(group, message, decode(who).split(';')[0]); });
+    hub.on('OnSeenMess', function () { if (current && !current.group) load(); });
+    hub.on('OnSeenMessForGroup', function (g, group) { if (current && same(current.id, group)) load(); });
+    hub.on('UpdateUserList', function (json) {
+        var users = JSON.parse(json || '[]');
+        $('#contacts li').each(function () {
+            var id = $(this).data('id');
+            $(this).find('.online').text(users.some(function (u) { return same(u.userId, id); }) ? '(online)' : '');
+        });
+    });
+    hub.on('OnPong', function () { });
+
+    function join() { return hub.invoke('JoinUser', guid()); }
+    hub.onreconnected(join);
+    hub.start().then(join).then(function () {
+        if (chat.data('show')) open(chat.data('show'), chat.data('show-name'), chat.data('show-group'));
+    });
+    setInterval(function () {
+        if (hub.state === 'Connected') hub.invoke('Ping', guid(), '__ping__');
+        $.post('/Home/IsConnected');
+    }, 30000);
+});
