@@ -1831,7 +1831,7 @@ BEGIN
 	select * from MobileSessionData with(nolock)
 	where 
 	(isnull(@userid,'')='' or UserId=@userid)	and 
-	(isnull(@tokendata,'')='' or Token=@tokendata)	and 
+	(@tokendata is null or Token=@tokendata)	and 
 	getdate() between CreatedDate and ExpDate and isdeleted=0
 END
 ";

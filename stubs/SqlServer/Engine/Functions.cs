@@ -58,8 +58,14 @@ static class Functions
         c.CreateFunction("tsql_lower", (object? s) => S(s)?.ToLowerInvariant(), true);
         c.CreateFunction("tsql_upper", (object? s) => S(s)?.ToUpperInvariant(), true);
         c.CreateFunction("tsql_split", (object? s, object? sep) => Split(S(s), S(sep)), true);
-        c.CreateFunction("tsql_conv", (object? v, object? type) => Types.Coerce(IsNull(v) ? null : v, Types.Parse(S(type)!)) ?? DBNull.Value, true);
+        c.CreateFunction("tsql_conv", (object? v, object? type) => Conv(v, S(type)!), true);
         c.CreateFunction("tsql_str", (object? v, object? len) => ToStr(v, L(len) ?? -1), true);
+    }
+
+    static object Conv(object? v, string type)
+    {
+        try { return Types.Coerce(IsNull(v) ? null : v, Types.Parse(type)) ?? DBNull.Value; }
+        catch (SqlError e) { throw Fail(e.Number, e.Message); }
     }
 
     static object? ToStr(object? v, long len)

@@ -863,7 +863,12 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
                 }
             case "row_number" or "rank" or "dense_rank": return new X($"{name}(){over}", SqlType.BigInt);
             case "isnull":
-                { var a = Args(); return new X($"ifnull({a[0].Sql}, {a[1].Sql})", a[0].Type ?? a[1].Type); }
+                { // the replacement takes the type of the checked expression, as in SQL Server
+                    var a = Args();
+                    if (a[0].Type?.Kind != SqlKind.UniqueIdentifier) return new X($"ifnull({a[0].Sql}, {a[1].Sql})", a[0].Type ?? a[1].Type);
+                    if (ps[1] is StringLiteral lit) Types.Coerce(lit.Value, a[0].Type); // a constant that can't convert fails whether or not it is used
+                    return new X($"ifnull({a[0].Sql}, {Wrap(a[1], a[0].Type)})", a[0].Type);
+                }
             case "getdate" or "current_timestamp": return new X("getdate()", SqlType.DateTime);
             case "sysdatetime": return new X("getdate()", new SqlType(SqlKind.DateTime2));
             case "getutcdate": return new X("getutcdate()", SqlType.DateTime);
