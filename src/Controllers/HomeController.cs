@@ -47,7 +47,7 @@ namespace Messenger.Controllers
 
             DataAccess dataAccess = new DataAccess(_cs);
 
-            string uid = User.FindFirstValue(ClaimTypes.NameIdentifier);
+            string uid = GetUserId();
 
             MonitorSurveyResultDto res = MessengerRepository.GetMonitorSurveyResult(surveyId, dataAccess, uid);
 
@@ -153,7 +153,7 @@ namespace Messenger.Controllers
         [HttpPost]
         public async Task<IActionResult> SetSurveyResult(int surveyId , int choiceIndex)
         {
-            string uid = User.FindFirstValue(ClaimTypes.NameIdentifier);
+            string uid = GetUserId();
 
             DataAccess dataAccess = new DataAccess(_cs);
 

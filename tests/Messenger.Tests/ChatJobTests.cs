@@ -178,7 +178,7 @@ public class ChatJobTests(AppFixture app)
 
         var inChat = await Post(c.B, "/Home/GetSurvey", ("selectedContact", c.Group));
         Assert.False(inChat.GetProperty("survey").EnumerateArray().Single().GetProperty("isDone").GetBoolean());
-        await Post(c.B, "/Home/SetSurveyResult", ("surveyId", id.ToString()), ("choiceIndex", "2"));
+        await Post((await app.MobileSignIn(c.BEmail)).Client, "/Home/SetSurveyResult", ("surveyId", id.ToString()), ("choiceIndex", "2"));
         await Post(c.B, "/Home/SetSurveyResult", ("surveyId", id.ToString()), ("choiceIndex", "1"));
         inChat = await Post(c.B, "/Home/GetSurvey", ("selectedContact", c.Group));
         var mine = inChat.GetProperty("survey")[0];
