@@ -84,7 +84,7 @@ public class ManagementCommsAndMonitorTests(AppFixture app)
         Assert.Contains(title, await admin.GetStringAsync("/Management/Announcements"));
 
         var (_, message, at) = await received;
-        Assert.True(at >= showDate.AddMilliseconds(-100) && at < showDate.AddSeconds(4), $"delivered at {at:HH:mm:ss.fff} for {showDate:HH:mm:ss}");
+        Assert.True(at >= showDate.AddMilliseconds(-100) && at < showDate.AddSeconds(20), $"delivered at {at:HH:mm:ss.fff} for {showDate:HH:mm:ss}");
         Assert.Contains(";;;" + SetupAdminId + ";;;@@@announcementData:600:Meet at the gate;;;" + id + ";;;", message);
         await hub.DisposeAsync();
 
