@@ -79,8 +79,7 @@ sealed partial class Session
         {
             if (bound.TryGetValue(p, out var a) && !a.UseDefault)
             {
-                try { f.Vals[p.Name] = Types.Coerce(a.Value, p.Type); }
-                catch (SqlError) { throw new SqlError(8114, $"Error converting data type nvarchar to {Types.Format(p.Type)}."); }
+                f.Vals[p.Name] = CoerceArg(a.Value, p.Type);
             }
             else if (p.Default != null) f.Vals[p.Name] = Types.Coerce(Eval(p.Default, f).Value, p.Type);
             else throw new SqlError(201, $"Procedure or function '{m.Name}' expects parameter '{p.Name}', which was not supplied.");
@@ -150,14 +149,20 @@ sealed partial class Session
                         ? (pos < declared.Count ? declared[pos++] : throw new SqlError(8144, "Procedure or function has too many arguments specified."))
                         : declared.FirstOrDefault(d => d.Name.Equals(a.Name.StartsWith('@') ? a.Name : "@" + a.Name, StringComparison.OrdinalIgnoreCase));
                     if (n == null) throw new SqlError(8145, $"{a.Name} is not a parameter for procedure sp_executesql.");
-                    try { f.Vals[n] = a.UseDefault ? null : Types.Coerce(a.Value, t); }
-                    catch (SqlError) { throw new SqlError(8114, $"Error converting data type nvarchar to {Types.Format(t)}."); }
+                    f.Vals[n] = a.UseDefault ? null : CoerceArg(a.Value, t);
                 }
                 Run(m, f, o);
                 if (caller != null) caller.RowCount = f.RowCount;
             }
         }
         finally { noCount = saved; }
+    }
+
+    /// <summary>A parameter value converted to its declared type; one that can't convert is error 8114.</summary>
+    static object? CoerceArg(object? v, SqlType t)
+    {
+        try { return Types.Coerce(v, t); }
+        catch (SqlError) { throw new SqlError(8114, $"Error converting data type nvarchar to {Types.Format(t)}."); }
     }
 
     /// <summary>Parses an sp_executesql parameter list such as "@uid nvarchar(4000),@x int OUTPUT".</summary>
