@@ -97,6 +97,18 @@ public sealed class AppFixture : WebApplicationFactory<Startup>
         return (client, token, data.GetProperty("userId").GetString());
     }
 
+    /// <summary>A new active user, signed in over the mobile API (the Token and UserName headers).</summary>
+    public async Task<(HttpClient Http, string Id, string Email, string Token)> MobileUser(string first, string last)
+    {
+        var email = first.ToLower() + "." + Guid.NewGuid().ToString("N")[..8] + "@mail.example";
+        var id = await CreateUser(email, first, last);
+        var (http, token, _) = await MobileSignIn(email);
+        return (http, id, email, token);
+    }
+
+    public static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
+        new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
+
     /// <summary>One value straight from the app's database, to see what a job stored.</summary>
     public async Task<object> Scalar(string sql, object parameters = null)
     {

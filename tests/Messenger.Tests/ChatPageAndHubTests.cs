@@ -11,25 +11,22 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
+using static Messenger.Tests.AppFixture;
+
 namespace Messenger.Tests;
 
 /// <summary>The chat pages in the browser, and ConnectionHub/ChatHub as the page and the mobile app use them.</summary>
 [Collection("app")]
 public class ChatPageAndHubTests(AppFixture app)
 {
-    static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
-        new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
-
     static string Guid8() => Guid.NewGuid().ToString("N")[..8];
 
     /// <summary>A new user (in role Administrator, so listed in chats), signed in over the mobile API.</summary>
     async Task<(HttpClient Http, string Id, string Email, string Token)> User(string first, bool canCreateGroup = false)
     {
-        var email = first.ToLower() + "." + Guid8() + "@mail.example";
-        var id = await app.CreateUser(email, first, "Tester");
-        if (canCreateGroup) await app.Scalar("update AspNetUsers set CanCreateGroup = 1 where Id = @id", new { id });
-        var (http, token, _) = await app.MobileSignIn(email);
-        return (http, id, email, token);
+        var user = await app.MobileUser(first, "Tester");
+        if (canCreateGroup) await app.Scalar("update AspNetUsers set CanCreateGroup = 1 where Id = @id", new { user.Id });
+        return user;
     }
 
     /// <summary>A ConnectionHub connection with the mobile headers, joined as the page does (or a ChatHub one).</summary>

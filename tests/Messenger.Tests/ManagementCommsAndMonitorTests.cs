@@ -6,6 +6,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
+using static Messenger.Tests.AppFixture;
+
 namespace Messenger.Tests;
 
 /// <summary>
@@ -18,19 +20,9 @@ public class ManagementCommsAndMonitorTests(AppFixture app)
 {
     const string SetupAdminId = "00000000-0000-0000-0000-111111111111";
 
-    static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
-        new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
-
     static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N")[..8];
 
-    /// <summary>A new active user, signed in over the mobile API (the Token and UserName headers).</summary>
-    async Task<(HttpClient Http, string Id, string Email, string Token)> User(string first, string last)
-    {
-        var email = first.ToLower() + "." + Guid.NewGuid().ToString("N")[..8] + "@mail.example";
-        await app.CreateUser(email, first, last);
-        var (http, token, id) = await app.MobileSignIn(email);
-        return (http, id, email, token);
-    }
+    Task<(HttpClient Http, string Id, string Email, string Token)> User(string first, string last) => app.MobileUser(first, last);
 
     /// <summary>The user's ConnectionHub connection as the chat page opens it, with the first ReceiveMessage it gets.</summary>
     async Task<(HubConnection Hub, Task<(string Guid, string Message, DateTime At)> Received)> Listen(string email, string token)

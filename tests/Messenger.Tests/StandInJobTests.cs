@@ -4,15 +4,14 @@ using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Xunit;
 
+using static Messenger.Tests.AppFixture;
+
 namespace Messenger.Tests;
 
 /// <summary>Jobs whose data goes through EF Core, Dapper, inline SQL and procedures as the app sends them.</summary>
 [Collection("app")]
 public class StandInJobTests(AppFixture app)
 {
-    static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
-        new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
-
     [Fact]
     public async Task MobileLoginGivesATokenThatOpensTheChatApi()
     {
