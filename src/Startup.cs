@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Messenger.Areas.Identity.Data;
 using Messenger.Controllers;
 using Messenger.Data;
@@ -13,6 +12,7 @@ using Messenger.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Identity.UI.Services;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
@@ -63,6 +63,9 @@ CREATE TABLE [dbo].[tblLogger] (
         public void ConfigureServices(IServiceCollection services)
         {
             services.AddDbContext<MessengerContext>(options => options.UseSqlServer(ConnectionString));
+
+            // LoggerHandlerMethod.PostedParam reads a JSON body with a synchronous ReadToEnd.
+            services.Configure<KestrelServerOptions>(options => options.AllowSynchronousIO = true);
 
             // The user form asks guards only for a password of 6 characters or more.
             services.AddDefaultIdentity<MessengerUser>(options =>
@@ -144,7 +147,7 @@ CREATE TABLE [dbo].[tblLogger] (
 
         /// <summary>
         /// Starts the announcement schedule once, with the app's own base URL (the first http
-        /// address the server listens on, a wildcard host read as localhost), which HubOnBackend
+        /// address the server listens on), which HubOnBackend
         /// then connects to. Its context comes from a scope that lives as long as the app, since
         /// the schedule keeps using it. A failure is logged, not thrown.
         /// </summary>
@@ -154,7 +157,6 @@ CREATE TABLE [dbo].[tblLogger] (
             {
                 var addresses = app.ServerFeatures.Get<IServerAddressesFeature>()?.Addresses ?? new List<string>();
                 var appUrl = addresses.FirstOrDefault(r => r.StartsWith("http://")) ?? addresses.FirstOrDefault() ?? "";
-                appUrl = Regex.Replace(appUrl, @"//(\+|\*|0\.0\.0\.0|\[::\])(?=[:/]|$)", "//localhost");
 
                 var scope = app.ApplicationServices.CreateScope();
                 var schedule = new SchaduleAnnouncement(scope.ServiceProvider.GetRequiredService<MessengerContext>(), app.ApplicationServices.GetRequiredService<IServiceScopeFactory>(), appUrl);

@@ -9,7 +9,6 @@ namespace Messenger.Data;
 public interface IDapperRepository<T> where T : BaseEntity
 {
     Task<int> Insert(T entity, bool firstTime = false, bool fromNonAuth = false);
-    Task<bool> Any();
     Task<int> Remove(T entity);
     Task<IReadOnlyList<T>> GetAll();
     Task<T> Get(int id);

@@ -2087,36 +2087,31 @@ DROP PROCEDURE sp_getNextAnnouncement
 
         public static string GetNextAnnouncementSP => @"
 CREATE PROCEDURE [dbo].[sp_getNextAnnouncement]
+	@Send bit=0
 AS
 BEGIN
 /*
-	Each recipient row not yet pushed gets a SendDate: its ShowDate, or 3 seconds ahead once it is due
-	(or when its SendDate passed more than 3 seconds ago unhandled), so the first call only plans the timer.
-	Rows whose SendDate has come are handed out with their ToUserId and marked sent; the others come
-	back without ToUserId, their SendDate as ShowDate, for the timer.
+	SchaduleAnnouncement calls it twice. The first call plans its timer: every recipient row not yet pushed,
+	by ShowDate, without ToUserId, and nothing is marked. The timer's call (@Send=1) marks the rows whose
+	ShowDate has come as sent at @now and gets just those, with their ToUserId.
 */
 	SET NOCOUNT ON;
 	declare @now datetime=getdate()
 
-	update au
-	set SendDate=case when a.ShowDate>@now then a.ShowDate else dateadd(second,3,@now) end
-	from AnnouncementUser au
-	join Announcement a on a.Id=au.AnnouncementId
-	where au.IsSent=0 and au.IsSeen=0 and au.IsDeleted=0 and a.IsDeleted=0
-	and (au.SendDate is null or au.SendDate<dateadd(second,-3,@now))
+	if @Send=1
+		update au
+		set IsSent=1,SendDate=@now
+		from AnnouncementUser au
+		join Announcement a on a.Id=au.AnnouncementId
+		where au.IsSent=0 and au.IsSeen=0 and au.IsDeleted=0 and a.IsDeleted=0 and a.ShowDate<=@now
 
-	select a.Id,a.CreatedDate,a.UserId,a.Title,a.MessegeBody,a.DurationInSecond,a.IsFile,au.SendDate ShowDate,
-		case when au.SendDate<=@now then au.ToUserId end ToUserId,au.AnnouncementId,newid() GuidKey
+	select a.Id,a.CreatedDate,a.UserId,a.Title,a.MessegeBody,a.DurationInSecond,a.IsFile,a.ShowDate,
+		case when @Send=1 then au.ToUserId end ToUserId,au.AnnouncementId,newid() GuidKey
 	from AnnouncementUser au
 	join Announcement a on a.Id=au.AnnouncementId
-	where au.IsSent=0 and au.IsSeen=0 and au.IsDeleted=0 and a.IsDeleted=0
-	order by au.SendDate
-
-	update au
-	set IsSent=1
-	from AnnouncementUser au
-	join Announcement a on a.Id=au.AnnouncementId
-	where au.IsSent=0 and au.IsSeen=0 and au.IsDeleted=0 and a.IsDeleted=0 and au.SendDate<=@now
+	where au.IsSeen=0 and au.IsDeleted=0 and a.IsDeleted=0
+	and ((@Send=0 and au.IsSent=0) or (@Send=1 and au.IsSent=1 and au.SendDate=@now))
+	order by a.ShowDate
 END
 ";
 

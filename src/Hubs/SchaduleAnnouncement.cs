@@ -90,7 +90,7 @@ namespace Messenger.Hubs
             Timer timer = null;
 
             // Runs the stored procedure once only to decide the delay. The timer callback runs it
-            // again and sends whatever that second call returns.
+            // again with Send, and sends the due rows that this second call returns and marks sent.
             var qu = await _messengerContext.Announcements.GetQuery<AnnouncementDto>("sp_getNextAnnouncement"
             , null
             , System.Data.CommandType.StoredProcedure);
@@ -121,7 +121,7 @@ namespace Messenger.Hubs
                  try
                  {
                      var products = _messengerContext.Announcements.GetQuery<AnnouncementDto>("sp_getNextAnnouncement"
-                     , null
+                     , new { Send = true }
                      , System.Data.CommandType.StoredProcedure).Result;
 
                      foreach (AnnouncementDto announcement in products) if (announcement != null && !string.IsNullOrEmpty(announcement.ToUserId))

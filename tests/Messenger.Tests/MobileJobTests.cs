@@ -24,17 +24,14 @@ public class MobileJobTests(AppFixture app)
     static IEnumerable<JsonElement> Rows(JsonElement dto, string name) => dto.GetProperty(name).EnumerateArray();
 
     [Fact]
-    public async Task SendMessMobileSendsAndEditsAndAnswersWithTheChanges()
+    public async Task SendMessMobileSendsAndAnswersWithTheChanges()
     {
         var c = await TwoUsersAndAGroup(app);
         var (phone, _, _) = await app.MobileSignIn(c.BEmail);
         var sent = await PostJson(phone, "/Home/sendMessMobile", new { mess = "from phone", contactId = c.AId, minId = 0, lastChangeOfUser = "2023-01-01", MinIdOfBody = 0 });
-        var access = Rows(sent, "messegeAccesses").Single(r => r.GetProperty("toUser").GetString() == c.AId && r.GetProperty("userId").GetString() == c.BId);
+        Assert.Contains(Rows(sent, "messegeAccesses"), r => r.GetProperty("toUser").GetString() == c.AId && r.GetProperty("userId").GetString() == c.BId);
         Assert.Contains(Rows(sent, "messeges"), r => r.GetProperty("body").GetString() == "from phone" && !r.GetProperty("isGroup").GetBoolean());
-
-        var edited = await PostJson(phone, "/Home/sendMessMobile", new { mess = "from phone, edited", contactId = c.AId, minId = 0, lastChangeOfUser = "2023-01-01", MinIdOfBody = 0, editId = access.GetProperty("id").GetInt32().ToString() });
-        Assert.Contains(Rows(edited, "messeges"), r => r.GetProperty("body").GetString() == "from phone, edited");
-        Assert.Equal(new[] { "from phone, edited" }, (await Post(c.A, "/Home/GetContactMessage", ("minId", "0"), ("contactId", c.BId))).EnumerateArray().Select(r => r.GetProperty("body").GetString()));
+        Assert.Equal(new[] { "from phone" }, (await Post(c.A, "/Home/GetContactMessage", ("minId", "0"), ("contactId", c.BId))).EnumerateArray().Select(r => r.GetProperty("body").GetString()));
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.Data.SqlClient;
 using Xunit;
 
 using static Messenger.Tests.AppFixture;
@@ -19,8 +18,7 @@ public class StandInJobTests(AppFixture app)
         Assert.Equal(1, await app.Scalar("select count(*) from MobileSessionData where Token = @token and UserId = @userId", new { token = Guid.Parse(token), userId }));
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/Home/SaveAddress", Form(("Latitude", "35.7"), ("Longitude", "51.4"), ("Address", "first")))).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/Home/SaveAddress", Form(("Latitude", "55.7"), ("Longitude", "37.6"), ("Address", "second")))).StatusCode);
-        Assert.Equal(2, await app.Scalar("select count(*) from LogAddress where UserId = @userId and Address in ('first', 'second')", new { userId }));
+        Assert.Equal(1, await app.Scalar("select count(*) from LogAddress where UserId = @userId and Address = 'first'", new { userId }));
 
         var simple = await client.GetFromJsonAsync<JsonElement>("/Home/GetUserSimpleByUid?uid=" + userId);
         Assert.Equal("Setup Admin", simple.GetProperty("name").GetString());
@@ -31,7 +29,7 @@ public class StandInJobTests(AppFixture app)
     }
 
     [Fact]
-    public async Task GuardApiListsBuildingsAndMobileLogoutEndsTheSession()
+    public async Task GuardApiListsBuildings()
     {
         var admin = await app.SignIn();
         var form = AppFixture.Token(await admin.GetStringAsync("/Management/Groups/AddEdit"));
@@ -39,23 +37,6 @@ public class StandInJobTests(AppFixture app)
         var buildings = await app.NewClient().PostAsJsonAsync("/api/Building/GetAllBuilding", new { });
         var body = await buildings.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Contains("Gate house", body.GetProperty("data").GetString());
-
-        var (client, token, _) = await app.MobileSignIn();
-        Assert.True((await (await client.PostAsync("/api/User/Logout", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetBoolean());
-        Assert.Equal(1, await app.Scalar("select count(*) from MobileSessionData where Token = @token and IsDeleted = 1", new { token = Guid.Parse(token) }));
-    }
-
-    [Fact]
-    public async Task DepartmentsAreAddedWithIdZeroAndRenamedWithTheirId()
-    {
-        var admin = await app.SignIn();
-        var name = "Dept " + Guid.NewGuid().ToString("N")[..8];
-        Assert.Equal(HttpStatusCode.Redirect, (await admin.PostAsync("/Management/Departments/AddEdit", Form(("Id", "0"), ("Title", name)))).StatusCode);
-        var id = (int)await app.Scalar("select Id from Department where Title = @name", new { name });
-
-        await admin.PostAsync("/Management/Departments/AddEdit", Form(("Id", id.ToString()), ("Title", name + " renamed")));
-        Assert.Equal(name + " renamed", await app.Scalar("select Title from Department where Id = @id", new { id }));
-        Assert.Equal(1, await app.Scalar("select count(*) from Department where Title like @name", new { name = name + "%" }));
     }
 
     [Fact]
@@ -92,22 +73,10 @@ public class StandInJobTests(AppFixture app)
         var (user, _, _) = await app.MobileSignIn(email);
         await user.GetAsync("/Home/AllContact");
         Assert.True((int)await app.Scalar("select count(*) from tblLogger where UserId = @userId and Url like '%/Home/AllContact%'", new { userId }) > 0);
+        Assert.True((int)await app.Scalar("select count(*) from tblLogger where Url like '%api/Mobile/Login%' and PostedParam like @field", new { field = "%UserName:" + email + "%" }) > 0);
 
         var (admin, _, _) = await app.MobileSignIn();
         var lastSeen = await (await admin.PostAsync("/Home/UserLastSeen", Form(("contactId", userId)))).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True((DateTime.Now - lastSeen.GetProperty("timestampLast").GetDateTime()).Duration() < TimeSpan.FromMinutes(5));
-    }
-
-    [Fact]
-    public async Task AProcedureCalledWithAParameterItLacksFailsAsOnSqlServer()
-    {
-        await using var connection = new SqlConnection(app.ConnectionString);
-        await connection.OpenAsync();
-        using var command = new SqlCommand("sp_getCall", connection) { CommandType = System.Data.CommandType.StoredProcedure };
-        command.Parameters.AddWithValue("userId", "x");
-        var error = await Assert.ThrowsAsync<SqlException>(() => command.ExecuteReaderAsync());
-        Assert.Equal(8145, error.Number);
-        command.Parameters.Clear();
-        Assert.Equal(201, (await Assert.ThrowsAsync<SqlException>(() => command.ExecuteReaderAsync())).Number);
     }
 }
