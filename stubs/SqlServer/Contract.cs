@@ -61,10 +61,14 @@ public interface ISession : IDisposable
     IEnumerable<Outcome> ExecuteBatch(string sql);
     /// <summary>An RPC request: procName is "sp_executesql" for ProcID 10, else the name as sent (may be bracketed or multi-part).</summary>
     IEnumerable<Outcome> ExecuteRpc(string procName, IReadOnlyList<RpcParameter> parameters);
-    /// <summary>Transaction manager requests. Begin returns false if a transaction is already open.</summary>
+    /// <summary>Transaction manager requests. Begin does nothing if a transaction is already open.</summary>
     void BeginTransaction();
     void Commit();
     void Rollback();
+    /// <summary>TM_SAVE_XACT: a savepoint in the open transaction.</summary>
+    IEnumerable<Outcome> SaveTransaction(string name);
+    /// <summary>TM_ROLLBACK_XACT with a name: back to that savepoint, or the whole transaction if there is none of that name.</summary>
+    IEnumerable<Outcome> RollbackTransaction(string name);
     bool InTransaction { get; }
     /// <summary>The RESETCONNECTION flag of a pooled connection: session options back to defaults, open transaction rolled back.</summary>
     void Reset();

@@ -324,7 +324,7 @@ internal sealed class TdsConnection(IEngine engine, Stream stream)
                 bool beginAgain = !r.End && (r.U8() & 1) != 0;
                 if (kind == 8 && name.Length > 0)
                 {
-                    RunRequest(false, () => s.ExecuteBatch($"ROLLBACK TRANSACTION [{name.Replace("]", "]]")}]"), true);
+                    RunRequest(false, () => s.RollbackTransaction(name), true);
                     return;
                 }
                 try
@@ -347,7 +347,7 @@ internal sealed class TdsConnection(IEngine engine, Stream stream)
             case 9: // TM_SAVE_XACT
             {
                 string name = TmName(r);
-                RunRequest(false, () => s.ExecuteBatch($"SAVE TRANSACTION [{name.Replace("]", "]]")}]"), true);
+                RunRequest(false, () => s.SaveTransaction(name), true);
                 break;
             }
             default:
@@ -360,7 +360,7 @@ internal sealed class TdsConnection(IEngine engine, Stream stream)
 
     private void Begin(ISession s)
     {
-        // A transaction already open (e.g. by a T-SQL BEGIN TRANSACTION) is reported, not begun twice.
+        // A transaction already open is reported, not begun twice.
         if (!s.InTransaction) s.BeginTransaction();
         if (_txDescriptor == 0) _txDescriptor = ++_txCounter;
         _w.EnvChangeBytes(8, BitConverter.GetBytes(_txDescriptor), []);

@@ -19,7 +19,7 @@ public sealed class Engine : IEngine, IDisposable
 
     public void Dispose() => SqliteConnection.ClearAllPools();
 
-    public ISession OpenSession(string database) => new Session(this, Db(string.IsNullOrEmpty(database) ? "master" : database));
+    public ISession OpenSession(string database) => new Session(Db(string.IsNullOrEmpty(database) ? "master" : database));
 
     internal DbInfo Db(string name)
     {
@@ -59,11 +59,6 @@ sealed class Module(string name, IList<TSqlStatement> body)
                     if (i.ElseStatement != null) CollectDeclarations([i.ElseStatement]);
                     break;
                 case BeginEndBlockStatement b: CollectDeclarations(b.StatementList.Statements); break;
-                case WhileStatement w: CollectDeclarations([w.Statement]); break;
-                case TryCatchStatement tc:
-                    CollectDeclarations(tc.TryStatements.Statements);
-                    CollectDeclarations(tc.CatchStatements.Statements);
-                    break;
             }
     }
 }

@@ -41,11 +41,9 @@ static class Functions
     public static void Register(SqliteConnection c)
     {
         c.CreateFunction("getdate", () => Types.FormatDate(DateTime.Now));
-        c.CreateFunction("getutcdate", () => Types.FormatDate(DateTime.UtcNow));
         c.CreateFunction("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant());
         c.CreateFunction("dateadd", (object? part, object? n, object? d) => DateAdd(S(part)!, L(n), D(d)), true);
         c.CreateFunction("datediff", (object? part, object? a, object? b) => DateDiff(S(part)!, D(a), D(b)), true);
-        c.CreateFunction("datepart", (object? part, object? d) => DatePart(S(part)!, D(d)), true);
         c.CreateFunction("charindex", (object? sub, object? s) => CharIndex(S(sub), S(s), 1), true);
         c.CreateFunction("charindex", (object? sub, object? s, object? start) => CharIndex(S(sub), S(s), L(start) ?? 1), true);
         c.CreateFunction("reverse", (object? s) => S(s) is { } x ? new string(x.Reverse().ToArray()) : null, true);
@@ -56,7 +54,6 @@ static class Functions
         c.CreateFunction("tsql_replace", (object? s, object? a, object? b) =>
             S(s) is not { } x || S(a) is not { } f || S(b) is not { } r ? null : f.Length == 0 ? x : x.Replace(f, r, StringComparison.OrdinalIgnoreCase), true);
         c.CreateFunction("tsql_lower", (object? s) => S(s)?.ToLowerInvariant(), true);
-        c.CreateFunction("tsql_upper", (object? s) => S(s)?.ToUpperInvariant(), true);
         c.CreateFunction("tsql_split", (object? s, object? sep) => Split(S(s), S(sep)), true);
         c.CreateFunction("tsql_conv", (object? v, object? type) => Conv(v, S(type)!), true);
         c.CreateFunction("tsql_str", (object? v, object? len) => ToStr(v, L(len) ?? -1), true);
@@ -158,18 +155,6 @@ static class Functions
             "minute" => Trunc(y, TimeSpan.TicksPerMinute) - Trunc(x, TimeSpan.TicksPerMinute),
             "second" => Trunc(y, TimeSpan.TicksPerSecond) - Trunc(x, TimeSpan.TicksPerSecond),
             _ => Trunc(y, TimeSpan.TicksPerMillisecond) - Trunc(x, TimeSpan.TicksPerMillisecond)
-        };
-    }
-
-    static long? DatePart(string part, DateTime? d)
-    {
-        if (d == null) return null;
-        var v = d.Value;
-        return Part(part) switch
-        {
-            "year" => v.Year, "quarter" => (v.Month - 1) / 3 + 1, "month" => v.Month, "dayofyear" => v.DayOfYear,
-            "day" => v.Day, "week" => CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(v, CalendarWeekRule.FirstDay, DayOfWeek.Sunday),
-            "weekday" => (long)v.DayOfWeek + 1, "hour" => v.Hour, "minute" => v.Minute, "second" => v.Second, _ => v.Millisecond
         };
     }
 }

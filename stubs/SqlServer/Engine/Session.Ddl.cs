@@ -30,30 +30,17 @@ sealed partial class Session
         return m;
     }
 
-    void CreateProcedure(ProcedureStatementBodyBase st, string text, bool replace, bool mustExist)
+    void CreateProcedure(CreateProcedureStatement st, string text)
     {
-        var name = ((ProcedureStatementBody)st).ProcedureReference.Name.BaseIdentifier.Value;
-        using var c = conn.CreateCommand();
-        c.CommandText = $"SELECT type FROM {Catalog.ObjectsTable} WHERE name = @n";
-        c.Parameters.AddWithValue("@n", name);
-        var existing = c.ExecuteScalar() as string;
-        if (existing != null && (!replace || existing != "P")) throw new SqlError(2714, $"There is already an object named '{name}' in the database.");
-        if (existing == null && mustExist) throw new SqlError(208, $"Invalid object name '{name}'.");
-        if (st is not CreateProcedureStatement)
-            text = "CREATE" + text[(text.IndexOf("ALTER", StringComparison.OrdinalIgnoreCase) + 5)..];
-        if (existing != null) Exec1($"UPDATE {Catalog.ObjectsTable} SET definition = @d WHERE name = @n", text, name);
-        else Exec1($"INSERT INTO {Catalog.ObjectsTable} (name, type, definition) VALUES (@n, 'P', @d)", name, text);
+        var name = st.ProcedureReference.Name.BaseIdentifier.Value;
+        if (ObjectExists(name)) throw new SqlError(2714, $"There is already an object named '{name}' in the database.");
+        Exec1($"INSERT INTO {Catalog.ObjectsTable} (name, type, definition) VALUES (@n, 'P', @d)", name, text);
         db.Procs.TryRemove(name, out _);
     }
 
     /// <summary>Binds arguments to a procedure's parameters as SQL Server does, runs it and returns its status.</summary>
     int CallProc(string name, List<Arg> args, List<Outcome> o, Frame? caller, bool rpc)
     {
-        switch (name.ToLowerInvariant())
-        {
-            case "sp_getapplock" or "sp_releaseapplock": return 0;
-            case "sp_reset_connection": Reset(); return 0;
-        }
         var m = LoadProc(name) ?? throw new SqlError(2812, $"Could not find stored procedure '{name}'.");
         var f = new Frame(m);
         var bound = new Dictionary<ProcParam, Arg>();
@@ -92,46 +79,25 @@ sealed partial class Session
             if (!a.Output) continue;
             var v = f.Vals.GetValueOrDefault(p.Name);
             if (rpc) o.Add(new ReturnValueOutcome(p.Name, p.Type, Types.ToClr(v, p.Type)));
-            else if (caller != null && a.OutVar != null) Assign(caller, a.OutVar, v);
         }
         if (caller != null) caller.RowCount = 0;
         return f.Return ?? 0;
     }
 
-    /// <summary>EXEC proc args, EXEC @r = proc args, EXEC sp_executesql …, EXEC ('sql').</summary>
+    /// <summary>EXEC proc args.</summary>
     void Execute(ExecuteStatement ex, Frame f, List<Outcome> o)
     {
         var spec = ex.ExecuteSpecification;
-        if (spec.ExecutableEntity is ExecutableStringList sl)
-        {
-            var text = string.Concat(sl.Strings.Select(s => Eval(s, f).Value?.ToString()));
-            ExecuteSql(text, null, [], o, f);
-            return;
-        }
-        if (spec.ExecutableEntity is not ExecutableProcedureReference pr || pr.ProcedureReference.ProcedureReference?.Name == null)
+        if (spec.Variable != null || spec.ExecutableEntity is not ExecutableProcedureReference pr
+            || pr.ProcedureReference.ProcedureReference?.Name == null || pr.Parameters.Any(p => p.IsOutput || p.ParameterValue is DefaultLiteral))
             throw Translator.Unsupported(spec);
         var name = pr.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
-        var args = pr.Parameters.Select(p =>
-        {
-            if (p.ParameterValue is DefaultLiteral) return new Arg(p.Variable?.Name, null, true, false);
-            var outVar = p.IsOutput && p.ParameterValue is VariableReference vr ? vr.Name : null;
-            return new Arg(p.Variable?.Name, Eval(p.ParameterValue, f).Value, false, p.IsOutput, outVar);
-        }).ToList();
-        int status;
-        if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-        {
-            var stmt = args.Count > 0 ? args[0].Value as string : null;
-            if (stmt == null) throw new SqlError(214, "Procedure expects parameter '@statement' of type 'ntext/nchar/nvarchar'.");
-            var decl = args.Count > 1 && (args[1].Name == null || args[1].Name!.Equals("@params", StringComparison.OrdinalIgnoreCase)) ? args[1].Value as string : null;
-            ExecuteSql(stmt, decl, args.Skip(decl != null ? 2 : 1).ToList(), o, f);
-            status = 0;
-        }
-        else status = CallProc(name, args, o, f, rpc: false);
-        if (spec.Variable != null) Assign(f, spec.Variable.Name, (long)status);
+        var args = pr.Parameters.Select(p => new Arg(p.Variable?.Name, Eval(p.ParameterValue, f).Value, false, false)).ToList();
+        CallProc(name, args, o, f, rpc: false);
     }
 
     /// <summary>sp_executesql: the statement runs in its own scope with the declared parameters.</summary>
-    void ExecuteSql(string stmt, string? decl, List<Arg> args, List<Outcome> o, Frame? caller)
+    void ExecuteSql(string stmt, string? decl, List<Arg> args, List<Outcome> o)
     {
         var declared = ParseParams(decl);
         var mods = Parse(stmt, decl ?? "", declared);
@@ -152,7 +118,6 @@ sealed partial class Session
                     f.Vals[n] = a.UseDefault ? null : CoerceArg(a.Value, t);
                 }
                 Run(m, f, o);
-                if (caller != null) caller.RowCount = f.RowCount;
             }
         }
         finally { noCount = saved; }
@@ -264,20 +229,6 @@ sealed partial class Session
         return (long)c.ExecuteScalar()! > 0;
     }
 
-    void DropTables(DropTableStatement dt)
-    {
-        foreach (var o in dt.Objects)
-        {
-            var name = o.BaseIdentifier.Value;
-            var t = cat.Find(name);
-            if (t == null) { if (dt.IsIfExists) continue; throw new SqlError(3701, $"Cannot drop the table '{name}', because it does not exist or you do not have permission."); }
-            Raw($"DROP TABLE {Translator.Q_(t.Name)}");
-            Exec1($"DELETE FROM {Catalog.ColumnsTable} WHERE tbl = @n", t.Name);
-            Exec1($"DELETE FROM {Catalog.ObjectsTable} WHERE name = @n", t.Name);
-        }
-        RefreshCatalog();
-    }
-
     void CreateIndex(CreateIndexStatement ci)
     {
         var t = cat.Find(ci.OnName.BaseIdentifier.Value) ?? throw new SqlError(1088, $"Cannot find the object \"{ci.OnName.BaseIdentifier.Value}\" because it does not exist or you do not have permissions.");
@@ -287,7 +238,7 @@ sealed partial class Session
             if (t.Find(cn) == null) throw new SqlError(1911, $"Column name '{cn}' does not exist in the target table or view.");
             return Translator.Q_(cn) + (c.SortOrder == SortOrder.Descending ? " DESC" : "");
         });
-        var where = ci.FilterPredicate != null ? " WHERE " + new Translator(cat, _ => null, db.Name).IndexFilter(ci.FilterPredicate, t) : "";
+        var where = ci.FilterPredicate != null ? " WHERE " + new Translator(cat, _ => null).IndexFilter(ci.FilterPredicate, t) : "";
         Raw($"CREATE {(ci.Unique ? "UNIQUE " : "")}INDEX {Translator.Q_(ci.Name.Value)} ON {Translator.Q_(t.Name)} ({string.Join(", ", cols)}){where}");
         RefreshCatalog();
     }

@@ -8,13 +8,11 @@ namespace SqlServerStandIn;
 
 sealed partial class Session : ISession
 {
-    readonly Engine engine;
-    DbInfo db;
-    SqliteConnection conn;
+    readonly DbInfo db;
+    readonly SqliteConnection conn;
     Catalog cat;
     bool noCount;
-    int tranCount;
-    int tryDepth;
+    bool transactionOpen;
     readonly HashSet<string> savepoints = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, SqliteCommand> commands = [];
 
@@ -28,18 +26,17 @@ sealed partial class Session : ISession
         public int? Return;
     }
 
-    sealed record Arg(string? Name, object? Value, bool UseDefault, bool Output, string? OutVar = null);
+    sealed record Arg(string? Name, object? Value, bool UseDefault, bool Output);
 
-    internal Session(Engine engine, DbInfo db)
+    internal Session(DbInfo db)
     {
-        this.engine = engine;
         this.db = db;
         conn = db.Open();
         cat = db.Catalog;
     }
 
     public string Database => db.Name;
-    public bool InTransaction => tranCount > 0 && SQLitePCL.raw.sqlite3_get_autocommit(conn.Handle) == 0;
+    public bool InTransaction => transactionOpen && SQLitePCL.raw.sqlite3_get_autocommit(conn.Handle) == 0;
 
     // ---------------- ISession ----------------
 
@@ -66,7 +63,7 @@ sealed partial class Session : ISession
                 bool hasDecl = parameters.Count > 1 && (parameters[1].Name is "" || parameters[1].Name.Equals("@params", StringComparison.OrdinalIgnoreCase));
                 var decl = hasDecl ? parameters[1].Value as string : null;
                 var rest = parameters.Skip(hasDecl ? 2 : 1).Select(p => new Arg(p.Name, Types.ToStorage(p.Value), p.UseDefault, p.IsOutput)).ToList();
-                ExecuteSql(stmt, decl, rest, outs, null);
+                ExecuteSql(stmt, decl, rest, outs);
                 outs.Add(new ReturnStatusOutcome(0));
                 return;
             }
@@ -79,24 +76,38 @@ sealed partial class Session : ISession
 
     public void BeginTransaction()
     {
-        if (tranCount == 0 || SQLitePCL.raw.sqlite3_get_autocommit(conn.Handle) != 0) { Raw("BEGIN IMMEDIATE"); tranCount = 1; }
-        else tranCount++;
+        if (InTransaction) return;
+        Raw("BEGIN IMMEDIATE");
+        transactionOpen = true;
     }
 
     public void Commit()
     {
         if (SQLitePCL.raw.sqlite3_get_autocommit(conn.Handle) == 0) Raw("COMMIT");
-        tranCount = 0;
+        transactionOpen = false;
         savepoints.Clear();
     }
 
     public void Rollback()
     {
         if (SQLitePCL.raw.sqlite3_get_autocommit(conn.Handle) == 0) Raw("ROLLBACK");
-        tranCount = 0;
+        transactionOpen = false;
         savepoints.Clear();
         db.Procs.Clear();
     }
+
+    public IEnumerable<Outcome> SaveTransaction(string name) => Outcomes(() =>
+    {
+        if (!InTransaction) throw new SqlError(628, "Cannot issue SAVE TRANSACTION when there is no active transaction.");
+        Raw($"SAVEPOINT {Translator.Q_(name)}");
+        savepoints.Add(name);
+    });
+
+    public IEnumerable<Outcome> RollbackTransaction(string name) => Outcomes(() =>
+    {
+        if (savepoints.Contains(name)) Raw($"ROLLBACK TO {Translator.Q_(name)}");
+        else Rollback();
+    });
 
     public void Reset()
     {
@@ -119,6 +130,13 @@ sealed partial class Session : ISession
         using var c = conn.CreateCommand();
         c.CommandText = sql;
         c.ExecuteNonQuery();
+    }
+
+    List<Outcome> Outcomes(Action run)
+    {
+        var outs = new List<Outcome>();
+        Guard(outs, run);
+        return outs;
     }
 
     void Guard(List<Outcome> outs, Action run)
@@ -201,26 +219,26 @@ sealed partial class Session : ISession
             m.CollectDeclarations(b.Statements);
             mods.Add(m);
         }
-        if (mods.Count == 1 && !mods[0].Body.Any(s => s is CreateProcedureStatement or AlterProcedureStatement or CreateOrAlterProcedureStatement))
+        if (mods.Count == 1 && !mods[0].Body.Any(s => s is CreateProcedureStatement))
         {
             if (db.Batches.Count > 2000) db.Batches.Clear();
             db.Batches[key] = mods[0];
         }
         // keep the source text of CREATE PROCEDURE
         foreach (var m in mods)
-            foreach (var st in m.Body.OfType<ProcedureStatementBodyBase>())
+            foreach (var st in m.Body.OfType<CreateProcedureStatement>())
                 m.Cache[st] = sql.Substring(st.StartOffset, st.FragmentLength);
         return mods;
     }
 
     SqlType? VarType(Module m, string name) => name switch
     {
-        "@@rowcount" or "@@trancount" => SqlType.Int,
+        "@@rowcount" => SqlType.Int,
         "@@scope_identity" => new SqlType(SqlKind.Decimal, 0, 38, 0),
         _ => m.Vars.TryGetValue(name, out var t) ? t : null
     };
 
-    Translator NewTranslator(Frame f) => new(cat, n => VarType(f.M, n), db.Name);
+    Translator NewTranslator(Frame f) => new(cat, n => VarType(f.M, n));
 
     T Get<T>(Frame f, TSqlFragment key, Func<Translator, T> build) where T : class
     {
@@ -241,7 +259,6 @@ sealed partial class Session : ISession
     {
         "@@rowcount" => f.RowCount,
         "@@scope_identity" => f.Identity,
-        "@@trancount" => (long)(InTransaction ? tranCount : 0),
         _ => f.Vals.GetValueOrDefault(name)
     };
 
@@ -328,8 +345,8 @@ sealed partial class Session : ISession
         catch (SqliteException e) { err = Map(e); }
         if (!err.Data.Contains("line")) err.Data["line"] = st.StartLine;
         // SQL Server ends only the statement for these errors; the batch or procedure goes on
-        if (tryDepth > 0 || err.Data.Contains("abort") || st is ExecuteStatement && err.Number is not (2812 or 201 or 8145 or 8144)
-            || err.Number is not (537 or 536 or 2627 or 2601 or 515 or 547 or 512 or 8152 or 2628 or 1222 or 2812 or 201 or 8145 or 8144 or 3701 or 2714 or 50000))
+        if (st is ExecuteStatement && err.Number is not (2812 or 201 or 8145 or 8144)
+            || err.Number is not (537 or 536 or 2627 or 2601 or 515 or 547 or 512 or 8152 or 2628 or 1222 or 2812 or 201 or 8145 or 8144 or 3701 or 2714))
             throw err;
         o.Add(new ErrorOutcome(err.Number, err.Message, err.Class, 1, err.Data["line"] as int? ?? 1));
         f.RowCount = 0;
@@ -378,11 +395,11 @@ sealed partial class Session : ISession
                     f.RowCount = 1;
                     return false;
                 }
-            case PredicateSetStatement ps:
-                if (ps.Options.HasFlag(SetOptions.NoCount)) noCount = ps.IsOn;
+            case PredicateSetStatement { Options: SetOptions.NoCount } ps:
+                noCount = ps.IsOn;
                 return false;
-            case SetIdentityInsertStatement or SetTransactionIsolationLevelStatement or SetStatisticsStatement
-                or SetCommandStatement or SetRowCountStatement or SetTextSizeStatement or SetErrorLevelStatement or PrintStatement:
+            case PredicateSetStatement { Options: SetOptions.ImplicitTransactions, IsOn: false }:
+            case SetIdentityInsertStatement:
                 return false;
             case IfStatement i:
                 if (Test(i.Predicate, f)) return Exec(i.ThenStatement, f, o);
@@ -397,48 +414,8 @@ sealed partial class Session : ISession
             case ExecuteStatement ex:
                 Execute(ex, f, o);
                 return false;
-            case TryCatchStatement tc:
-                {
-                    bool failed = false;
-                    tryDepth++;
-                    try
-                    {
-                        foreach (var x in tc.TryStatements.Statements)
-                            if (Exec(x, f, o)) return true;
-                    }
-                    catch (SqlError) { failed = true; }
-                    finally { tryDepth--; }
-                    if (failed)
-                        foreach (var x in tc.CatchStatements.Statements)
-                            if (Exec(x, f, o)) return true;
-                    return false;
-                }
-            case ThrowStatement th:
-                {
-                    var e = new SqlError(th.ErrorNumber != null ? (int)(long)Types.Coerce(Eval(th.ErrorNumber, f).Value, SqlType.Int)! : 50000,
-                        th.Message != null ? Eval(th.Message, f).Value?.ToString() ?? "" : "");
-                    e.Data["abort"] = true;
-                    throw e;
-                }
-            case RaiseErrorStatement re:
-                throw new SqlError(50000, Eval(re.FirstParameter, f).Value?.ToString() ?? "",
-                    (byte)Math.Clamp((long?)Types.Coerce(Eval(re.SecondParameter, f).Value, SqlType.Int) ?? 16, 0, 25));
-            case BeginTransactionStatement: BeginTransaction(); return false;
-            case CommitTransactionStatement: if (tranCount <= 1) Commit(); else tranCount--; return false;
-            case SaveTransactionStatement sv:
-                {
-                    var n = sv.Name?.Value ?? throw Translator.Unsupported(sv);
-                    if (!InTransaction) throw new SqlError(628, "Cannot issue SAVE TRANSACTION when there is no active transaction.");
-                    Raw($"SAVEPOINT {Translator.Q_(n)}");
-                    savepoints.Add(n);
-                    return false;
-                }
-            case RollbackTransactionStatement rb:
-                if (rb.Name?.Value is { } sp && savepoints.Contains(sp)) Raw($"ROLLBACK TO {Translator.Q_(sp)}");
-                else Rollback();
-                return false;
-            case CreateProcedureStatement or CreateOrAlterProcedureStatement or AlterProcedureStatement:
-                CreateProcedure((ProcedureStatementBodyBase)st, (string)f.M.Cache[st], replace: st is not CreateProcedureStatement, mustExist: st is AlterProcedureStatement);
+            case CreateProcedureStatement cp:
+                CreateProcedure(cp, (string)f.M.Cache[st]);
                 return false;
             case DropProcedureStatement dp:
                 foreach (var obj in dp.Objects)
@@ -450,18 +427,7 @@ sealed partial class Session : ISession
                 }
                 return false;
             case CreateTableStatement ct: CreateTable(ct, f); return false;
-            case DropTableStatement dt: DropTables(dt); return false;
-            case TruncateTableStatement tt:
-                {
-                    var t = cat.Find(tt.TableName.BaseIdentifier.Value) ?? throw new SqlError(4701, $"Cannot find the object \"{tt.TableName.BaseIdentifier.Value}\" because it does not exist or you do not have permissions.");
-                    Raw($"DELETE FROM {Translator.Q_(t.Name)}");
-                    Exec1("DELETE FROM sqlite_sequence WHERE name = @n", t.Name);
-                    return false;
-                }
             case CreateIndexStatement ci: CreateIndex(ci); return false;
-            case CreateDatabaseStatement cd: engine.Db(cd.DatabaseName.Value); return false;
-            case AlterDatabaseStatement: return false;
-            case UseStatement u: Use(u.DatabaseName.Value); return false;
             default: throw Translator.Unsupported(st);
         }
     }
@@ -503,18 +469,5 @@ sealed partial class Session : ISession
         var names = Regex.Matches(sql, @"@\w+").Select(m => m.Value).Distinct().ToList();
         for (int i = 0; i < names.Count; i++) c.Parameters.AddWithValue(names[i], args[i] ?? DBNull.Value);
         return c.ExecuteNonQuery();
-    }
-
-    void Use(string name)
-    {
-        if (InTransaction) Rollback();
-        foreach (var c in commands.Values) c.Dispose();
-        commands.Clear();
-        var nd = engine.Db(name);
-        conn.Dispose();
-        db = nd;
-        conn = db.Open();
-        cat = db.Catalog;
-        RefreshCatalog();
     }
 }

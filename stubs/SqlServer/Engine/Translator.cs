@@ -19,7 +19,7 @@ sealed class Compiled
 readonly record struct X(string Sql, SqlType? Type, bool IsNull = false);
 sealed record OutCol(string Name, X Value, string SqlName, bool Nullable = true);
 
-sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbName)
+sealed class Translator(Catalog cat, Func<string, SqlType?> varType)
 {
     sealed class Src
     {
@@ -525,7 +525,7 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
                     var schema = n.SchemaObject.SchemaIdentifier?.Value;
                     var name = n.SchemaObject.BaseIdentifier.Value;
                     var alias = n.Alias?.Value ?? name;
-                    if (schema != null && (schema.Equals("sys", StringComparison.OrdinalIgnoreCase) || schema.Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase)))
+                    if (schema != null && schema.Equals("sys", StringComparison.OrdinalIgnoreCase))
                         return SysView(schema, name, alias, s);
                     if (schema == null && ctes.TryGetValue(name, out var cc))
                     {
@@ -589,27 +589,15 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
         var o = Catalog.ObjectsTable;
         (string sql, (string, SqlType?)[] cols) view = (schema.ToLowerInvariant(), name.ToLowerInvariant()) switch
         {
-            ("sys", "objects" or "all_objects" or "tables" or "procedures") =>
-                ($"SELECT id AS object_id, name AS name, type AS type, 1 AS schema_id, 0 AS parent_object_id, 0 AS is_ms_shipped, CASE type WHEN 'U' THEN 'USER_TABLE' ELSE 'SQL_STORED_PROCEDURE' END AS type_desc FROM {o}"
-                 + (name.Equals("tables", StringComparison.OrdinalIgnoreCase) ? " WHERE type = 'U'" : name.Equals("procedures", StringComparison.OrdinalIgnoreCase) ? " WHERE type = 'P'" : ""),
-                 [("object_id", SqlType.Int), ("name", nv), ("type", new SqlType(SqlKind.Char, 2)), ("schema_id", SqlType.Int), ("parent_object_id", SqlType.Int), ("is_ms_shipped", SqlType.Bit), ("type_desc", new SqlType(SqlKind.NVarChar, 60))]),
+            ("sys", "objects") =>
+                ($"SELECT id AS object_id, name AS name, type AS type, 0 AS is_ms_shipped FROM {o}",
+                 [("object_id", SqlType.Int), ("name", nv), ("type", new SqlType(SqlKind.Char, 2)), ("is_ms_shipped", SqlType.Bit)]),
             ("sys", "extended_properties") =>
-                ("SELECT 0 AS class, 0 AS major_id, 0 AS minor_id, '' AS name, NULL AS value WHERE 0",
-                 [("class", new SqlType(SqlKind.TinyInt)), ("major_id", SqlType.Int), ("minor_id", SqlType.Int), ("name", nv), ("value", SqlType.NVarCharMax)]),
-            ("sys", "identity_columns" or "columns") =>
-                ($"SELECT o.id AS object_id, c.name AS name, c.ord AS column_id, c.nullable AS is_nullable, c.ident AS is_identity FROM {Catalog.ColumnsTable} c JOIN {o} o ON o.name = c.tbl AND o.type = 'U'"
-                 + (name.Equals("identity_columns", StringComparison.OrdinalIgnoreCase) ? " WHERE c.ident = 1" : ""),
-                 [("object_id", SqlType.Int), ("name", nv), ("column_id", SqlType.Int), ("is_nullable", SqlType.Bit), ("is_identity", SqlType.Bit)]),
-            ("sys", "schemas") => ("SELECT 1 AS schema_id, 'dbo' AS name", [("schema_id", SqlType.Int), ("name", nv)]),
-            ("information_schema", "tables") =>
-                ($"SELECT {Lit(dbName)} AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, 'BASE TABLE' AS TABLE_TYPE FROM {o} WHERE type = 'U'",
-                 [("TABLE_CATALOG", nv), ("TABLE_SCHEMA", nv), ("TABLE_NAME", nv), ("TABLE_TYPE", new SqlType(SqlKind.VarChar, 10))]),
-            ("information_schema", "columns") =>
-                ($"SELECT 'dbo' AS TABLE_SCHEMA, tbl AS TABLE_NAME, name AS COLUMN_NAME, ord AS ORDINAL_POSITION, CASE WHEN nullable THEN 'YES' ELSE 'NO' END AS IS_NULLABLE FROM {Catalog.ColumnsTable}",
-                 [("TABLE_SCHEMA", nv), ("TABLE_NAME", nv), ("COLUMN_NAME", nv), ("ORDINAL_POSITION", SqlType.Int), ("IS_NULLABLE", new SqlType(SqlKind.VarChar, 3))]),
-            ("information_schema", "routines") =>
-                ($"SELECT 'dbo' AS ROUTINE_SCHEMA, name AS ROUTINE_NAME, 'PROCEDURE' AS ROUTINE_TYPE FROM {o} WHERE type = 'P'",
-                 [("ROUTINE_SCHEMA", nv), ("ROUTINE_NAME", nv), ("ROUTINE_TYPE", nv)]),
+                ("SELECT 0 AS class, 0 AS major_id, 0 AS minor_id, '' AS name WHERE 0",
+                 [("class", new SqlType(SqlKind.TinyInt)), ("major_id", SqlType.Int), ("minor_id", SqlType.Int), ("name", nv)]),
+            ("sys", "identity_columns") =>
+                ($"SELECT o.id AS object_id, c.name AS name FROM {Catalog.ColumnsTable} c JOIN {o} o ON o.name = c.tbl AND o.type = 'U' WHERE c.ident = 1",
+                 [("object_id", SqlType.Int), ("name", nv)]),
             _ => throw new SqlError(208, $"Invalid object name '{schema}.{name}'.")
         };
         s.Srcs.Add(new Src { Alias = alias, Cols = [.. view.cols] });
@@ -664,19 +652,7 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
             case ColumnReferenceExpression c: return ColumnRef(c, s);
             case VariableReference v: return VarRef(v.Name);
             case GlobalVariableExpression g:
-                return g.Name.ToUpperInvariant() switch
-                {
-                    "@@ROWCOUNT" => VarRef("@@rowcount"),
-                    "@@IDENTITY" => VarRef("@@scope_identity"),
-                    "@@TRANCOUNT" => VarRef("@@trancount"),
-                    "@@ERROR" => new X("0", SqlType.Int),
-                    "@@SPID" => new X("51", new SqlType(SqlKind.SmallInt)),
-                    "@@VERSION" => new X(Lit("Microsoft SQL Server 2022 (stand-in over SQLite)"), new SqlType(SqlKind.NVarChar, 300)),
-                    "@@SERVERNAME" => new X("'localhost'", new SqlType(SqlKind.NVarChar, 128)),
-                    "@@LANGUAGE" => new X("'us_english'", new SqlType(SqlKind.NVarChar, 128)),
-                    "@@DATEFIRST" => new X("7", new SqlType(SqlKind.TinyInt)),
-                    _ => throw Unsupported(g)
-                };
+                return g.Name.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) ? VarRef("@@rowcount") : throw Unsupported(g);
             case IntegerLiteral i:
                 return new X(i.Value, long.TryParse(i.Value, out var l) && l is >= int.MinValue and <= int.MaxValue ? SqlType.Int : SqlType.BigInt);
             case NumericLiteral n:
@@ -713,9 +689,6 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
             case RightFunctionCall rf when rf.Parameters.Count == 2:
                 { var a = Expr(rf.Parameters[0], s); return new X($"tsql_right({a.Sql}, {Expr(rf.Parameters[1], s).Sql})", StrOf(a.Type)); }
             case CastCall c: return Cast(Expr(c.Parameter, s), c.DataType, c.Parameter);
-            case ConvertCall c: return Cast(Expr(c.Parameter, s), c.DataType, c.Parameter);
-            case TryCastCall c: return Cast(Expr(c.Parameter, s), c.DataType, c.Parameter);
-            case TryConvertCall c: return Cast(Expr(c.Parameter, s), c.DataType, c.Parameter);
             case SearchedCaseExpression sc:
                 {
                     var whens = sc.WhenClauses.Select(w => (Bool(w.WhenExpression, s), Expr(w.ThenExpression, s))).ToList();
@@ -737,21 +710,12 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
                     var xs = co.Expressions.Select(x => Expr(x, s)).ToList();
                     return new X($"coalesce({string.Join(", ", xs.Select(x => x.Sql))})", xs.Select(x => x.Type).Aggregate((SqlType?)null, Types.Unify));
                 }
-            case NullIfExpression ni:
-                { var a = Expr(ni.FirstExpression, s); return new X($"nullif({a.Sql}, {Expr(ni.SecondExpression, s).Sql})", a.Type); }
-            case IIfCall ii:
-                {
-                    var a = Expr(ii.ThenExpression, s); var b = Expr(ii.ElseExpression, s);
-                    return new X($"(CASE WHEN {Bool(ii.Predicate, s)} THEN {a.Sql} ELSE {b.Sql} END)", Types.Unify(a.Type, b.Type));
-                }
             case ScalarSubquery sq:
                 {
                     var q = Query(sq.QueryExpression, s);
                     if (q.Cols.Count != 1) throw new SqlError(116, "Only one expression can be specified in the select list when the subquery is not introduced with EXISTS.");
                     return new X("(" + q.Sql + ")", q.Cols[0].Value.Type);
                 }
-            case ParameterlessCall pc:
-                return pc.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp ? new X("getdate()", SqlType.DateTime) : new X("'dbo'", new SqlType(SqlKind.NVarChar, 128));
             default: throw Unsupported(e);
         }
     }
@@ -846,22 +810,21 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
         string distinct = f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "";
         switch (name)
         {
-            case "count" or "count_big":
+            case "count":
                 {
-                    var t = name == "count" ? SqlType.Int : SqlType.BigInt;
-                    if (ps.Count == 1 && ps[0] is ColumnReferenceExpression { ColumnType: ColumnType.Wildcard }) return new X("count(*)" + over, t);
-                    return new X($"count({distinct}{J(Args())}){over}", t);
+                    if (ps.Count == 1 && ps[0] is ColumnReferenceExpression { ColumnType: ColumnType.Wildcard }) return new X("count(*)" + over, SqlType.Int);
+                    return new X($"count({distinct}{J(Args())}){over}", SqlType.Int);
                 }
-            case "sum" or "avg" or "max" or "min":
+            case "sum" or "max" or "min":
                 {
                     var a = Args();
                     var t = a[0].Type;
-                    if (name is "sum" or "avg" && t != null && t.Kind is SqlKind.TinyInt or SqlKind.SmallInt or SqlKind.Bit) t = SqlType.Int;
+                    if (name == "sum" && t != null && t.Kind is SqlKind.TinyInt or SqlKind.SmallInt or SqlKind.Bit) t = SqlType.Int;
                     if (name == "sum" && t?.Kind == SqlKind.Decimal) t = t with { Precision = 38 };
                     var arg = a[0].Sql + (name is "max" or "min" && Types.IsTextual(t) ? " COLLATE NOCASE" : "");
                     return new X($"{name}({distinct}{arg}){over}", t);
                 }
-            case "row_number" or "rank" or "dense_rank": return new X($"{name}(){over}", SqlType.BigInt);
+            case "row_number": return new X($"row_number(){over}", SqlType.BigInt);
             case "isnull":
                 { // the replacement takes the type of the checked expression, as in SQL Server
                     var a = Args();
@@ -869,37 +832,25 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
                     if (ps[1] is StringLiteral lit) Types.Coerce(lit.Value, a[0].Type); // a constant that can't convert fails whether or not it is used
                     return new X($"ifnull({a[0].Sql}, {Wrap(a[1], a[0].Type)})", a[0].Type);
                 }
-            case "getdate" or "current_timestamp": return new X("getdate()", SqlType.DateTime);
-            case "sysdatetime": return new X("getdate()", new SqlType(SqlKind.DateTime2));
-            case "getutcdate": return new X("getutcdate()", SqlType.DateTime);
-            case "sysutcdatetime": return new X("getutcdate()", new SqlType(SqlKind.DateTime2));
+            case "getdate": return new X("getdate()", SqlType.DateTime);
             case "newid": return new X("newid()", SqlType.UniqueIdentifier);
             case "len": return new X($"len({J(Args())})", SqlType.Int);
-            case "datalength": { var a = Args(); return new X($"(length(CAST({a[0].Sql} AS BLOB)))", SqlType.Int); }
             case "charindex": return new X($"charindex({J(Args())})", SqlType.Int);
-            case "reverse" or "ltrim" or "rtrim" or "trim":
-                { var a = Args(); return new X($"{name}({J(a)})", StrOf(a[0].Type)); }
-            case "lower" or "upper":
-                { var a = Args(); return new X($"tsql_{name}({J(a)})", StrOf(a[0].Type)); }
+            case "reverse":
+                { var a = Args(); return new X($"reverse({J(a)})", StrOf(a[0].Type)); }
+            case "lower":
+                { var a = Args(); return new X($"tsql_lower({J(a)})", StrOf(a[0].Type)); }
             case "substring": { var a = Args(); return new X($"tsql_substring({J(a)})", StrOf(a[0].Type)); }
-            case "left" or "right": { var a = Args(); return new X($"tsql_{name}({J(a)})", StrOf(a[0].Type)); }
             case "replace": { var a = Args(); return new X($"tsql_replace({J(a)})", StrOf(a[0].Type)); }
-            case "concat":
-                { var a = Args(); return new X("(" + string.Join(" || ", a.Select(x => $"ifnull({x.Sql}, '')")) + ")", SqlType.NVarCharMax); }
             case "dateadd":
                 {
                     var n = Expr(ps[1], s); var d = Expr(ps[2], s);
                     var t = d.Type != null && Types.IsDate(d.Type.Kind) ? d.Type : SqlType.DateTime;
                     return new X($"dateadd({Lit(DatePart(ps[0]))}, {n.Sql}, {d.Sql})", t);
                 }
-            case "datediff" or "datediff_big":
-                return new X($"datediff({Lit(DatePart(ps[0]))}, {Expr(ps[1], s).Sql}, {Expr(ps[2], s).Sql})", name == "datediff" ? SqlType.Int : SqlType.BigInt);
-            case "datepart": return new X($"datepart({Lit(DatePart(ps[0]))}, {Expr(ps[1], s).Sql})", SqlType.Int);
-            case "year" or "month" or "day": return new X($"datepart('{name}', {Expr(ps[0], s).Sql})", SqlType.Int);
-            case "abs": { var a = Args(); return new X($"abs({J(a)})", a[0].Type); }
-            case "round": { var a = Args(); return new X($"round({a[0].Sql}, {a[1].Sql})", a[0].Type); }
+            case "datediff":
+                return new X($"datediff({Lit(DatePart(ps[0]))}, {Expr(ps[1], s).Sql}, {Expr(ps[2], s).Sql})", SqlType.Int);
             case "scope_identity": return VarRef("@@scope_identity");
-            case "db_name": return new X(Lit(dbName), new SqlType(SqlKind.NVarChar, 128));
             case "object_id":
                 {
                     if (ps.Count == 0 || ps[0] is not StringLiteral sl) throw Unsupported(f);
@@ -908,21 +859,6 @@ sealed class Translator(Catalog cat, Func<string, SqlType?> varType, string dbNa
                     if (objName.StartsWith('#')) return new X("NULL", SqlType.Int);
                     return new X($"(SELECT id FROM {Catalog.ObjectsTable} WHERE name = {Lit(objName)}{typeFilter})", SqlType.Int);
                 }
-            case "serverproperty":
-                {
-                    var prop = ps.Count == 1 && ps[0] is StringLiteral pl ? pl.Value.ToLowerInvariant() : "";
-                    return prop switch
-                    {
-                        "engineedition" => new X("3", SqlType.Int),
-                        "productversion" => new X("'16.0.1000.6'", new SqlType(SqlKind.NVarChar, 128)),
-                        "productlevel" => new X("'RTM'", new SqlType(SqlKind.NVarChar, 128)),
-                        "edition" => new X("'Developer Edition (64-bit)'", new SqlType(SqlKind.NVarChar, 128)),
-                        "collation" => new X("'SQL_Latin1_General_CP1_CI_AS'", new SqlType(SqlKind.NVarChar, 128)),
-                        "servername" or "machinename" => new X("'localhost'", new SqlType(SqlKind.NVarChar, 128)),
-                        _ => new X("NULL", null, true)
-                    };
-                }
-            case "user_name" or "suser_sname" or "suser_name" or "schema_name": return new X("'dbo'", new SqlType(SqlKind.NVarChar, 128));
             default: throw new SqlError(195, $"'{f.FunctionName.Value}' is not a recognized built-in function name.");
         }
     }
