@@ -937,26 +937,12 @@ namespace SqlServerStandIn
                 case "newid": return new SqlExpr("newid()", SqlType.UniqueIdentifier);
                 case "len": return new SqlExpr($"len({JoinSql(Args())})", SqlType.Int);
                 case "charindex": return new SqlExpr($"charindex({JoinSql(Args())})", SqlType.Int);
-                case "reverse":
+                case "reverse" or "lower" or "substring" or "replace":
                     {
                         var a = Args();
-                        return new SqlExpr($"reverse({JoinSql(a)})", StringTypeOf(a[0].Type));
+                        var sqlFunction = name == "reverse" ? name : "tsql_" + name;
+                        return new SqlExpr($"{sqlFunction}({JoinSql(a)})", StringTypeOf(a[0].Type));
                     }
-                case "lower":
-                    {
-                        var a = Args();
-                        return new SqlExpr($"tsql_lower({JoinSql(a)})", StringTypeOf(a[0].Type));
-                    }
-                case "substring":
-                {
-                    var a = Args();
-                    return new SqlExpr($"tsql_substring({JoinSql(a)})", StringTypeOf(a[0].Type));
-                }
-                case "replace":
-                {
-                    var a = Args();
-                    return new SqlExpr($"tsql_replace({JoinSql(a)})", StringTypeOf(a[0].Type));
-                }
                 case "dateadd":
                     {
                         var n = TranslateScalar(ps[1], s);
