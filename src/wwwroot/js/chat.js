@@ -181,6 +181,151 @@ $(function () {
     });
     hub.on('OnPong', function () { });
 
+    // Calls over ConnectionHub. Each link (two browsers, keyed by the hub's call id) is one RTCPeerConnection;
+    // the offer, the answer and the ICE candidates go as JSON through SendSignal / ReceiveSignal.
+    var call = null, ring = null, screen = null, links = {}, signals = Promise.resolve();
+    function callState(text) { $('#callState').text(text || ''); }
+    function begin(video, id, to, first) {
+        return navigator.mediaDevices.getUserMedia({ audio: true, video: video }).then(function (s) {
+            call = { id: id, to: to, first: first, stream: s };
+            callState('In call');
+            $('#inCall').prop('hidden', false);
+        });
+    }
+    // Links carrying the call's own stream are call links; the others carry a shared screen.
+    function link(id, first, stream) {
+        var pc = links[id] = new RTCPeerConnection();
+        pc.id = id; pc.first = first; pc.share = stream !== call.stream;
+        pc.onicecandidate = function (e) { if (e.candidate) signal(pc, e.candidate); };
+        pc.ontrack = function (e) { pc.video = pc.video || $('<video autoplay playsinline>').appendTo('#callMedia')[0]; pc.video.srcObject = e.streams[0]; };
+        if (stream) stream.getTracks().forEach(function (t) { pc.addTrack(t, stream); });
+        return pc;
+    }
+    function signal(pc, data) { hub.invoke('SendSignal', guid(), JSON.stringify(data), pc.id, pc.first, ''); }
+    function offer(pc) { pc.createOffer().then(function (d) { return pc.setLocalDescription(d); }).then(function () { signal(pc, pc.localDescription); }); }
+    function close(id) {
+        var pc = links[id];
+        if (!pc) return;
+        pc.close(); $(pc.video).remove(); delete links[id];
+        if ($.isEmptyObject(links)) stop();
+    }
+    function stop(text) {
+        if (!call) return;
+        var c = call;
+        call = null;
+        stopShare();
+        $.each(links, close);
+        c.stream.getTracks().forEach(function (t) { t.stop(); });
+        $('#inCall').prop('hidden', true);
+        callState(text);
+    }
+    // Status 1 opens the log row (caller); 2 answered or 0 not, with the duration in seconds, closes it.
+    function log() { if (call.to) $.post('/Home/CallLogUpdate', { Status: call.start ? 2 : 0, ToUser: call.to, duration: call.start ? (Date.now() - call.start) / 1000 : 0 }); }
+    function ringing(r, text) {
+        if (call || ring) return;
+        ring = r; r.user = JSON.parse(r.json); callState();
+        $('#incoming').prop('hidden', false).find('span').text(text + ' ' + r.user.username);
+    }
+    function answer(accept) {
+        var r = ring;
+        ring = null; $('#incoming').prop('hidden', true);
+        // A declined member names its own link as the call id, so the hub's CallEnded ends only that link.
+        if (!accept) return hub.invoke(r.link ? 'AnswerCallNewMember' : 'AnswerCall', guid(), false, r.json, r.link || r.id);
+        begin(r.video, r.id, r.link ? null : r.user.userId, false).then(function () {
+            call.start = Date.now();
+            link(r.link || r.id, false, call.stream);
+            if (!r.link) return hub.invoke('AnswerCall', guid(), true, r.json, r.id);
+            hub.invoke('AnswerCallNewMember', r.link, true, r.json, r.id);
+            $.each(r.list, function (i, u) { var l = guid(); link(l, true, call.stream); hub.invoke('OtherMemberSendRequirement', l, u.connectionid, r.id); });
+        }).catch(function (e) { callState(e.message); });
+    }
+    function startCall(video) {
+        if (!current || current.group || call) return;
+        var id = guid(), name = current.name;
+        begin(video, id, current.id, true).then(function () {
+            callState('Calling ' + name);
+            $.post('/Home/CallLogUpdate', { Status: 1, ToUser: call.to, IsVideo: video });
+            hub.invoke('CallUser', id, id, call.to, video);
+        }).catch(function (e) { callState(e.message); });
+    }
+    function stopShare() {
+        if (!screen) return;
+        hub.invoke('ShareScreenStoped', guid(), JSON.stringify(screen.links));
+        $.each(screen.links, function (i, l) { close(l.callid); });
+        screen.stream.getTracks().forEach(function (t) { t.stop(); });
+        screen = null;
+        $('#share').text('Share screen');
+    }
+
+    $('#audioCall').on('click', function () { startCall(false); });
+    $('#videoCall').on('click', function () { startCall(true); });
+    $('#accept').on('click', function () { answer(true); });
+    $('#decline').on('click', function () { answer(false); });
+    $('#hangUp').on('click', function () {
+        if (!call) return;
+        log();
+        hub.invoke('HangUp', guid(), call.id, call.first);
+        stop('Call ended');
+    });
+    $('#addMember').on('click', function () {
+        var o = $('#member option:selected');
+        if (call && o.length) hub.invoke('AddMember', guid(), call.id, o.data('user'), o.val());
+    });
+    $('#share').on('click', function () {
+        if (!call || screen) return stopShare();
+        navigator.mediaDevices.getDisplayMedia({ video: true }).then(function (s) {
+            screen = { stream: s, links: [] };
+            $.each(links, function (id, pc) { if (!pc.share && pc.peer) screen.links.push({ connectionId: pc.peer.connectionId, userid: pc.peer.userId, callid: guid() }); });
+            s.getVideoTracks()[0].onended = stopShare;
+            $('#share').text('Stop sharing');
+            hub.invoke('SendOtherCallIdForShareScreen', guid(), JSON.stringify(screen.links));
+        }).catch(function (e) { callState(e.message); });
+    });
+
+    hub.on('UpdateUserList', function (json) {
+        var v = $('#member').val();
+        $('#member').empty().append($.map(JSON.parse(json || '[]'), function (u) {
+            return u.userId && !same(u.userId, me) ? $('<option>').val(u.connectionId).attr('data-user', u.userId).text(u.username) : null;
+        }));
+        if (v) $('#member').val(v);
+    });
+    hub.on('IncomingCall', function (g, id, json, video) { ringing({ id: id, json: json, video: video }, (video ? 'Video' : 'Audio') + ' call from'); });
+    hub.on('IncomingCallAddMember', function (l, id, json, list) { ringing({ id: id, link: l, json: json, video: true, list: JSON.parse(list || '[]') }, 'Join the call of'); });
+    hub.on('CallAccepted', function (g, id) {
+        if (!call) return;
+        call.start = Date.now();
+        callState('In call');
+        offer(link(id, true, call.stream));
+    });
+    hub.on('CallAcceptedNewMember', function (l) { if (call) offer(link(l, true, call.stream)); });
+    hub.on('OtherMemberAddCallId', function (l) { if (call) link(l, false, call.stream); });
+    hub.on('OtherMemberCallIdAdded', function (l) { if (links[l]) offer(links[l]); });
+    hub.on('CallDeclined', function (g, id, json, message) {
+        if (call && $.isEmptyObject(links)) { log(); stop(message); } else callState(message);
+    });
+    hub.on('CallEnded', function (g, id, json, message) {
+        if (ring && (ring.id === id || ring.link === id)) { ring = null; $('#incoming').prop('hidden', true); }
+        close(id);
+        callState(message);
+    });
+    // Signals are handled one at a time, so candidates never come before their description.
+    hub.on('ReceiveSignal', function (g, id, json, s) {
+        signals = signals.then(function () {
+            var m = JSON.parse(s), pc = links[id] || (call && m.type === 'offer' && link(id, false));
+            if (!pc) return;
+            pc.peer = JSON.parse(json);
+            if (m.candidate) return pc.addIceCandidate(m);
+            return pc.setRemoteDescription(m).then(function () {
+                if (m.type === 'offer') return pc.createAnswer().then(function (d) { return pc.setLocalDescription(d); }).then(function () { signal(pc, pc.localDescription); });
+            });
+        }).catch(function (e) { callState(e.message); });
+    });
+    hub.on('SendOtherCallIdForShareScreenAllAdded', function () {
+        if (screen) $.each(screen.links, function (i, l) { offer(link(l.callid, true, screen.stream)); });
+    });
+    hub.on('ShareScreenStoped', function (g, id) { close(id); });
+    hub.onreconnected(function () { if (call) hub.invoke('SendNewCallInfo', guid(), call.id, call.first, me); });
+
     function join() { return hub.invoke('JoinUser', guid()); }
     hub.onreconnected(join);
     hub.start().then(join).then(function () {
