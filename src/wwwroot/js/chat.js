@@ -240,7 +240,7 @@ $(function () {
         }).catch(function (e) { callState(e.message); });
     }
     function startCall(video) {
-        if (!current || current.group || call) return;
+        if (!current || current.group || call || ring) return;
         var id = guid(), name = current.name;
         begin(video, id, current.id, true).then(function () {
             callState('Calling ' + name);
