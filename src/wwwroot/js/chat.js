@@ -231,9 +231,10 @@ $(function () {
         ring = null; $('#incoming').prop('hidden', true);
         // A declined member names its own link as the call id, so the hub's CallEnded ends only that link.
         if (!accept) return hub.invoke(r.link ? 'AnswerCallNewMember' : 'AnswerCall', guid(), false, r.json, r.link || r.id);
-        begin(r.video, r.id, r.link ? null : r.user.userId, false).then(function () {
+        // A member's call id is its own link: HangUp drops the parties of the call id it is given.
+        begin(r.video, r.link || r.id, r.link ? null : r.user.userId, false).then(function () {
             call.start = Date.now();
-            link(r.link || r.id, false, call.stream);
+            link(call.id, false, call.stream);
             if (!r.link) return hub.invoke('AnswerCall', guid(), true, r.json, r.id);
             hub.invoke('AnswerCallNewMember', r.link, true, r.json, r.id);
             $.each(r.list, function (i, u) { var l = guid(); link(l, true, call.stream); hub.invoke('OtherMemberSendRequirement', l, u.connectionid, r.id); });
@@ -298,8 +299,9 @@ $(function () {
         offer(link(id, true, call.stream));
     });
     hub.on('CallAcceptedNewMember', function (l) { if (call) offer(link(l, true, call.stream)); });
-    hub.on('OtherMemberAddCallId', function (l) { if (call) link(l, false, call.stream); });
-    hub.on('OtherMemberCallIdAdded', function (l) { if (links[l]) offer(links[l]); });
+    // The member already in the call offers to the new one, so the call's own kind (audio or video) decides the media.
+    hub.on('OtherMemberAddCallId', function (l) { if (call) offer(link(l, false, call.stream)); });
+    hub.on('OtherMemberCallIdAdded', function () { });
     hub.on('CallDeclined', function (g, id, json, message) {
         if (call && $.isEmptyObject(links)) { log(); stop(message); } else callState(message);
     });
