@@ -15,11 +15,12 @@ $(function () {
     function same(a, b) { return String(a || '').toLowerCase() === String(b || '').toLowerCase(); }
     function decode(s) { var t = document.createElement('textarea'); t.innerHTML = s || ''; return t.value; }
     function contact(id) { return $('#contacts li').filter(function () { return same($(this).data('id'), id); }); }
-    // Notifications and announcements carry the admin's HTML; as any hub client can send such a body, only its text is shown.
+    // Notifications and announcements carry the admin's HTML, with a {Understand} place for the button that closes them (as Index.cshtml shows them).
     function notice(html, link) {
-        var li = $('<li>').text(new DOMParser().parseFromString(html.replace('{Understand}', ''), 'text/html').body.textContent + ' ');
-        if (/^https?:\/\//i.test(link || '')) li.append($('<a>').attr('href', link).text(link), ' ');
-        $('#notifications').prepend(li.append('<button type="button" class="understand">OK</button>'));
+        var ok = '<button type="button" class="understand">OK</button>';
+        var li = $('<li>').html(html.indexOf('{Understand}') < 0 ? html + ' ' + ok : html.split('{Understand}').join(ok));
+        if (link) li.append(' ', $('<a>').attr('href', link).text(link));
+        $('#notifications').prepend(li);
     }
     $('#notifications').on('click', '.understand', function () { $(this).closest('li').remove(); });
 
@@ -52,6 +53,7 @@ $(function () {
             var link = $('<a>').attr('href', fileLink(name)).text(name);
             if (/\.(jpg|jpeg|bmp|png|gif|tiff|pdf|doc|docx)$/i.test(name)) link.prepend($('<img>').attr('src', fileLink(name) + '&th=true').attr('alt', ''), ' ');
             li.append(link, parts[1] ? $('<span>').text(' ' + parts[1]) : '');
+            if (/\.(mp3|aac|amr|ogg|oga|wav|webm)$/i.test(name)) li.append(' ', $('<audio controls>').attr('src', fileLink(name)));
         } else {
             li.append(announcement ? $('<span>').html(body) : $('<span>').text(body));
         }
@@ -61,6 +63,9 @@ $(function () {
             li.append(' ', $('<a href="#">forward</a>').on('click', function () { forwardId = m.id; pending('Forwarding; open a chat and press Send'); return false; }));
             if (m.isReciver && !m.isFile) li.append(' ', $('<a href="#">edit</a>').on('click', function () { editId = m.id; replyId = ''; $('#text').val(body); pending('Editing'); return false; }));
             if (m.isReciver) li.append(' ', $('<a href="#">delete</a>').on('click', function () { $.post('/Home/DelMess', { messid: m.id }).done(load); return false; }));
+            li.append(' ', $('<a href="#">react</a>').on('click', function () { react(m.id); return false; }), ' <span class="reactions"></span> ');
+            li.append($('<a href="#">reactions</a>').on('click', function () { show('/Home/ReactionReport', { messageAccessId: m.id }, function (x) { return x.fullName + ': ' + x.emjName + ', ' + x.createdDate; }); return false; }));
+            if (m.isReciver && current.group) li.append(' ', $('<a href="#">seen by</a>').on('click', function () { show('/Home/GetSeenListMess', { messId: m.id }, function (x) { return x.name + ', ' + x.createdDate; }); return false; }));
         }
         return li;
     }
@@ -69,8 +74,8 @@ $(function () {
 
     function load() {
         return $.post('/Home/GetContactMessage', { minId: '0', contactId: current.id, IsGroup: current.group }).done(function (list) {
-            $('#messages').empty().append($.map($.isArray(list) ? list.slice().reverse() : [], render));
-        });
+            $('#messages').empty().append($.map($.isArray(list) ? list.slice(0, 20).reverse() : [], render));
+        }).done(reactions);
     }
 
     function open(id, name, group) {
@@ -87,6 +92,7 @@ $(function () {
             var last = $.grep($.isArray(list) ? list : [], function (m) { return !m.isReciver && m.id > 0; })[0];
             if (last) hub.invoke('SeenMessege', guid(), String(last.id), id);
         });
+        extras();
     }
 
     // Tells the other side, in the body format HubOnBackend uses: <CreatedDate>;;;<UserId>;;;<body>;;;<Id>;;;
@@ -165,7 +171,7 @@ $(function () {
         if (group && !li.find('.open').text()) li.find('.open').text(group);
         li.find('.last').text((from ? from + ': ' : '') + text);
         li.find('.unread').text(+li.find('.unread').text() + 1);
-        if (text !== 'announcement') notice('New message' + (from ? ' from ' + from : ''));
+        if (text !== 'announcement') notice($('<span>').text('New message' + (from ? ' from ' + from : '')).html());
     }
 
     hub.on('ReceiveMessage', function (g, message) { received(null, message); });
@@ -180,6 +186,144 @@ $(function () {
         });
     });
     hub.on('OnPong', function () { });
+
+    // Lists (reactions, seen by, search results, members, surveys, answers, calls) show in #details: each item's text and an optional element.
+    function details(list, text, element) {
+        $('#details').empty().append($.map($.isArray(list) ? list : [], function (x) { return $('<li>').text(text(x) + ' ').append(element ? element(x) : ''); }));
+    }
+    function show(url, data, text, element) { return $.post(url, data).done(function (list) { details(list, text, element); }); }
+
+    // The open conversation's extras: last seen of a contact, the surveys of a group.
+    function extras() {
+        $('#conversation .group').prop('hidden', !current.group);
+        $('#conversation .private').prop('hidden', current.group);
+        if (current.group) return surveys();
+        $.post('/Home/UserLastSeen', { contactId: current.id }).done(function (r) { $('#lastSeen').text(r.timestampLast || 'never'); });
+    }
+
+    var mine = {};
+    function reactions() {
+        $.post('/Home/GetEmoji', { originalUserId: me, selectedUserId: current.id }).done(function (r) {
+            $('#messages .reactions').empty();
+            mine = {};
+            $.each(r.data || [], function (i, e) {
+                if (e.isSender) mine[e.messageAccessId] = e.emoji;
+                $('#messages li[data-id="' + e.messageAccessId + '"] .reactions').append(document.createTextNode(' ' + e.emoji));
+            });
+        });
+    }
+    // sp_sendEmoji adds the reaction, removes it when it is the same again, or changes it.
+    function react(id) {
+        var emj = $('#emoji').val(), before = mine[id] || '';
+        $.post('/Home/SendEmoji', { messid: id, emj: emj }).done(function () {
+            reactions();
+            hub.invoke('sendEmoji', guid(), String(id), !before ? 'add' : before === emj ? 'remove' : 'update', emj, current.id, current.group, before);
+        });
+    }
+    hub.on('ReceiveEmoji', function (g, ids, addremup, emj, isgroup, contactId, senderId) {
+        if (current && same(current.id, isgroup ? contactId : senderId)) reactions();
+    });
+
+    // GetContactMessage returns every message below minId; a page shows 20 of them.
+    $('#older').on('click', function () {
+        var ids = $('#messages li').map(function () { return $(this).data('id'); }).get().filter(function (id) { return id > 0; });
+        if (ids.length) $.post('/Home/GetContactMessage', { minId: String(Math.min.apply(null, ids)), contactId: current.id, IsGroup: current.group }).done(function (list) {
+            $('#messages').prepend($.map($.isArray(list) ? $.grep(list, function (m) { return m.id > 0; }).slice(0, 20).reverse() : [], render));
+            reactions();
+        });
+        return false;
+    });
+
+    $('#deleteChat').on('click', function () {
+        if (confirm('Delete the whole conversation?')) $.post('/Home/DeleteUserChat', { contactId: current.id }).done(load);
+        return false;
+    });
+
+    $('#search').on('submit', function (e) {
+        e.preventDefault();
+        var key = { searchKey: $('#searchKey').val() };
+        $.when($.post('/Home/GetSearchContent', key), $.post('/Home/GetAccounts', key)).done(function (found, accounts) {
+            details([].concat(found[0], accounts[0]), function (x) { return (x.contactName || x.userName || x.companyTitle) + (x.body ? ': ' + decode(x.body) : ''); }, function (x) {
+                var group = x.body ? x.isGroup : !x.userName;
+                return $('<a href="#">open</a>').on('click', function () { open(x.userId, x.contactName || contact(x.userId).find('.open').text() || x.userName || x.companyTitle, group); return false; });
+            });
+        });
+    });
+
+    $('#members').on('click', function () {
+        show('/Home/GroupUsers', { groupId: current.id }, function (u) { return u.name; }, function (u) {
+            var img = $('<img alt="">');
+            $.post('/Home/GetUserPicAndName', { uid: u.id }).done(function (p) { if (p.pic) img.attr('src', p.pic); });
+            return img;
+        });
+        return false;
+    });
+
+    $('#calls').on('click', function () {
+        show('/Home/GetCall', {}, function (c) { return c.contactName + ', ' + c.createdDate + ', ' + (c.isVideo ? 'video' : 'audio') + ', ' + (c.outcall ? 'outgoing' : c.incall ? 'incoming' : 'missed') + ', ' + c.duration + ' s'; });
+        return false;
+    });
+
+    // A voice message: the first click records from the microphone, the second sends the recording.
+    var recorder = null;
+    $('#record').on('click', function () {
+        var button = $(this);
+        if (recorder) return recorder.stop();
+        navigator.mediaDevices.getUserMedia({ audio: true }).then(function (stream) {
+            var chunks = [];
+            recorder = new MediaRecorder(stream);
+            recorder.ondataavailable = function (e) { chunks.push(e.data); };
+            recorder.onstop = function () {
+                stream.getTracks().forEach(function (t) { t.stop(); });
+                recorder = null;
+                button.text('Record voice');
+                var data = new FormData();
+                data.append('audio_data', new Blob(chunks, { type: 'audio/webm' }), 'voice.webm');
+                data.append('user', current.id);
+                $.ajax({ url: '/Home/VoiceRecorder', type: 'POST', data: data, processData: false, contentType: false }).done(function (list) { sent(list, 'voice message'); });
+            };
+            recorder.start();
+            button.text('Stop and send');
+        });
+    });
+
+    // A group's surveys: each choice with its count where results are shown, a button to answer, who answered what.
+    var counts = ['firstRes', 'secondRes', 'thirdRes', 'fourthRes', 'fifthRes', 'sixthRes'];
+    function surveys() {
+        $.post('/Home/GetSurvey', { fromuser: me, selectedContact: current.id }).done(function (r) {
+            $('#surveys').empty().append($.map(r.survey || [], function (s) {
+                var result = $.grep(r.surveyResult || [], function (x) { return x.surveyId === s.id; })[0], li = $('<li>').text(s.question + ' ');
+                for (var i = 1; i <= s.countOfAnswer; i++) li.append(choice(s, i, result), ' ');
+                return li.append(answersLink(s.id));
+            }));
+        });
+    }
+    function choice(s, i, result) {
+        var text = s['answer' + i] + (result ? ' (' + result[counts[i - 1]] + ')' : '') + (s.answerIndex === i ? ' - my answer' : '');
+        return $('<button type="button">').text(text).prop('disabled', s.isDone).on('click', function () {
+            $.post('/Home/SetSurveyResult', { surveyId: s.id, choiceIndex: i }).done(function () { hub.invoke('SelectSurveyAnswer', guid(), s.id, i, me, current.id); });
+        });
+    }
+    function answersLink(id) {
+        return $('<a href="#">who answered</a>').on('click', function () {
+            $.post('/Home/SurveyUserReslt', { surveyId: id }).done(function (r) { details(r.surveyResults, function (x) { return x.fullName + ': ' + x.answer; }); });
+            return false;
+        });
+    }
+    $('#newSurvey').on('submit', function (e) {
+        e.preventDefault();
+        var form = this;
+        $.post('/Home/AddEditSurvay', $(form).serialize() + '&ToGroups=' + encodeURIComponent(current.id)).done(function (r) {
+            form.reset();
+            hub.invoke('SendForNewSurvey', guid(), r.id, current.id);
+        });
+    });
+    $('#mySurveys').on('click', function () {
+        show('/Home/GetUserSurvay', {}, function (s) { return s.title + ': ' + s.question; }, function (s) { return answersLink(s.id); });
+        return false;
+    });
+    hub.on('OnSelectSurveyAnswer', function (g, surveyId, choiceIndex, senderId, group) { if (current && same(current.id, group)) surveys(); });
+    hub.on('OnGetNewSurvey', function (g, group) { if (current && same(current.id, group)) surveys(); else notice('New survey'); });
 
     function join() { return hub.invoke('JoinUser', guid()); }
     hub.onreconnected(join);
