@@ -243,9 +243,10 @@ $(function () {
         e.preventDefault();
         var key = { searchKey: $('#searchKey').val() };
         $.when($.post('/Home/GetSearchContent', key), $.post('/Home/GetAccounts', key)).done(function (found, accounts) {
-            details([].concat(found[0], accounts[0]), function (x) { return (x.contactName || x.userName || x.companyTitle) + (x.body ? ': ' + decode(x.body) : ''); }, function (x) {
-                var group = x.body ? x.isGroup : !x.userName;
-                return $('<a href="#">open</a>').on('click', function () { open(x.userId, x.contactName || contact(x.userId).find('.open').text() || x.userName || x.companyTitle, group); return false; });
+            // sp_getAccounts gives a group no name and no user name; the contact list may know its name.
+            function name(x) { return x.contactName || contact(x.userId).find('.open').text() || x.userName || x.companyTitle || x.userId; }
+            details([].concat(found[0], accounts[0]), function (x) { return name(x) + (x.body ? ': ' + decode(x.body) : ''); }, function (x) {
+                return $('<a href="#">open</a>').on('click', function () { open(x.userId, name(x), x.body ? x.isGroup : !x.userName); return false; });
             });
         });
     });
