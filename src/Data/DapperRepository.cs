@@ -91,7 +91,7 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
             {
                 // just for first time
                 var res = await SelectQuery("select top 1 id as UserId from aspnetusers where username='setup.admin' or username='setup.admin@mail.example'", null, System.Data.CommandType.Text);
-                // Throws if the lookup found no account or failed and returned null.
+                // Throws if the lookup found no account or failed.
                 entity.UserId = res[0].UserId;
             }
         }
@@ -111,12 +111,13 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
         {
             using var connection = new SqlConnection(_cs);
             connection.Open();
-            // Returns the new identity; every failure is swallowed and ends in 0.
+            // Returns the new identity; a failure is passed on to the caller.
             var rows = await connection.ExecuteScalarAsync<int>(query, entity);
             return rows;
         }
         catch (Exception ex)
         {
+            throw;
         }
 
         return 0;
@@ -136,7 +137,7 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
         }
         catch (Exception ex)
         {
-            return false;
+            throw;
         }
     }
 
@@ -174,8 +175,9 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
     public async Task<int> Update(T entity)
     {
         // Id, CreatedDate, UserId and IsDeleted are never overwritten, so ownership and deletion
-        // state stay as inserted.
-        var allFieldsWithoutIdList = string.Join(",", typeof(T).GetProperties().Where(prop => !Attribute.IsDefined(prop, typeof(NotMappedAttribute))).Where(prop => prop.Name != "Id" && prop.Name != "CreatedDate" && prop.Name != "UserId" && prop.Name != "IsDeleted").Select(r => r.Name + "=@" + r.Name));
+        // state stay as inserted; as in Insert, only properties of System types other than lists
+        // are set.
+        var allFieldsWithoutIdList = string.Join(",", typeof(T).GetProperties().Where(prop => !Attribute.IsDefined(prop, typeof(NotMappedAttribute))).Where(prop => prop.PropertyType.FullName.StartsWith("System.") && !prop.PropertyType.FullName.Contains("List")).Where(prop => prop.Name != "Id" && prop.Name != "CreatedDate" && prop.Name != "UserId" && prop.Name != "IsDeleted").Select(r => r.Name + "=@" + r.Name));
         var allFieldsWithoutId = allFieldsWithoutIdList;
         var query = "UPDATE [" + TableName + "] SET " + allFieldsWithoutId + "  WHERE Id = @Id and isdeleted=0";
         using var connection = new SqlConnection(_cs);
@@ -185,8 +187,8 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
     }
 
     /// <summary>
-    /// Runs raw SQL as given; the caller must pass values through parameter. Returns null on any
-    /// error instead of an empty list.
+    /// Runs raw SQL as given; the caller must pass values through parameter. An error is passed
+    /// on to the caller.
     /// </summary>
     public async Task<List<T>> SelectQuery(string query, object parameter, CommandType commandType)
     {
@@ -198,7 +200,7 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
             }
             catch (Exception ex)
             {
-                return null;
+                throw;
             }
         }
     }
@@ -216,7 +218,7 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
             }
             catch (Exception ex)
             {
-                return null;
+                throw;
             }
         }
     }

@@ -15,10 +15,9 @@ namespace Messenger.Data
         private SqlConnection Conn;
 
         /// <summary>
-        /// Static, so every new instance overwrites the connection string for all others in the
-        /// process.
+        /// Each instance keeps the connection string it was created with.
         /// </summary>
-        public static string ConnectionString { get; set; }
+        public string ConnectionString { get; set; }
 
         public DataAccess(string cs)
         {
@@ -27,8 +26,7 @@ namespace Messenger.Data
         }
         #region SelectData
         /// <summary>
-        /// Returns null both for zero rows and for a failed query, so callers can't tell the two
-        /// apart.
+        /// Returns null for zero rows; a failed query throws.
         /// </summary>
         public DataTable GetData(string query, SqlParameter[] parameters)
         {
@@ -58,8 +56,7 @@ namespace Messenger.Data
         #region Utility
 
         /// <summary>
-        /// A SqlException is swallowed: the result is then an empty table created before Fill, or
-        /// null if Open failed first.
+        /// A SqlException is passed on to the caller.
         /// </summary>
         public DataTable ProccessSqlValue(string query, SqlParameter[] parameters, CommandType ct)
         {
@@ -87,6 +84,7 @@ namespace Messenger.Data
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {
@@ -128,6 +126,7 @@ namespace Messenger.Data
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {
@@ -144,8 +143,8 @@ namespace Messenger.Data
         }
 
         /// <summary>
-        /// Null when the call failed or returned no result sets; a DataSet with only empty tables
-        /// still comes back.
+        /// Null when the call returned no result sets; a DataSet with only empty tables still
+        /// comes back.
         /// </summary>
         internal DataSet GetDs(string query, SqlParameter[] sqlParameter, CommandType storedProcedure)
         {
@@ -160,8 +159,8 @@ namespace Messenger.Data
 
 
         /// <summary>
-        /// Runs on the shared Conn; SQL errors are swallowed, so the caller gets no sign of failure
-        /// or of affected row count.
+        /// Runs on the shared Conn; SQL errors are passed on, but the affected row count is not
+        /// returned.
         /// </summary>
         public void ProccessNoneQuery(string query, SqlParameter[] parameters, CommandType ct)
         {
@@ -182,6 +181,7 @@ namespace Messenger.Data
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {
@@ -214,6 +214,7 @@ namespace Messenger.Data
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {

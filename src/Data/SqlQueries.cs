@@ -829,10 +829,11 @@ exec [sp_getMaxNotifId] @userid
 		[Message] with(nolock) 
 		join MessageAccess with(nolock)  on [Message].id=MessageAccess.MessageId
 		where MessageAccess.ToUser=@userId and IsSeen=0)dt1
-		cross join(
+		left join(
 		select distinct n.MessageBody,n.LinkUrl from Notification n with(nolock)
 		join NotificationAccess na with(nolock) on n.Id=na.NotificationId
-		where na.ToUserId=@userId and IsSeen=0 and n.IsDeleted=0 and na.IsDeleted=0 and  IsWindow=0)dt2
+		where na.ToUserId=@userId and IsSeen=0 and n.IsDeleted=0 and na.IsDeleted=0 and  IsWindow=0)dt2 on 1=1
+		where dt1.Id is not null or dt2.MessageBody is not null
 
 		update na
 		set IsSeen=1
@@ -893,7 +894,7 @@ BEGIN
 	-- interfering with SELECT statements.
 	SET NOCOUNT ON;
 	set @UserId=isnull(@UserId,@CurrentUserId)
-	set @FromDate=isnull(@FromDate,GETDATE())
+	set @FromDate=isnull(@FromDate,cast(GETDATE() as date))
 	set @ToDate=isnull(@ToDate,dateadd(day,1,GETDATE()))
 	--select @FromDate,@ToDate
     -- Insert statements for procedure here
@@ -993,7 +994,7 @@ BEGIN
 
     -- Insert statements for procedure here
 	SELECT u.UserName Name,cast(Latitude as nvarchar(30))+';;;'+cast(Longitude as nvarchar(30))+';;;'+l.Address Value from AspNetUsers u with(nolock)
-	left join (select top 1 LogAddress.Latitude, LogAddress.Longitude,LogAddress.Address,LogAddress.UserId from LogAddress with(nolock) order by LogAddress.Id desc)l on l.UserId=u.id
+	left join LogAddress l with(nolock) on l.Id=(select max(Id) from LogAddress with(nolock) where UserId=u.id)
 END
 ";
 
@@ -1370,7 +1371,7 @@ lower(cast(mfh.FileUniqueId as nvarchar(36)))  like '%'+lower('24C96C8C')+'%'
 declare @isAdmin bit =0
 	select @isAdmin=1 from AspNetUsers u
 	join AspNetUserRoles ur on UserId=u.id
-	join AspNetRoles r on r.Name='Administrator'
+	join AspNetRoles r on r.Id=ur.RoleId and r.Name='Administrator'
 	where u.id=@userId
 	--select * from AspNetRoles
 	select top 1 cast(1 as bit) HasPermission,m.Body from [Message] m with(nolock)

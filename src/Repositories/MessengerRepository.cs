@@ -505,7 +505,7 @@ namespace Messenger.Repositories
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
         }
         public async Task<List<SeenMessDto>> GetSeenListMess(int messId, string userid)
@@ -696,9 +696,9 @@ namespace Messenger.Repositories
                 var code = await userManager.GeneratePasswordResetTokenAsync(user);
                 code = WebEncoders.Base64UrlEncode(Encoding.UTF8.GetBytes(code));
                 var emailTo = user.Email;
-                var accessor = _serviceProvider.GetService<IHttpContextAccessor>();
-             
-                string baseUrl =$"{accessor.HttpContext.Request.Scheme}://{accessor.HttpContext.Request.Host}";
+                // The link starts with the configured AppUrl, else the app's own address, never
+                // with the request's Host header.
+                string baseUrl = _serviceProvider.GetService<IConfiguration>()["AppUrl"] ?? Messenger.Hubs.SchaduleAnnouncement._appurl;
                 var callbackUrl =  baseUrl  + "/Identity/Account/ResetPassword?code=" + code;
                 await emailSender.SendEmailAsync(email, "Reset Password",
                             $"Please reset your password by <a href='{HtmlEncoder.Default.Encode(callbackUrl)}'>clicking here</a>.");

@@ -314,6 +314,9 @@ public class ChatPageAndHubTests(AppFixture app)
             Assert.Equal(300, Image.Identify(await b.Http.GetByteArrayAsync(file)).Width);
             Assert.Equal(200, Image.Identify(await b.Http.GetByteArrayAsync(file + "&th=true")).Width);
             Assert.Equal(HttpStatusCode.Unauthorized, (await b.Http.GetAsync($"/Home/GetFile?fileType=up&fileName={Guid.NewGuid()}.png")).StatusCode);
+            var guard = $"g.{n}@mail.example";
+            await app.CreateUser(guard, "Gil", "Guard", role: "Guards");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await (await app.SignIn(guard)).GetAsync(file)).StatusCode);
 
             var mobile = await (await b.Http.PostAsync("/Home/UploadFilesForMobile", Upload($"doc{n}.pdf", "%PDF-1.4"u8.ToArray(),
                 ("contactId", a.Id), ("minId", "0"), ("lastChangeOfUser", "2024-01-01"), ("MinIdOfBody", "0"), ("fileCaption", "doc")))).Content.ReadFromJsonAsync<JsonElement>();
@@ -368,14 +371,16 @@ public class ChatPageAndHubTests(AppFixture app)
         await app.CreateUser(email, "Rita", "Reset");
         var client = app.NewClient();
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/Home/ForgetPassword", new { email, WSPass = "wrong" })).StatusCode);
-        async Task<bool> Forget(string address) => (await (await client.PostAsJsonAsync("/Home/ForgetPassword", new { email = address, WSPass = "<WS_PASSWORD>" })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean();
+        // Asked for under another name of the server, the mailed link still starts with the app's own address.
+        var byName = new HttpClient { BaseAddress = new UriBuilder(app.BaseAddress) { Host = "localhost" }.Uri };
+        async Task<bool> Forget(string address) => (await (await byName.PostAsJsonAsync("/Home/ForgetPassword", new { email = address, WSPass = "<WS_PASSWORD>" })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean();
         Assert.False(await Forget("nobody." + email));
         Assert.True(await Forget(email));
 
         var mail = Directory.GetFiles(app.Services.GetRequiredService<IConfiguration>()["Smtp:PickupDirectory"], "*.eml").Single(f => File.ReadAllText(f).Contains("To: " + email));
         var text = File.ReadAllText(mail).Replace("=\r\n", "").Replace("=3D", "=");
         File.Delete(mail);
-        var page = await client.GetStringAsync(Regex.Match(text, "href='http://[^/]+(/Identity/Account/ResetPassword\\?code=[^']+)'").Groups[1].Value);
+        var page = await client.GetStringAsync(Regex.Match(text, "href='" + Regex.Escape(app.BaseAddress.ToString().TrimEnd('/')) + "(/Identity/Account/ResetPassword\\?code=[^']+)'").Groups[1].Value);
         var code = WebUtility.HtmlDecode(Regex.Match(page, "name=\"Input.Code\" value=\"([^\"]+)\"").Groups[1].Value);
         var reset = await client.PostAsync("/Identity/Account/ResetPassword", Form(("Input.Email", email), ("Input.Password", "New-Pass-1"),
             ("Input.ConfirmPassword", "New-Pass-1"), ("Input.Code", code), ("__RequestVerificationToken", AppFixture.Token(page))));

@@ -223,6 +223,8 @@ public class ManagementCommsAndMonitorTests(AppFixture app)
         var day = DateTime.Now.Date;
         var map = await admin.GetStringAsync($"/Management/Maps?UsersIds={walker.Id}&FromDate={day:yyyy-MM-dd}&ToDate={day.AddDays(1):yyyy-MM-dd}");
         Assert.Contains("\"lon\":51.4,\"lat\":35.7", map);
+        // With no dates the map shows today's positions.
+        Assert.Contains("\"lon\":51.4,\"lat\":35.7", await admin.GetStringAsync($"/Management/Maps?UsersIds={walker.Id}"));
     }
 
     [Fact]

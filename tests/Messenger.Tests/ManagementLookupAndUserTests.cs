@@ -39,14 +39,20 @@ public class ManagementLookupAndUserTests(AppFixture app)
         // The user reports a position in Tehran from the chat.
         var user = await app.SignIn(email);
         await user.PostAsync("/Home/SaveAddress", new FormUrlEncodedContent(new Dictionary<string, string> { ["Latitude"] = "35.6892", ["Longitude"] = "51.389", ["Address"] = "t" }));
+        // Another user's position is newer.
+        var other = $"m1-{Guid.NewGuid():N}@mail.example";
+        await app.CreateUser(other, "Other", "One");
+        await (await app.SignIn(other)).PostAsync("/Home/SaveAddress", new FormUrlEncodedContent(new Dictionary<string, string> { ["Latitude"] = "55.75", ["Longitude"] = "37.61", ["Address"] = "m" }));
 
         var html = await (await app.SignIn()).GetStringAsync("/Management/Admin/Index");
         var guards = await app.Scalar("select count(*) from AspNetUserRoles ur join AspNetRoles r on r.Id = ur.RoleId where r.Name = 'Guards'");
         Assert.Contains($"<td>Guards</td><td>{guards}</td>", html);
         Assert.Contains($"<td>{place}</td><td>1</td>", html);
-        // The procedure keeps only the newest location row overall, which is this user's.
-        Assert.Contains("<td>Iran</td><td>1</td>", html);
+        // Each user counts with the newest of their own positions (all the tests' Iranian ones lie near 35.7, 51.4).
+        var iran = await app.Scalar("select count(*) from AspNetUsers u where (select top 1 Latitude from LogAddress where UserId = u.Id order by Id desc) between 35 and 36");
+        Assert.Contains($"<td>Iran</td><td>{iran}</td>", html);
         Assert.Contains($"<td>{email}</td><td>Iran</td>", html);
+        Assert.Contains($"<td>{other}</td><td>Russia</td>", html);
     }
 
     [Fact]

@@ -87,6 +87,10 @@ public class MobileJobTests(AppFixture app)
         var notifId = (int)await app.Scalar("select Id from Notification where MessageBody = @b", new { b = "second " + n });
         Assert.Equal("", (await Post(anonymous, "/Home/SeenNotif", ("uid", userId), ("notifId", notifId.ToString()), ("wPass", WPass))).GetProperty("success").GetString());
         Assert.Equal(true, await app.Scalar("select IsSeen from NotificationAccess where NotificationId = @notifId", new { notifId }));
+
+        // An unread message alone is reported too.
+        var unread = (await Post(admin, "/Home/sendMess", ("mess", "unread " + n), ("contactId", userId)))[0].GetProperty("id").GetInt32();
+        Assert.Equal(unread, (await Post(anonymous, "/Home/GetUserNotifData", ("userId", userId), ("wPass", WPass))).GetProperty("showInboxNotif").GetInt32());
     }
 
     [Fact]
