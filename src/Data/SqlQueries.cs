@@ -108,11 +108,12 @@ where IsFile=1
 		
 			if(@isFile=1)
 			begin
-				declare @ext nvarchar(10)
+				declare @ext nvarchar(10)=''
 				declare @onlyFileName nvarchar(150)=@mess
 				if(charindex('||',@onlyFileName)>0)
 					select @onlyFileName=left(@onlyFileName,charindex('||',@onlyFileName)-1)
-				select @ext='.'+reverse(left(reverse(@onlyFileName), charindex('.', reverse(@onlyFileName)) - 1))
+				if(charindex('.',@onlyFileName)>0)
+					select @ext='.'+reverse(left(reverse(@onlyFileName), charindex('.', reverse(@onlyFileName)) - 1))
 				insert into MessageFileHelper (MessegeId,FileUniqueId,Extension,isdeleted)values(@messId,newid(), @ext,0)
 			end
 
@@ -152,7 +153,7 @@ BEGIN
 	--select value as delid from string_split('555,666,999,888,777',',')
     -- Insert statements for procedure here
 	if(exists(select 1 from  MessageAccess with(nolock)
-		where MessageAccess.ToUser=@userId or MessageAccess.UserId=@userId and Id in(select * from string_split(@messid,','))
+		where (MessageAccess.ToUser=@userId or MessageAccess.UserId=@userId) and Id in(select * from string_split(@messid,','))
 	))
 	begin
 		update MessageAccess
@@ -688,7 +689,7 @@ BEGIN
 	join MessageAccess with(nolock)  on maxid=MessageAccess.Id
 	join [Message] with(nolock) on MessageAccess.MessageId=[Message].id
 	left join AspNetUsers with(nolock) on AspNetUsers.id=AllContact.otherUser
-	join Company with(nolock) on AspNetUsers.CompanyId=Company.Id
+	left join Company with(nolock) on AspNetUsers.CompanyId=Company.Id
 	where AspNetUsers.IsDeleted=0 and AspNetUsers.IsActive=1 and MessageAccess.IsDeleted=0 and Message.IsDeleted=0
 	union 
 	select 
@@ -778,7 +779,7 @@ BEGIN
 	join MessageAccess with(nolock)  on maxid=MessageAccess.Id
 	join [Message] with(nolock) on MessageAccess.MessageId=[Message].id
 	join AspNetUsers with(nolock) on AspNetUsers.id=AllContact.otherUser
-	join Company with(nolock) on AspNetUsers.CompanyId=Company.Id
+	left join Company with(nolock) on AspNetUsers.CompanyId=Company.Id
 	union 
 	select 
 	count([MessageAccess].Id)cntAllMess,
@@ -1246,6 +1247,7 @@ select * from aspnetusers
 	left join Department d with(nolock) on d.Id=u.DepartmentId
 	where u.id=@EnterOrExitUser
 
+	if(@EnterOrExitUser is not null)
 	insert into EntryExit(BuilingId,CreatedDate,IsEnter,ToUserId,UserId,IsDeleted)
 	values(@buildingId,@enterOrExitTime,@isEnter,@EnterOrExitUser,@guardUserId,0)
 END
@@ -1576,7 +1578,7 @@ BEGIN
 		PersonnelNo,
 		g.id grpid
 		from aspnetusers u with(nolock)
-		join Company c with(nolock) on c.id=u.CompanyId
+		left join Company c with(nolock) on c.id=u.CompanyId
 		join GroupUser gu with(nolock) on gu.GroupUserId=u.id
 		join [group] g with(nolock) on gu.GroupId=g.id
 	where u.IsDeleted=0 and  u.IsActive=1 and gu.IsDeleted=0 and g.IsDeleted=0 and cast(g.GroupUniqueeId as nvarchar(36))=@grpId
@@ -1616,7 +1618,7 @@ BEGIN
 		--,
 		--PersonnelNo
 		from aspnetusers u with(nolock)
-		join Company c with(nolock) on c.id=u.CompanyId
+		left join Company c with(nolock) on c.id=u.CompanyId
 		join GroupUserSeen gus with(nolock) on gus.GroupUserId=u.id and gus.IsDeleted=0 and gus.IsSeen=1
 	where u.IsDeleted=0 and  u.IsActive=1 
 	and gus.MessegeAccessId=@messId

@@ -675,8 +675,7 @@ namespace Messenger.Repositories
                 if(user is not null)
                 {
                     user.BIO = bio;
-                    await userManager.UpdateAsync(user);
-                    return true;
+                    return (await userManager.UpdateAsync(user)).Succeeded;
                 }
                 return false;
             }
