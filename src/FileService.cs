@@ -112,7 +112,11 @@ namespace Messenger
         }
         public static void ResizeAndCrop(int Width, int Height, Stream streamImg, string saveFilePath)
         {
-            SixLabResizeImage(null, streamImg, Width, Height, saveFilePath);
+            string result = SixLabResizeImage(null, streamImg, Width, Height, saveFilePath);
+            if (result != "ok")
+            {
+                throw new InvalidDataException(result);
+            }
 
 
         }
@@ -121,7 +125,7 @@ namespace Messenger
             try
             {
 
-                using (var outputStream = System.IO.File.OpenWrite(saveFilePath))
+                using (var outputStream = System.IO.File.Create(saveFilePath))
                 {
                     //resize image 
                  

@@ -199,7 +199,7 @@ namespace Messenger.Controllers
                 var headerUserName = Request.Headers["UserName"].ToString();
 
                 var stat = await _messengerContext.MobileSessionDatas.GetQuery<int>("sp_mobileLogout"
-                   , new { token = headerToken, UserName = headerUserName }
+                   , new { token = headerToken, UserName = (await _usersmgr.FindByEmailAsync(headerUserName))?.UserName ?? headerUserName }
                    , System.Data.CommandType.StoredProcedure);
 
                 var resStat = stat;
@@ -352,9 +352,9 @@ namespace Messenger.Controllers
                 return Unauthorized(res);
             }
 
-            // Matches the header name with exact equality, while the check above ignored case. If
-            // the cases differ, the user can be null and the next step dereferences it.
-            MessengerUser userLoginObb = await _messengerContext.Users.Where(r => r.UserName == headerUserName.ToString()).FirstOrDefaultAsync();
+            // Finds the user by e-mail, as the login did, since the header name matched the name
+            // given at login, ignoring case.
+            MessengerUser userLoginObb = await _usersmgr.FindByEmailAsync(headerUserName.ToString());
 
             // loginData comes from a web login, so FK_Building is the building chosen at login. A
             // mobile token's cached JSON has no FK_Building and deserializes it as 0.
@@ -383,7 +383,7 @@ namespace Messenger.Controllers
                 var urlHost = $"{Request.Scheme}://{Request.Host}";
                 // A stored file name becomes an absolute URL under /ProfilePics on the requesting
                 // host. A null value falls through to the default image, and so does an empty one.
-                if (res.Data.pictureFile != null)
+                if (!string.IsNullOrEmpty(res.Data.pictureFile))
                 { res.Data.pictureFile = urlHost + "/ProfilePics/" + res.Data.pictureFile; }
 
                 if (string.IsNullOrEmpty(res.Data.pictureFile))

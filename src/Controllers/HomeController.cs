@@ -126,7 +126,7 @@ namespace Messenger.Controllers
                     }
                     catch (Exception ex)
                     {
-
+                        throw;
                     }
                     
                 }
@@ -738,7 +738,7 @@ namespace Messenger.Controllers
             }
             catch (Exception ex)
             {
-                return Json(ex.Message);
+                throw;
             }
 
 
@@ -973,7 +973,7 @@ namespace Messenger.Controllers
             }
             catch (Exception ex)
             {
-                return Json(null);
+                throw;
             }
 
 

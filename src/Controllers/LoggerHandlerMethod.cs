@@ -143,7 +143,7 @@ namespace Messenger.Controllers
                 var bodyStream = request.Body;
                 if (request.ContentType != null && request.ContentType.ToLower().Contains("application/json"))
                 {
-                    using (StreamReader reader = new StreamReader(bodyStream))
+                    using (StreamReader reader = new StreamReader(bodyStream, leaveOpen: true))
                     {
                         // Only a non-seekable body is read. EnableBuffering makes it rewindable,
                         // and the position is reset so the action can read the JSON again.
@@ -153,9 +153,8 @@ namespace Messenger.Controllers
                             request.Body.Position = 0;
                             var bodyAsText = reader.ReadToEnd();
                             request.Body.Position = 0;
-                            // The cast throws when the body is a JSON array. The outer catch then
-                            // leaves just the form data.
-                            var result = (JObject)JsonConvert.DeserializeObject(bodyAsText);
+                            // A body that is not a JSON object, such as an array, adds no pairs.
+                            var result = JsonConvert.DeserializeObject(bodyAsText) as JObject;
                             if (result != null)
                             {
                                 foreach (var child in result.Children())
@@ -176,7 +175,7 @@ namespace Messenger.Controllers
                             //now body stream reset waleading issue
                             var requestData = Encoding.UTF8.GetBytes(bodyAsText);
                             // Replacing the body with a fresh stream gives later readers the full
-                            // text, because the reader's disposal closes the original stream.
+                            // text, because the reader has consumed the original stream.
                             request.Body = new MemoryStream(requestData);
                         }
                     }

@@ -252,7 +252,7 @@ namespace Messenger.Services
             int he = 0;
             try
             {
-                using (var fileStream = System.IO.File.OpenWrite(saveFilePath))
+                using (var fileStream = System.IO.File.Create(saveFilePath))
                 {
                     SixLabors.ImageSharp.Image image;
                     if (fileContents != null)
@@ -291,6 +291,7 @@ namespace Messenger.Services
 
 
                     image.Save(fileStream, GetEncoder(saveFilePath));
+                    image.Dispose();
                 if (logger != null)
                      logger.LogInformation("resize save successfully in " + saveFilePath + ". ");
                 }
@@ -301,7 +302,7 @@ namespace Messenger.Services
 
                 if (logger != null)
                     logger.LogInformation(ex.ToString());
-                return ex.Message;
+                throw;
             }
 
         }

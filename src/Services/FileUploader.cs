@@ -93,13 +93,13 @@ namespace Messenger.Services
 
             catch (Exception)
             {
-                return "";
+                throw;
             }
         }
 
         public static void ResizeAndCrop(int Width, int Height, System.IO.Stream streamImg, string saveFilePath)
         {
-            Bitmap imgPhoto = new Bitmap(streamImg);
+            using Bitmap imgPhoto = new Bitmap(streamImg);
 
             Width = Width==0? imgPhoto.Width:Width;
             Width = Width> 600 ? 600 : Width;

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Messenger.Controllers;
@@ -66,9 +67,13 @@ namespace Messenger.Services
                 }
 
             }
-            else
+            else if (string.IsNullOrEmpty(_policyName) || (await _authorizationService.AuthorizeAsync(context.HttpContext.User, _policyName)).Succeeded)
             {
                 await next();
+            }
+            else
+            {
+                context.Result = new RedirectResult("/Identity/Account/AccessDenied");
             }
         }
 
@@ -126,6 +131,12 @@ namespace Messenger.Services
                         if (isMobileValid != null && isMobileValid.Count>0)
                         {
                             var mobileData = isMobileValid.First();
+                            // The UserName header must name the session's owner, by user name or e-mail.
+                            var owner = await _messengerContext.Users.Where(r => r.Id == mobileData.UserId && (r.UserName == headerUserName || r.Email == headerUserName)).FirstOrDefaultAsync();
+                            if (owner == null)
+                            {
+                                return "Unauthorized";
+                            }
                             MessLogginInput messLogginInput2 = new MessLogginInput();
                             messLogginInput2.ExpDate = mobileData.ExpDate;
                             messLogginInput2.UserId = mobileData.UserId;

@@ -314,6 +314,7 @@ public class ChatPageAndHubTests(AppFixture app)
             Assert.Equal(300, Image.Identify(await b.Http.GetByteArrayAsync(file)).Width);
             Assert.Equal(200, Image.Identify(await b.Http.GetByteArrayAsync(file + "&th=true")).Width);
             Assert.Equal(HttpStatusCode.Unauthorized, (await b.Http.GetAsync($"/Home/GetFile?fileType=up&fileName={Guid.NewGuid()}.png")).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await a.Http.PostAsync("/Home/UploadFiles", Upload($"bad{n}.png", "not a picture"u8.ToArray(), ("contactId", b.Id)))).StatusCode);
 
             var mobile = await (await b.Http.PostAsync("/Home/UploadFilesForMobile", Upload($"doc{n}.pdf", "%PDF-1.4"u8.ToArray(),
                 ("contactId", a.Id), ("minId", "0"), ("lastChangeOfUser", "2024-01-01"), ("MinIdOfBody", "0"), ("fileCaption", "doc")))).Content.ReadFromJsonAsync<JsonElement>();

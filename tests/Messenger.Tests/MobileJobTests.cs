@@ -98,6 +98,7 @@ public class MobileJobTests(AppFixture app)
         var building = (int)await app.Scalar("select Id from Building where Title = @t", new { t = "Gate " + n });
         var guardEmail = $"guard.{n}@mail.example";
         var guardId = await app.CreateUser(guardEmail, "Gus", n, role: "Guards");
+        await app.Scalar("update AspNetUsers set UserName = @name where Id = @guardId", new { name = "Gus " + n, guardId });
         var visitorId = await app.CreateUser($"visitor.{n}@mail.example", "Vic", n);
         var code = (await app.Scalar("select cast(QRCode as varchar(36)) from AspNetUsers where Id = @visitorId", new { visitorId })).ToString();
 
@@ -118,9 +119,15 @@ public class MobileJobTests(AppFixture app)
         var n = Guid.NewGuid().ToString("N")[..8];
         var email = $"phone.{n}@mail.example";
         var userId = await app.CreateUser(email, "Pat", n);
+        await app.Scalar("update AspNetUsers set UserName = @name where Id = @userId", new { name = "Pat " + n, userId });
         var (phone, token, _) = await app.MobileSignIn(email);
         var cache = app.Services.GetRequiredService<IMemoryCache>();
         cache.Remove(token);
+
+        var other = app.NewClient();
+        other.DefaultRequestHeaders.Add("Token", token);
+        other.DefaultRequestHeaders.Add("UserName", AppFixture.AdminEmail);
+        Assert.Equal(HttpStatusCode.Redirect, (await other.GetAsync("/Home/AllContact")).StatusCode);
 
         var contacts = await phone.GetAsync("/Home/AllContact");
         Assert.Equal(HttpStatusCode.OK, contacts.StatusCode);
