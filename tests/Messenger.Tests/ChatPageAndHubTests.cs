@@ -317,6 +317,7 @@ public class ChatPageAndHubTests(AppFixture app)
             var guard = $"g.{n}@mail.example";
             await app.CreateUser(guard, "Gil", "Guard", role: "Guards");
             Assert.Equal(HttpStatusCode.Unauthorized, (await (await app.SignIn(guard)).GetAsync(file)).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await a.Http.PostAsync("/Home/UploadFiles", Upload($"bad{n}.png", "not a picture"u8.ToArray(), ("contactId", b.Id)))).StatusCode);
 
             var mobile = await (await b.Http.PostAsync("/Home/UploadFilesForMobile", Upload($"doc{n}.pdf", "%PDF-1.4"u8.ToArray(),
                 ("contactId", a.Id), ("minId", "0"), ("lastChangeOfUser", "2024-01-01"), ("MinIdOfBody", "0"), ("fileCaption", "doc")))).Content.ReadFromJsonAsync<JsonElement>();
