@@ -69,10 +69,11 @@ public class ManagementLookupAndUserTests(AppFixture app)
             var empty = await Save("0", "");
             Assert.Null(await app.Scalar($"select Title from [{table}] where Id = @empty", new { empty }));
 
+            // A followed link (a GET) deletes nothing; the list's delete button posts with its token.
+            await admin.GetAsync(screen + "/Delete/" + first);
+            Assert.Equal(false, await app.Scalar($"select IsDeleted from [{table}] where Id = @first", new { first }));
             foreach (var id in new[] { first, empty })
-                Redirected(table == "RelationShip"
-                    ? await Post(admin, screen, screen + "/Delete/" + id, [])
-                    : await admin.GetAsync(screen + "/Delete/" + id), screen);
+                Redirected(await Post(admin, screen, screen + "/Delete/" + id, []), screen);
             var list = await admin.GetStringAsync(screen);
             Assert.Contains($"<td>B {tag}</td>", list);
             Assert.DoesNotContain("A2 " + tag, list);
@@ -110,7 +111,7 @@ public class ManagementLookupAndUserTests(AppFixture app)
                 [["Id", id.ToString()], ["Title", title + " 2"]]), "/Management/Groups");
             Assert.Equal(0, await app.Scalar(members, new { id }));
 
-            Redirected(await admin.GetAsync($"/Management/Groups/Delete/{id}"), "/Management/Groups");
+            Redirected(await Post(admin, "/Management/Groups", $"/Management/Groups/Delete/{id}", []), "/Management/Groups");
             Assert.DoesNotContain(title, await admin.GetStringAsync("/Management/Groups"));
         }
         finally
@@ -175,7 +176,13 @@ public class ManagementLookupAndUserTests(AppFixture app)
             Assert.Contains("Latitude=55.75", mapScript);
             Assert.Contains("ol.Map", await admin.GetStringAsync(WebUtility.HtmlDecode(mapScript)));
 
-            Redirected(await admin.GetAsync($"{list}/Delete/{id}"), list);
+            // A later position without a fix (latitude 0) and a plain street address leaves the country unknown.
+            await guard.PostAsync("/Home/SaveAddress", new FormUrlEncodedContent(new Dictionary<string, string> { ["Latitude"] = "0", ["Longitude"] = "0", ["Address"] = "Main Street 5, Tehran" }));
+            Assert.Contains("<td>UnKnown</td>", await admin.GetStringAsync(filter));
+
+            await admin.GetAsync($"{list}/Delete/{id}");
+            Assert.Equal(false, await app.Scalar("select IsDeleted from AspNetUsers where Id = @id", new { id }));
+            Redirected(await Post(admin, filter, $"{list}/Delete/{id}", []), list);
             Assert.DoesNotContain(row, await admin.GetStringAsync($"{list}?TopCount=-1&Name=Edited{tag}"));
 
             // Two rows: a user whose photo is downloaded from a URL, and a family member of row 1.

@@ -68,12 +68,12 @@ namespace Messenger.Areas.Management.Controllers
                 {
                     sendFileName = FileService.GetFiles(new List<IFormFile> { SendImage }, rootFolder);
                 }
-                if (SendAudio != null && SendAudio.Length > 0)
+                else if (SendAudio != null && SendAudio.Length > 0)
                 {
                     sendFileName = FileService.GetFiles(new List<IFormFile> { SendAudio }, rootFolder);
 
                 }
-                if (SendVideo != null && SendVideo.Length > 0)
+                else if (SendVideo != null && SendVideo.Length > 0)
                 {
                     sendFileName = FileService.GetFiles(new List<IFormFile> { SendVideo }, rootFolder);
                 }

@@ -58,6 +58,8 @@ namespace Messenger.Areas.Management.Controllers
 
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> Delete(int Id)
         {
             var item = await _messengerContext.Buildings.Get(Id);

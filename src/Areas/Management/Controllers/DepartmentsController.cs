@@ -59,6 +59,8 @@ namespace Messenger.Areas.Management.Controllers
         /// <summary>
         /// The row is fetched by Id and passed to Remove without checking whether it was found.
         /// </summary>
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> Delete( int Id)
         {
             var model = await _messengerContext.Departments.Get(Id);

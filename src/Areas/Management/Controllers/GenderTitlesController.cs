@@ -56,6 +56,8 @@ namespace Messenger.Areas.Management.Controllers
             }
             return View(dep);
         }
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> Delete(int Id)
         {
             // The row is fetched by Id and handed to Remove whether or not it exists.

@@ -125,6 +125,8 @@ namespace Messenger.Areas.Management.Controllers
                 return View(Group);
             }
         }
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> Delete(int Id)
         {
             var Object = await _messengerContext.Groups.Get(Id);

@@ -105,9 +105,9 @@ namespace Messenger.Areas.Management.Controllers
 
                     return View(adminMessegeDto);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    _logger.LogError(ex, "Loading the conversation failed");
                 }
 
             }
@@ -163,9 +163,9 @@ namespace Messenger.Areas.Management.Controllers
 
                     return View(adminMessegeDto);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    _logger.LogError(ex, "Loading the employee's contacts failed");
                 }
 
             }

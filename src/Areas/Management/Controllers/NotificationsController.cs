@@ -134,11 +134,11 @@ namespace Messenger.Areas.Management.Controllers
                 {
                     fileName = FileService.GetFiles(new List<IFormFile> { SendImage }, path, false);
                 }
-                if (SendAudio != null && SendAudio.Length > 0)
+                else if (SendAudio != null && SendAudio.Length > 0)
                 {
                     fileName = FileService.GetFiles(new List<IFormFile> { SendAudio }, path, false);
                 }
-                if (SendVideo != null && SendVideo.Length > 0)
+                else if (SendVideo != null && SendVideo.Length > 0)
                 {
                     fileName = FileService.GetFiles(new List<IFormFile> { SendVideo }, path, false);
                 }
@@ -186,14 +186,14 @@ namespace Messenger.Areas.Management.Controllers
                     };
                     var x = await _messengerContext.Notifications.Insert(notif);
                     notifId = x;
-                    dataInput.UsersIds.ForEach(item =>
+                    foreach (var item in dataInput.UsersIds)
                     {
-                        _messengerContext.NotificationAccesses.Insert(new NotificationAccess
+                        await _messengerContext.NotificationAccesses.Insert(new NotificationAccess
                         {
                             NotificationId = notifId,
                             ToUserId = item
                         });
-                    });
+                    }
 
                     DateTime dt;
                     dt = DateTime.Now;
@@ -220,7 +220,7 @@ namespace Messenger.Areas.Management.Controllers
 
         string getMapHtmlTag(string mapLink)
         {
-            if (!string.IsNullOrEmpty(mapLink))
+            if (!string.IsNullOrEmpty(mapLink) && mapLink.Contains(','))
             {
                 var mapHtml = @"<link href=""/map-ol/ol.css"" rel=""stylesheet"" /><script src=""/map-ol/openlayers_4.6.5_ol.js""></script><script src=""/OpenLayers-2.13.1/OpenLayers.js""></script><div style=""background-color:white;width:50vw;height:50vh;margin: 0 auto;""><div id=""map"" style=""width:48vw;height:48vh;""></div><div class=""pt-1 px-1 pb-1 novhvw""> {htmltext}</div><div class=""pt-1 px-1 pb-1 novhvw""> {Understand}</div></div><script type=""text/javascript"" src=""/JavaScript/Map?indexOfJs=1&Latitude={Lat}&Longitude={Lon}&setTimeout=1""></script>";
                 return mapHtml.Replace("{Lon}", mapLink.Split(',')[0]).Replace("{Lat}", mapLink.Split(',')[1]);

@@ -139,13 +139,14 @@ namespace Messenger.Areas.Management.Controllers
                             var start = logadd.Address.IndexOf("fused ") + 6;
 
                             var end = logadd.Address.IndexOf(",");
-                            if (end > start)
+                            if (end > start && double.TryParse(logadd.Address.Substring(start, end - start), out var lat))
                             {
 
-                                logadd.Latitude = double.Parse(logadd.Address.Substring(start, end - start));
+                                logadd.Latitude = lat;
                                 start = end + 1;
                                 end = logadd.Address.IndexOf(" hAcc");
-                                logadd.Longitude = double.Parse(logadd.Address.Substring(start, end - start));
+                                if (end > start && double.TryParse(logadd.Address.Substring(start, end - start), out var lon))
+                                    logadd.Longitude = lon;
                             }
 
                         }
@@ -825,8 +826,11 @@ namespace Messenger.Areas.Management.Controllers
                 }
 
 
-                IList<string> rol = await _usersmgr.GetRolesAsync(user);
-                await _usersmgr.RemoveFromRolesAsync(user, rol);
+                if (res.Succeeded)
+                {
+                    IList<string> rol = await _usersmgr.GetRolesAsync(user);
+                    await _usersmgr.RemoveFromRolesAsync(user, rol);
+                }
             }
 
 
@@ -881,6 +885,8 @@ namespace Messenger.Areas.Management.Controllers
             return View(data);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> Delete(string Id)
         {
             var user = await _usersmgr.FindByIdAsync(Id);
@@ -1077,11 +1083,12 @@ namespace Messenger.Areas.Management.Controllers
         }
     public IActionResult CreateQRCode(string QRCode)
         {
-            QRCodeGenerator _qrCode = new QRCodeGenerator();
+            using QRCodeGenerator _qrCode = new QRCodeGenerator();
 
-            QRCodeData _qrCodeData = _qrCode.CreateQrCode(QRCode, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
+            using QRCodeData _qrCodeData = _qrCode.CreateQrCode(QRCode, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
 
-            byte[] qrCodeAsByteArr = new PngByteQRCode(_qrCodeData).GetGraphic(20);
+            using PngByteQRCode qrCode = new PngByteQRCode(_qrCodeData);
+            byte[] qrCodeAsByteArr = qrCode.GetGraphic(20);
 
             ViewBag.Base64EncodeImage =
             String.Format("data:image/png;base64,{0}", Convert.ToBase64String(qrCodeAsByteArr));
