@@ -150,12 +150,15 @@ namespace Messenger.Hubs
         public async Task SelectSurveyAnswer(string guid, int surveyId,int choiceIndex, string senderid, string groupId)
         {
             lastChangeUserAccess();
-            await Clients.Group(groupId.ToLower()).OnSelectSurveyAnswer(guid, surveyId,choiceIndex,senderid,groupId.ToLower());
+            var callingUser = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
+            if (!await isGroupMember(callingUser, groupId)) return;
+            await Clients.Group(groupId.ToLower()).OnSelectSurveyAnswer(guid, surveyId,choiceIndex,callingUser.UserId,groupId.ToLower());
         }
 
         public async Task SendForNewSurvey(string guid, int surveyId, string groupId)
         {
             lastChangeUserAccess();
+            if (!await isGroupMember(_Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId), groupId)) return;
             var survey = await _messengerContext.Survey.FindAsync(surveyId);
             if(survey!=null)
             {
@@ -231,6 +234,14 @@ namespace Messenger.Hubs
 
             await SendUserListUpdate();
         }
+        /// <summary>Whether the user is a member of the group, by the same query JoinUser joins the groups with.</summary>
+        private async Task<bool> isGroupMember(UserDto user, string groupId)
+        {
+            if (user == null) return false;
+            var p = new { userId = user.UserId };
+            var mygroups = await _messengerContext.Groups.GetQuery<string>("select distinct cast(GroupUniqueeId as varchar(36)) from [Group] g with(nolock) join GroupUser gu with(nolock) on  g.id=gu.GroupId and g.IsDeleted=0 and gu.IsDeleted=0 and gu.GroupUserId=@userId ", p, CommandType.Text);
+            return mygroups != null && mygroups.Any(gr => gr.ToLower() == groupId.ToLower());
+        }
         private void lastChangeUserAccess()
         {
             var me = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
@@ -275,7 +286,7 @@ namespace Messenger.Hubs
                     UserId = UserId,
                     ConnectionId= targetConnectionId
                 };
-                JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
+                JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(user));
                 var json = ToNormalJson(parsedContent);
 
                 await Clients.Caller.CallDeclined(guid,callid, json,  $"The user you called has left.");
@@ -561,7 +572,7 @@ namespace Messenger.Hubs
             lastChangeUserAccess();
             var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
             var targetUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId);
-            await AddMember(guid,callid,targetUser.UserId,targetConnectionId.ConnectionId);
+            await AddMember(guid,callid,targetUser?.UserId ?? "",targetConnectionId.ConnectionId);
         }
 
         public async Task OtherMemberSendRequirement(string guid, string targetConnectionIdStr,string callid)
@@ -571,7 +582,7 @@ namespace Messenger.Hubs
             var targetConnectionId = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionIdStr);
             lastChangeUserAccess();
             var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
-            var targetUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId);
+            var targetUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId?.ConnectionId);
 
             if (callingUser == null)
             {
@@ -590,7 +601,7 @@ namespace Messenger.Hubs
                     removeThisContextIdFromCallOffer(callid);
                     return;
                 }
-                   
+                return;
             }
             var CurrentCall = _CallConference.FirstOrDefault(r => r.CallId==guid || r.CallId == callid || r.Parties.Any(rr => rr.CallId == guid || rr.CallId == callid));
             if (CurrentCall == null)
@@ -763,9 +774,12 @@ namespace Messenger.Hubs
 
 
                 var data = _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && r.SecondConnectionId == targetConnectionId.ConnectionId) || (r.FirstConnectionId == targetConnectionId.ConnectionId && r.SecondConnectionId == Context.ConnectionId));
-                if (data.StartDate.Year <= 1)
-                    data.StartDate = DateTime.Now;
-                data.IsAnswer = true;
+                if (data != null)
+                {
+                    if (data.StartDate.Year <= 1)
+                        data.StartDate = DateTime.Now;
+                    data.IsAnswer = true;
+                }
                 await Clients.Client(targetConnectionId.ConnectionId).CallAccepted(guid, callid, json1);
                 await SendUserListUpdate();
         }
@@ -899,7 +913,7 @@ namespace Messenger.Hubs
             lastChangeUserAccess();
             var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
             var targetUserId = getTargetUserFromCallOffer(Context.ConnectionId, callid, iscaller,beforecallid);
-            _logger.LogInformation("SendSignal UserId:" + callingUser.UserId + ", username:" + callingUser.Username + " ,targetConnectionId:" + targetUserId);
+            _logger.LogInformation("SendSignal UserId:" + callingUser?.UserId + ", username:" + callingUser?.Username + " ,targetConnectionId:" + targetUserId);
 
 
             if (callingUser == null || string.IsNullOrEmpty(targetUserId)) return;
@@ -981,6 +995,7 @@ namespace Messenger.Hubs
             await checkUserJoiner();
             lastChangeUserAccess();
             var callingUser = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
+            if (!await isGroupMember(callingUser, groupname)) return;
             var contactAndImage = await getContactName(callingUser);
             await Clients.Group(groupname.ToLower()).ReceiveMessageFromGroup(guid,groupname.ToLower(),HttpUtility.HtmlEncode(message), contactAndImage);
         }
@@ -988,7 +1003,7 @@ namespace Messenger.Hubs
         private async Task<string> getContactName(UserDto whoSendThisMess)
         {
             var contact = await _messengerContext.Users.SingleOrDefaultAsync(r =>r.UserName==whoSendThisMess.Username);
-            return contact.FirstName + " " + contact.LastName+";"+contact.ProfilePic;
+            return contact?.FirstName + " " + contact?.LastName+";"+contact?.ProfilePic;
         }
 
         public async Task<bool> SendMessage(string guid,string toUserId, string message)
@@ -1040,7 +1055,7 @@ namespace Messenger.Hubs
                     }
                 }
             }
-            else
+            else if (await isGroupMember(callingUser, contactId))
             {
                 await Clients.Group(contactId.ToLower()).ReceiveEmoji(guid, ids, addremup, emj, isgroup, contactId,senderId, beforeEmj);
             }
@@ -1086,7 +1101,8 @@ namespace Messenger.Hubs
             }
             if (senderid == "all")
             {
-                await Clients.Group(groupid.ToLower()).OnSeenMessForGroup(guid, groupid,HttpUtility.HtmlEncode(messId));
+                if (await isGroupMember(callingUser, groupid))
+                    await Clients.Group(groupid.ToLower()).OnSeenMessForGroup(guid, groupid,HttpUtility.HtmlEncode(messId));
             }
             else
             {

@@ -106,6 +106,7 @@ public class ChatPageAndHubTests(AppFixture app)
         await using var hc = await Hub(c);
         var got = Next(hb, "ReceiveMessageFromGroup", Strings(4));
         var stray = Next(hc, "ReceiveMessageFromGroup", Strings(4));
+        await hc.InvokeAsync("SendMessageToGroup", "g0", group, "not a member");
         await ha.InvokeAsync("SendMessageToGroup", "g1", group, "2024-01-01;;;" + a.Id + ";;;hello;;;8;;;");
         Assert.Equal(new object[] { "g1", group.ToLower(), "2024-01-01;;;" + a.Id + ";;;hello;;;8;;;", "Gia Tester;" }, await got);
         await Task.WhenAny(stray, Task.Delay(500));
@@ -173,10 +174,25 @@ public class ChatPageAndHubTests(AppFixture app)
         var answer = Next(ha, "ReceiveSignal", Strings(5));
         await hb.InvokeAsync("SendSignal", "s2", "answer-sdp", "call1", false, "");
         Assert.Equal("answer-sdp", (await answer)[3]);
+        await ha.InvokeAsync("OtherMemberSendRequirement", "l1", "gone", "call1");
 
         var ended = Next(hb, "CallEnded", Strings(4));
         await ha.InvokeAsync("HangUp", "h1", "call1", true);
         Assert.EndsWith("has hung up.", (string)(await ended)[3]);
+        var left = Next(ha, "CallEnded", Strings(4));
+        await ha.InvokeAsync("OtherMemberSendRequirement", "l2", "gone", "call1");
+        Assert.Equal("The other user in your call has left.", (await left)[3]);
+        var notHere = Next(ha, "CallDeclined", Strings(4));
+        await ha.InvokeAsync("NewMemberAndCaller", "n1", "{\"connectionId\":\"gone\"}", "call1");
+        Assert.Equal("The user you called has left.", (await notHere)[3]);
+
+        // b answers from a connection opened after the call rang.
+        var again = Next(hb, "IncomingCall", new[] { S, S, S, B });
+        await ha.InvokeAsync("CallUser", "call3", "call3", b.Id, false);
+        await using var hb2 = await Hub(b);
+        var acceptedAgain = Next(ha, "CallAccepted", Strings(3));
+        await hb2.InvokeAsync("AnswerCall", "ans3", true, (string)(await again)[2], "call3");
+        await acceptedAgain;
 
         var declined = Next(ha, "CallDeclined", Strings(4));
         await ha.InvokeAsync("CallUser", "call2", "call2", Guid.NewGuid().ToString(), false);
@@ -198,8 +214,10 @@ public class ChatPageAndHubTests(AppFixture app)
 
         await using var ha = await Hub(a);
         await using var hb = await Hub(b);
+        await using var hc = await Hub(await User("Sid"));
         var answer = Next(hb, "OnSelectSurveyAnswer", new[] { S, I, I, S, S });
-        await ha.InvokeAsync("SelectSurveyAnswer", "g1", surveyId, 2, a.Id, group);
+        await hc.InvokeAsync("SelectSurveyAnswer", "g0", surveyId, 1, a.Id, group);
+        await ha.InvokeAsync("SelectSurveyAnswer", "g1", surveyId, 2, b.Id, group);
         Assert.Equal(new object[] { "g1", surveyId, 2, a.Id, group.ToLower() }, await answer);
 
         var sent = Next(hb, "OnGetNewSurvey", Strings(3));
