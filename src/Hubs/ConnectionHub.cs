@@ -31,7 +31,7 @@ namespace Messenger.Hubs
         readonly IHttpContextAccessor _accessor;
         readonly bool _fromCode;
 
-        static object _obj;
+        static object _obj = new object();
         static object obj
         {
             get
@@ -39,6 +39,11 @@ namespace Messenger.Hubs
                 if (_obj == null) _obj = new object();
                 return _obj;
             }
+        }
+        /// <summary>Reads the shared user and call lists under the lock that guards their changes.</summary>
+        static T locked<T>(Func<T> read)
+        {
+            lock (obj) return read();
         }
         private async Task checkUserJoiner()
         {
@@ -52,7 +57,7 @@ namespace Messenger.Hubs
             {
 
             }
-            if (_Users.Count <= 0 || !_Users.Any(r => r.UserId.ToLower() == userid.ToLower() && r.ConnectionId == Context.ConnectionId))
+            if (locked(() => _Users.Count <= 0 || !_Users.Any(r => r.UserId.ToLower() == userid.ToLower() && r.ConnectionId == Context.ConnectionId)))
             {
                 await JoinGuest(Guid.NewGuid().ToString(), username, userid);
                 var p = new { userId = userid };
@@ -63,12 +68,15 @@ namespace Messenger.Hubs
                 }
             }
 
-            if (_Users.Count(r => r.UserId.ToLower() == userid.ToLower()) > 6)
+            lock (obj)
             {
-                while (_Users.Count(r => r.UserId.ToLower() == userid.ToLower()) > 6)
+                if (_Users.Count(r => r.UserId.ToLower() == userid.ToLower()) > 6)
                 {
-                    var oldestcnn = _Users.Where(r => r.UserId.ToLower() == userid.ToLower()).OrderBy(r => r.LastUsed).First();
-                    _Users.Remove(oldestcnn);
+                    while (_Users.Count(r => r.UserId.ToLower() == userid.ToLower()) > 6)
+                    {
+                        var oldestcnn = _Users.Where(r => r.UserId.ToLower() == userid.ToLower()).OrderBy(r => r.LastUsed).First();
+                        _Users.Remove(oldestcnn);
+                    }
                 }
             }
 
@@ -150,7 +158,7 @@ namespace Messenger.Hubs
         public async Task SelectSurveyAnswer(string guid, int surveyId,int choiceIndex, string senderid, string groupId)
         {
             lastChangeUserAccess();
-            var callingUser = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
+            var callingUser = locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId));
             if (!await isGroupMember(callingUser, groupId)) return;
             await Clients.Group(groupId.ToLower()).OnSelectSurveyAnswer(guid, surveyId,choiceIndex,callingUser.UserId,groupId.ToLower());
         }
@@ -158,7 +166,7 @@ namespace Messenger.Hubs
         public async Task SendForNewSurvey(string guid, int surveyId, string groupId)
         {
             lastChangeUserAccess();
-            if (!await isGroupMember(_Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId), groupId)) return;
+            if (!await isGroupMember(locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId)), groupId)) return;
             var survey = await _messengerContext.Survey.FindAsync(surveyId);
             if(survey!=null)
             {
@@ -173,21 +181,24 @@ namespace Messenger.Hubs
             JArray jArray = JArray.Parse(usersAndCallsId);
             foreach (JObject item in jArray)
             {
-                var targettUsers = _Users.Where(r=>r.UserId==item["userid"].ToString()).ToList();
+                var targettUsers = locked(() => _Users.Where(r=>r.UserId==item["userid"].ToString()).ToList());
                 foreach(var myUserId in targettUsers)
                 {
                     await Clients.Client(myUserId.ConnectionId).ShareScreenStoped(guid, item["callid"].ToString());
                 }
 
-                var currentCalls = _CallConference.Where(r => r.Parties.Any(t => t.CallId == item["callid"].ToString())).ToList();
-                foreach (var currentCall in currentCalls)
+                lock (obj)
                 {
-                    for (int i = currentCall.Parties.Count - 1; i >= 0; i--)
+                    var currentCalls = _CallConference.Where(r => r.Parties.Any(t => t.CallId == item["callid"].ToString())).ToList();
+                    foreach (var currentCall in currentCalls)
                     {
-                        var device = currentCall.Parties[i];
-                        if (device.CallId == item["callid"].ToString())
+                        for (int i = currentCall.Parties.Count - 1; i >= 0; i--)
                         {
-                            currentCall.Parties.Remove(device);
+                            var device = currentCall.Parties[i];
+                            if (device.CallId == item["callid"].ToString())
+                            {
+                                currentCall.Parties.Remove(device);
+                            }
                         }
                     }
                 }
@@ -201,26 +212,29 @@ namespace Messenger.Hubs
 
         private async Task JoinGuest(string guid, string username, string userid)
         {
-            if (_Users.Count > 0 && _Users.Any(r => r.UserId.ToLower() == userid.ToLower() && r.ConnectionId == Context.ConnectionId))
+            if (locked(() => _Users.Count > 0 && _Users.Any(r => r.UserId.ToLower() == userid.ToLower() && r.ConnectionId == Context.ConnectionId)))
             {
                 await SendUserListUpdate();
                 return;
             }
 
-            _Users.Add(new UserDto()
+            lock (obj)
             {
-                Username = username,
-                UserId=userid,
-                ConnectionId = Context.ConnectionId,
-                LastUsed=DateTime.Now
-            });
-
-            if (_Users.Count(r => r.UserId.ToLower() == userid.ToLower()) > 3)
-            {
-                while (_Users.Count(r => r.UserId.ToLower() == userid.ToLower()) > 3)
+                _Users.Add(new UserDto()
                 {
-                    var oldestcnn = _Users.Where(r => r.UserId.ToLower() == userid.ToLower()).OrderBy(r => r.LastUsed).First();
-                    _Users.Remove(oldestcnn);
+                    Username = username,
+                    UserId=userid,
+                    ConnectionId = Context.ConnectionId,
+                    LastUsed=DateTime.Now
+                });
+
+                if (_Users.Count(r => r.UserId.ToLower() == userid.ToLower()) > 3)
+                {
+                    while (_Users.Count(r => r.UserId.ToLower() == userid.ToLower()) > 3)
+                    {
+                        var oldestcnn = _Users.Where(r => r.UserId.ToLower() == userid.ToLower()).OrderBy(r => r.LastUsed).First();
+                        _Users.Remove(oldestcnn);
+                    }
                 }
             }
             var p = new { userId = userid };
@@ -244,21 +258,21 @@ namespace Messenger.Hubs
         }
         private void lastChangeUserAccess()
         {
-            var me = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
+            var me = locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId));
             if (me != null)
                 me.LastUsed = DateTime.Now;
         }
         public override async Task OnDisconnectedAsync(Exception exception)
         {
             lastChangeUserAccess();
-            _Users.RemoveAll(u => u.ConnectionId == Context.ConnectionId);
+            lock (obj) _Users.RemoveAll(u => u.ConnectionId == Context.ConnectionId);
 
             await SendUserListUpdate();
             await base.OnDisconnectedAsync(exception);
         }
         public void SendNewCallInfo(string guid,string callid,bool iscaller, string myUserId)
         {
-            var currentConference=  _CallConference.SelectMany(r => r.Parties).Where(r => r.CallId == callid).ToList();
+            var currentConference=  locked(() => _CallConference.SelectMany(r => r.Parties).Where(r => r.CallId == callid).ToList());
             if (currentConference != null && currentConference.Count > 0)
             {
                 foreach(var p in currentConference)
@@ -276,8 +290,8 @@ namespace Messenger.Hubs
         }
         public async Task AddMember(string guid,string callid,string UserId, string targetConnectionId)
         {
-            var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
-            var targetUsers = _Users.OrderByDescending(r => r.LastUsed).Where(u => u.UserId.ToLower() == UserId.ToLower() && u.ConnectionId==targetConnectionId).ToList();
+            var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
+            var targetUsers = locked(() => _Users.OrderByDescending(r => r.LastUsed).Where(u => u.UserId.ToLower() == UserId.ToLower() && u.ConnectionId==targetConnectionId).ToList());
 
             if (targetUsers == null || targetUsers.Count==0)
             {
@@ -308,7 +322,7 @@ namespace Messenger.Hubs
                 return;
             }
 
-            var CurrentCall = _CallConference.FirstOrDefault(r=>(r.CallId==guid || r.CallId==callid) || r.Parties.Any(rr=>rr.CallId==callid || rr.CallId==guid));
+            var CurrentCall = locked(() => _CallConference.FirstOrDefault(r=>(r.CallId==guid || r.CallId==callid) || r.Parties.Any(rr=>rr.CallId==callid || rr.CallId==guid)));
             if (CurrentCall == null)
             {
                 CurrentCall = new CallConference()
@@ -328,20 +342,20 @@ namespace Messenger.Hubs
                         }
                     }
                 };
-                _CallConference.Add(CurrentCall);
+                lock (obj) _CallConference.Add(CurrentCall);
             }
             else
             {
-                var data = _CallConference.Where(r => (r.CallId == guid || r.CallId == callid) &&
+                var data = locked(() => _CallConference.Where(r => (r.CallId == guid || r.CallId == callid) &&
                     r.Parties.Any(rr=> !rr.IsEnd && rr.IsAnswer &&
                         ((rr.FirstUserId == UserId && rr.SecondUserId == callingUser.UserId) ||
                         (rr.FirstUserId == callingUser.UserId && rr.SecondUserId == UserId))
                      )
-                ).OrderByDescending(r => r.Parties.Max(rr => rr.StartDate)).FirstOrDefault();
+                ).OrderByDescending(r => r.Parties.Max(rr => rr.StartDate)).FirstOrDefault());
 
                 if (data == null)
                 {
-                    CurrentCall.Parties.Add(new TwoParty
+                    lock (obj) CurrentCall.Parties.Add(new TwoParty
                     {
                         FirstConnectionId = callingUser.ConnectionId,
                         FirstUserId = callingUser.UserId,
@@ -358,13 +372,13 @@ namespace Messenger.Hubs
             var json1 = ToNormalJson(parsedContent1);
 
 
-            var otherConfUsers = _CallConference.First(r=>r.CallId==CurrentCall.CallId).Parties.Select(r => new UserDto() { UserId = r.FirstUserId,ConnectionId=r.FirstConnectionId }).ToList();
-            otherConfUsers = otherConfUsers.Union(_CallConference.First(r => r.CallId == CurrentCall.CallId).Parties.Select(r => new UserDto() { UserId = r.SecondUserId,ConnectionId=r.SecondConnectionId }).ToList()).ToList();
+            var otherConfUsers = locked(() => _CallConference.First(r=>r.CallId==CurrentCall.CallId).Parties.Select(r => new UserDto() { UserId = r.FirstUserId,ConnectionId=r.FirstConnectionId }).ToList());
+            otherConfUsers = otherConfUsers.Union(locked(() => _CallConference.First(r => r.CallId == CurrentCall.CallId).Parties.Select(r => new UserDto() { UserId = r.SecondUserId,ConnectionId=r.SecondConnectionId }).ToList())).ToList();
             var userlist = JsonConvert.SerializeObject(otherConfUsers);
             if (!string.IsNullOrEmpty(userlist))
             {
 
-                var otherCallIds = _CallConference.Where(r => r.CallId == CurrentCall.CallId).SelectMany(r => r.Parties).Select(r => r.FirstUserId).Union(_CallConference.Where(r => r.CallId == CurrentCall.CallId).SelectMany(r => r.Parties).Select(r => r.SecondUserId)).Select(r => r).GroupBy(r => r).Select(r => r.Key).ToList();
+                var otherCallIds = locked(() => _CallConference.Where(r => r.CallId == CurrentCall.CallId).SelectMany(r => r.Parties).Select(r => r.FirstUserId).Union(_CallConference.Where(r => r.CallId == CurrentCall.CallId).SelectMany(r => r.Parties).Select(r => r.SecondUserId)).Select(r => r).GroupBy(r => r).Select(r => r.Key).ToList());
 
                 List<userForJavascript> listufj = new List<userForJavascript>();
                 otherCallIds.ForEach((r) =>
@@ -375,8 +389,8 @@ namespace Messenger.Hubs
                         {
                             var userUfj = new userForJavascript();
                             userUfj.userid = r;
-                            var currentConn=_CallConference.Where(s => s.CallId == CurrentCall.CallId).SelectMany(x => x.Parties).OrderByDescending(t=>t.StartDate).FirstOrDefault(t => t.FirstUserId == r);
-                            var secondConn = _CallConference.Where(y => y.CallId == CurrentCall.CallId).SelectMany(x => x.Parties).OrderByDescending(t => t.StartDate).FirstOrDefault(t => t.SecondUserId == r);
+                            var currentConn=locked(() => _CallConference.Where(s => s.CallId == CurrentCall.CallId).SelectMany(x => x.Parties).OrderByDescending(t=>t.StartDate).FirstOrDefault(t => t.FirstUserId == r));
+                            var secondConn = locked(() => _CallConference.Where(y => y.CallId == CurrentCall.CallId).SelectMany(x => x.Parties).OrderByDescending(t => t.StartDate).FirstOrDefault(t => t.SecondUserId == r));
                             if (currentConn != null)
                             {
                                 userUfj.connectionid = currentConn.FirstConnectionId;
@@ -404,8 +418,8 @@ namespace Messenger.Hubs
             await checkUserJoiner();
             lastChangeUserAccess();
 
-            var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
-            var targetUsers = _Users.OrderByDescending(r => r.LastUsed).Where(u =>u.UserId.ToLower()==UserId.ToLower()).ToList();
+            var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
+            var targetUsers = locked(() => _Users.OrderByDescending(r => r.LastUsed).Where(u =>u.UserId.ToLower()==UserId.ToLower()).ToList());
             var currentCallConnection= GetLatestCallConnection(callingUser.UserId, UserId);
 
             if (callingUser == null)
@@ -444,10 +458,10 @@ namespace Messenger.Hubs
                 var json = ToNormalJson(parsedContent);
 
                 await Clients.Client(targetUser.ConnectionId).IncomingCall(guid,callid, json,isVideo);
-                var CurrentCall = _CallConference.FirstOrDefault(r => r.CallId == guid || r.CallId == callid || r.Parties.Any(rr => rr.CallId == guid || rr.CallId == callid));
+                var CurrentCall = locked(() => _CallConference.FirstOrDefault(r => r.CallId == guid || r.CallId == callid || r.Parties.Any(rr => rr.CallId == guid || rr.CallId == callid)));
                 if (CurrentCall == null)
                 {
-                    _CallConference.Add(new CallConference()
+                    lock (obj) _CallConference.Add(new CallConference()
                     {
                         CallId = guid,
                         StartDate = DateTime.Now,
@@ -468,10 +482,10 @@ namespace Messenger.Hubs
                 else
                 {
                     
-                    var data = _CallConference.Where(r => r.CallId == guid && r.Parties.Any(rr => !rr.IsEnd && rr.IsAnswer && ((rr.FirstUserId == UserId && rr.SecondUserId == callingUser.UserId) || (rr.FirstUserId == callingUser.UserId && rr.SecondUserId == UserId)))).OrderByDescending(r => r.Parties.Max(rr => rr.StartDate)).FirstOrDefault();
+                    var data = locked(() => _CallConference.Where(r => r.CallId == guid && r.Parties.Any(rr => !rr.IsEnd && rr.IsAnswer && ((rr.FirstUserId == UserId && rr.SecondUserId == callingUser.UserId) || (rr.FirstUserId == callingUser.UserId && rr.SecondUserId == UserId)))).OrderByDescending(r => r.Parties.Max(rr => rr.StartDate)).FirstOrDefault());
                     if (data == null)
                     {
-                        CurrentCall.Parties.Add(new TwoParty
+                        lock (obj) CurrentCall.Parties.Add(new TwoParty
                         {
                             FirstConnectionId = callingUser.ConnectionId,
                             FirstUserId = callingUser.UserId,
@@ -490,7 +504,7 @@ namespace Messenger.Hubs
 
         private UserDto GetOtherUserInCall(string connectionId,bool? iscaller,string guid,string callid)
         {
-            TwoParty CurrentCall = _CallConference.SelectMany(r => r.Parties).FirstOrDefault(r => r.CallId == callid || r.CallId == guid);
+            TwoParty CurrentCall = locked(() => _CallConference.SelectMany(r => r.Parties).FirstOrDefault(r => r.CallId == callid || r.CallId == guid));
             if (CurrentCall != null)
             {
 
@@ -498,12 +512,12 @@ namespace Messenger.Hubs
 
                 if (CurrentCall.FirstConnectionId == connectionId)
                 {
-                    return _Users.FirstOrDefault(r => r.ConnectionId == CurrentCall.SecondConnectionId);
+                    return locked(() => _Users.FirstOrDefault(r => r.ConnectionId == CurrentCall.SecondConnectionId));
                     
                 }
                 else if (CurrentCall.SecondConnectionId == connectionId)
                 {
-                    return _Users.FirstOrDefault(r => r.ConnectionId == CurrentCall.FirstConnectionId);
+                    return locked(() => _Users.FirstOrDefault(r => r.ConnectionId == CurrentCall.FirstConnectionId));
                 }
             }
 
@@ -570,8 +584,8 @@ namespace Messenger.Hubs
             await checkUserJoiner();
             var targetConnectionId= JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
             lastChangeUserAccess();
-            var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
-            var targetUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId);
+            var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
+            var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId));
             await AddMember(guid,callid,targetUser?.UserId ?? "",targetConnectionId.ConnectionId);
         }
 
@@ -579,10 +593,10 @@ namespace Messenger.Hubs
         {
             _logger.LogInformation("=================================================================== OtherMemberSendRequirement ==============");
             await checkUserJoiner();
-            var targetConnectionId = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionIdStr);
+            var targetConnectionId = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionIdStr));
             lastChangeUserAccess();
-            var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
-            var targetUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId?.ConnectionId);
+            var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
+            var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId?.ConnectionId));
 
             if (callingUser == null)
             {
@@ -592,7 +606,7 @@ namespace Messenger.Hubs
 
             if (targetUser == null)
             {
-                var  e = _CallConference.Count(c => c.Parties.Any(r => r.FirstConnectionId == callingUser.ConnectionId || r.SecondConnectionId == callingUser.ConnectionId));
+                var  e = locked(() => _CallConference.Count(c => c.Parties.Any(r => r.FirstConnectionId == callingUser.ConnectionId || r.SecondConnectionId == callingUser.ConnectionId)));
                 if (e == 0)
                 {
                     JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
@@ -603,10 +617,10 @@ namespace Messenger.Hubs
                 }
                 return;
             }
-            var CurrentCall = _CallConference.FirstOrDefault(r => r.CallId==guid || r.CallId == callid || r.Parties.Any(rr => rr.CallId == guid || rr.CallId == callid));
+            var CurrentCall = locked(() => _CallConference.FirstOrDefault(r => r.CallId==guid || r.CallId == callid || r.Parties.Any(rr => rr.CallId == guid || rr.CallId == callid)));
             if (CurrentCall == null)
             {
-                _CallConference.Add(new CallConference()
+                lock (obj) _CallConference.Add(new CallConference()
                 {
                     CallId = guid,
                     StartDate = DateTime.Now,
@@ -626,10 +640,10 @@ namespace Messenger.Hubs
             }
             else
             {
-                var data = _CallConference.Where(r => r.CallId == guid && r.Parties.Any(rr => !rr.IsEnd && rr.IsAnswer && ((rr.FirstUserId == targetUser.UserId && rr.SecondUserId == callingUser.UserId) || (rr.FirstUserId == callingUser.UserId && rr.SecondUserId == targetUser.UserId)))).OrderByDescending(r => r.Parties.Max(rr => rr.StartDate)).FirstOrDefault();
+                var data = locked(() => _CallConference.Where(r => r.CallId == guid && r.Parties.Any(rr => !rr.IsEnd && rr.IsAnswer && ((rr.FirstUserId == targetUser.UserId && rr.SecondUserId == callingUser.UserId) || (rr.FirstUserId == callingUser.UserId && rr.SecondUserId == targetUser.UserId)))).OrderByDescending(r => r.Parties.Max(rr => rr.StartDate)).FirstOrDefault());
                 if (data == null)
                 {
-                    CurrentCall.Parties.Add(new TwoParty
+                    lock (obj) CurrentCall.Parties.Add(new TwoParty
                     {
                         FirstConnectionId = callingUser.ConnectionId,
                         FirstUserId = callingUser.UserId,
@@ -639,7 +653,7 @@ namespace Messenger.Hubs
                         CallId = guid
                     });
                 }
-                _logger.LogInformation("OtherMemberSendRequirement parties:"+ JsonConvert.SerializeObject(CurrentCall.Parties));
+                _logger.LogInformation("OtherMemberSendRequirement parties:"+ locked(() => JsonConvert.SerializeObject(CurrentCall.Parties)));
             }
 
 
@@ -660,8 +674,8 @@ namespace Messenger.Hubs
                 await checkUserJoiner();
                 var targetConnectionId = JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
                 lastChangeUserAccess();
-                var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
-                var targetUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId);
+                var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
+                var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId));
 
                 if (callingUser == null)
                 {
@@ -671,7 +685,7 @@ namespace Messenger.Hubs
 
                 if (targetUser == null)
                 {
-                    var e = _CallConference.Count(c => c.Parties.Any(r => r.FirstConnectionId == callingUser.ConnectionId || r.SecondConnectionId == callingUser.ConnectionId));
+                    var e = locked(() => _CallConference.Count(c => c.Parties.Any(r => r.FirstConnectionId == callingUser.ConnectionId || r.SecondConnectionId == callingUser.ConnectionId)));
                     if (e == 0)
                     {
                         JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
@@ -685,7 +699,7 @@ namespace Messenger.Hubs
                 JToken parsedContent1 = JToken.Parse(JsonConvert.SerializeObject(callingUser));
                 var json1 = ToNormalJson(parsedContent1);
 
-                var data = _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && targetConnectionId.ConnectionId == r.SecondConnectionId) || r.SecondConnectionId == Context.ConnectionId && targetConnectionId.ConnectionId == r.FirstConnectionId);
+                var data = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && targetConnectionId.ConnectionId == r.SecondConnectionId) || r.SecondConnectionId == Context.ConnectionId && targetConnectionId.ConnectionId == r.FirstConnectionId));
                 if (data!=null)
                 {
                     if (data.StartDate.Year <= 1)
@@ -709,8 +723,8 @@ namespace Messenger.Hubs
                 await checkUserJoiner();
                 var targetConnectionId = JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
                 lastChangeUserAccess();
-                var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
-                var targetUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId);
+                var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
+                var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId));
 
                 if (callingUser == null)
                 {
@@ -742,7 +756,7 @@ namespace Messenger.Hubs
 
                 if (!isc)
                 {
-                    var ct = _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).Where(r => (r.FirstUserId == callingUser.UserId || r.SecondUserId == callingUser.UserId)).Count();
+                    var ct = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).Where(r => (r.FirstUserId == callingUser.UserId || r.SecondUserId == callingUser.UserId)).Count());
                     if (ct < 1)
                     {
                         JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
@@ -756,7 +770,7 @@ namespace Messenger.Hubs
 
                     if (currentUserInCall != null)
                     {
-                        var ct2 = _CallConference.Where(c => c.Parties.Any(r => r.FirstUserId.ToLower() == callingUser.UserId.ToLower() || r.SecondUserId.ToLower() == callingUser.UserId.ToLower())).Count();
+                        var ct2 = locked(() => _CallConference.Where(c => c.Parties.Any(r => r.FirstUserId.ToLower() == callingUser.UserId.ToLower() || r.SecondUserId.ToLower() == callingUser.UserId.ToLower())).Count());
                         if (ct2 == 0)
                         {
                             JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
@@ -773,7 +787,7 @@ namespace Messenger.Hubs
 
 
 
-                var data = _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && r.SecondConnectionId == targetConnectionId.ConnectionId) || (r.FirstConnectionId == targetConnectionId.ConnectionId && r.SecondConnectionId == Context.ConnectionId));
+                var data = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && r.SecondConnectionId == targetConnectionId.ConnectionId) || (r.FirstConnectionId == targetConnectionId.ConnectionId && r.SecondConnectionId == Context.ConnectionId)));
                 if (data != null)
                 {
                     if (data.StartDate.Year <= 1)
@@ -785,26 +799,29 @@ namespace Messenger.Hubs
         }
         private void removeThisContextIdFromCallOffer(string callid)
         {
-            var conferences = _CallConference.Where(r => r.Parties.Any(rr => rr.CallId==callid || rr.FirstConnectionId == Context.ConnectionId || rr.SecondConnectionId== Context.ConnectionId)).ToList();
-            for (int i = conferences.Count - 1; i >= 0; i--)
+            lock (obj)
             {
-                var device = conferences[i];
-
-                for (int j = device.Parties.Count - 1; j >= 0; j--)
+                var conferences = _CallConference.Where(r => r.Parties.Any(rr => rr.CallId==callid || rr.FirstConnectionId == Context.ConnectionId || rr.SecondConnectionId== Context.ConnectionId)).ToList();
+                for (int i = conferences.Count - 1; i >= 0; i--)
                 {
-                    var ccc = device.Parties[j];
-                    if (ccc.CallId == callid || ccc.FirstConnectionId == Context.ConnectionId || ccc.SecondConnectionId==Context.ConnectionId)
+                    var device = conferences[i];
+
+                    for (int j = device.Parties.Count - 1; j >= 0; j--)
                     {
-                        device.Parties.Remove(ccc);
+                        var ccc = device.Parties[j];
+                        if (ccc.CallId == callid || ccc.FirstConnectionId == Context.ConnectionId || ccc.SecondConnectionId==Context.ConnectionId)
+                        {
+                            device.Parties.Remove(ccc);
+                        }
                     }
-                }
                 
-            }
-            var voidConferences = _CallConference.Where(r => r.Parties.Count == 0).ToList();
-            for (int i = voidConferences.Count - 1; i >= 0; i--)
-            {
-                var device = voidConferences[i];
-                _CallConference.Remove(device);
+                }
+                var voidConferences = _CallConference.Where(r => r.Parties.Count == 0).ToList();
+                for (int i = voidConferences.Count - 1; i >= 0; i--)
+                {
+                    var device = voidConferences[i];
+                    _CallConference.Remove(device);
+                }
             }
         }
         private void removeAllCallOfferByConnectionId(string connectionId)
@@ -828,14 +845,14 @@ namespace Messenger.Hubs
             await checkUserJoiner();
             lastChangeUserAccess();
 
-            var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
+            var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
             var iscallingNull = false;
             if (callingUser == null)
             {
                  iscallingNull = true;
             }
             
-            var pp = _CallConference.SelectMany(e => e.Parties).Where(e => e.FirstUserId == callingUser.UserId || e.SecondUserId == callingUser.UserId).OrderByDescending(r => r.StartDate).ToList();
+            var pp = locked(() => _CallConference.SelectMany(e => e.Parties).Where(e => e.FirstUserId == callingUser.UserId || e.SecondUserId == callingUser.UserId).OrderByDescending(r => r.StartDate).ToList());
             foreach(var CurrentCall in pp)
             {
                 if (!string.IsNullOrEmpty(CurrentCall.FirstConnectionId) && !string.IsNullOrEmpty(CurrentCall.SecondConnectionId))
@@ -861,11 +878,11 @@ namespace Messenger.Hubs
             if (string.IsNullOrEmpty(callid))
                 return;
 
-            var callOfferChanges = _CallConference.SelectMany(r => r.Parties).Where(c => c.CallId == callid).ToList();
+            var callOfferChanges = locked(() => _CallConference.SelectMany(r => r.Parties).Where(c => c.CallId == callid).ToList());
             if (callOfferChanges != null && callOfferChanges.Count > 0)
                 callOfferChanges.RemoveRange(0, callOfferChanges.Count());
 
-            var data2 = _CallConference.Where(c => c.CallId == callid || c.Parties.Count == 0).ToList();
+            var data2 = locked(() => _CallConference.Where(c => c.CallId == callid || c.Parties.Count == 0).ToList());
             if (data2!=null && data2.Count > 0)
                 data2.RemoveRange(0, data2.Count());
         }
@@ -875,16 +892,16 @@ namespace Messenger.Hubs
             try
             {
                 JArray jArray = JArray.Parse(conferencejsonShare);
-                var currentConference=this._CallConference.FirstOrDefault(r => r.Parties.Any(rr => rr.FirstConnectionId == Context.ConnectionId || rr.SecondConnectionId == Context.ConnectionId));
+                var currentConference=locked(() => this._CallConference.FirstOrDefault(r => r.Parties.Any(rr => rr.FirstConnectionId == Context.ConnectionId || rr.SecondConnectionId == Context.ConnectionId)));
                 if (currentConference != null)
                 {
                     foreach (JObject item in jArray)
                     {
-                        var thisUserId = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
+                        var thisUserId = locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId));
 
                         if (item.ContainsKey("connectionId") && item.ContainsKey("userid") && item.ContainsKey("callid"))
                         {
-                            currentConference.Parties.Add(new TwoParty()
+                            lock (obj) currentConference.Parties.Add(new TwoParty()
                             {
                                 FirstConnectionId = thisUserId.ConnectionId,
                                 FirstUserId = thisUserId.UserId,
@@ -911,7 +928,7 @@ namespace Messenger.Hubs
         {
             _logger.LogInformation("SendSignal start");
             lastChangeUserAccess();
-            var callingUser = _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId);
+            var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
             var targetUserId = getTargetUserFromCallOffer(Context.ConnectionId, callid, iscaller,beforecallid);
             _logger.LogInformation("SendSignal UserId:" + callingUser?.UserId + ", username:" + callingUser?.Username + " ,targetConnectionId:" + targetUserId);
 
@@ -933,7 +950,7 @@ namespace Messenger.Hubs
             {
                 _logger.LogInformation("=================================================================== null target==============");
                 _logger.LogInformation("SendSignal userCall not found. ConnectionId:"+ callingUser.ConnectionId+", iscaller:"+ iscaller+", guid:"+guid+", callid:"+callid);
-                _logger.LogInformation("conference data:" + JsonConvert.SerializeObject(this._CallConference));
+                _logger.LogInformation("conference data:" + locked(() => JsonConvert.SerializeObject(this._CallConference)));
                 _logger.LogInformation("=================================================================== null target==============");
             }
         }
@@ -945,7 +962,7 @@ namespace Messenger.Hubs
             if (!string.IsNullOrEmpty(beforecallid))
             {
                 _logger.LogInformation("getTargetUserFromCallOffer beforecallid:"+beforecallid+", callid:"+ callid + " ,iscaller:" + iscaller+ " ,connectionId:" + connectionId);
-                callOffers = _CallConference.SelectMany(e => e.Parties).Where(e => e.CallId == beforecallid || e.CallId == callid).OrderByDescending(r => r.StartDate).ToList();
+                callOffers = locked(() => _CallConference.SelectMany(e => e.Parties).Where(e => e.CallId == beforecallid || e.CallId == callid).OrderByDescending(r => r.StartDate).ToList());
                 if (callOffers != null && callOffers.Count > 0)
                 {
                     callOffers.ForEach((callOffer) => { callOffer.CallId = callid; });
@@ -958,7 +975,7 @@ namespace Messenger.Hubs
             }
             else
             {
-                callOffers = _CallConference.SelectMany(e => e.Parties).Where(e => e.CallId == callid).OrderByDescending(r => r.StartDate).ToList();
+                callOffers = locked(() => _CallConference.SelectMany(e => e.Parties).Where(e => e.CallId == callid).OrderByDescending(r => r.StartDate).ToList());
                 _logger.LogInformation("getTargetUserFromCallOffer callid:" + callid + " ,iscaller:" + iscaller + " ,connectionId:" + connectionId + ", callOffers count:" + callOffers.Count);
             }
             
@@ -973,11 +990,11 @@ namespace Messenger.Hubs
 
         private async Task SendUserListUpdate()
         {
-            _Users.ForEach((u) => {
+            lock (obj) _Users.ForEach((u) => {
                 u.InCall = _CallConference.Exists(r => r.Parties.Any(b => b.SecondConnectionId == u.ConnectionId && b.IsAnswer && !b.IsEnd)) ||
                 _CallConference.Exists(r => r.Parties.Any(b => b.FirstConnectionId == u.ConnectionId && b.IsAnswer && !b.IsEnd));
             });
-            JToken parsedContent1 = JToken.Parse(JsonConvert.SerializeObject(this._Users));
+            JToken parsedContent1 = JToken.Parse(locked(() => JsonConvert.SerializeObject(this._Users)));
             var json = ToNormalJson(parsedContent1);
             await Clients.All.UpdateUserList(json);
         }
@@ -994,7 +1011,7 @@ namespace Messenger.Hubs
         {
             await checkUserJoiner();
             lastChangeUserAccess();
-            var callingUser = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
+            var callingUser = locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId));
             if (!await isGroupMember(callingUser, groupname)) return;
             var contactAndImage = await getContactName(callingUser);
             await Clients.Group(groupname.ToLower()).ReceiveMessageFromGroup(guid,groupname.ToLower(),HttpUtility.HtmlEncode(message), contactAndImage);
@@ -1016,7 +1033,7 @@ namespace Messenger.Hubs
                 lastChangeUserAccess();
             }
 
-                var toUsers = _Users.Where(r => r.UserId.ToLower() == toUserId.ToLower()).ToList();
+                var toUsers = locked(() => _Users.Where(r => r.UserId.ToLower() == toUserId.ToLower()).ToList());
 
                 foreach (var toUser in toUsers)
                 {
@@ -1033,7 +1050,7 @@ namespace Messenger.Hubs
         {
             await checkUserJoiner();
             lastChangeUserAccess();
-            var callingUser = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
+            var callingUser = locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId));
 
             string senderId = "";
             if (callingUser != null)
@@ -1045,7 +1062,7 @@ namespace Messenger.Hubs
 
             if (!isgroup)
             {
-                var toUsers = _Users.Where(r => r.UserId.ToLower() == contactId.ToLower()).ToList();
+                var toUsers = locked(() => _Users.Where(r => r.UserId.ToLower() == contactId.ToLower()).ToList());
 
                 foreach (var toUser in toUsers)
                 {
@@ -1064,14 +1081,14 @@ namespace Messenger.Hubs
         public async Task SeenMessege(string guid,string messId,string senderid)
         {
             await checkUserJoiner();
-            var callingUser = _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId);
+            var callingUser = locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId));
             if (callingUser != null)
             {
                 var pars = new { userId = callingUser.UserId, contactId = senderid };
                 var mr = await _messengerContext.Messeges.SelectQuery("sp_seen_mess", pars, CommandType.StoredProcedure);
             }
 
-            var toUsers = _Users.Where(r => r.UserId.ToLower() == senderid.ToLower()).ToList();
+            var toUsers = locked(() => _Users.Where(r => r.UserId.ToLower() == senderid.ToLower()).ToList());
 
             foreach (var toUser in toUsers)
             {
@@ -1085,7 +1102,7 @@ namespace Messenger.Hubs
         public async Task SeenMessegeForGroup(string guid, string messId,string senderid, string groupid)
         {
             await checkUserJoiner();
-            var callingUser = this._Users.Where(r => r.ConnectionId == Context.ConnectionId).FirstOrDefault();
+            var callingUser = locked(() => this._Users.Where(r => r.ConnectionId == Context.ConnectionId).FirstOrDefault());
             if (callingUser != null)
             {
                 dynamic pars = null;
@@ -1106,7 +1123,7 @@ namespace Messenger.Hubs
             }
             else
             {
-                var toUsers = this._Users.Where(r => r.UserId.ToLower() == senderid.ToLower()).ToList();
+                var toUsers = locked(() => this._Users.Where(r => r.UserId.ToLower() == senderid.ToLower()).ToList());
                 foreach (var toUser in toUsers)
                 {
                     if (toUser != null)
