@@ -18,7 +18,7 @@ namespace Messenger.Hubs
     {
         /// <summary>
         /// Opens a new hub connection on each call and sends one invocation per user id, in list
-        /// order. An empty list still starts the connection but sends nothing.
+        /// order, then closes it. An empty list still starts the connection but sends nothing.
         /// </summary>
         public static async Task SendMessage(string guid, List<string> UsersIds, string messBody, string currentUrl, ILogger<LogAddressesController> _logger)
         {
@@ -29,7 +29,7 @@ namespace Messenger.Hubs
                 currentUrl = "http://localhost:3000";
             }
             _logger.LogInformation("currentUrl:" + currentUrl);
-            var connection = new HubConnectionBuilder()
+            await using var connection = new HubConnectionBuilder()
                         .WithUrl(currentUrl + "/ConnectionHub").Build();
 
             await connection.StartAsync();
@@ -133,16 +133,23 @@ namespace Messenger.Hubs
                              await HubOnBackend.SendMessage(announcement.GuidKey.ToString().ToLower(), new List<string>() { announcement.ToUserId }, announcement.CreatedDate.ToString() + ";;;" + announcement.UserId + ";;;@@@announcementData:" + announcement.DurationInSecond.ToString() + ":" + announcement.MessegeBody + ";;;" + announcement.Id.ToString() + ";;;", _appurl, _logger);
                          }
                  }
-                 catch
+                 catch (Exception ex)
                  {
-
+                     _logger.LogError(ex, "The due announcements were not sent.");
                  }
 
                  // Blocks the timer thread for 10 seconds before looking for the next
-                 // announcement, and failures above are swallowed, so the chain keeps going after
+                 // announcement, and failures above are logged, so the chain keeps going after
                  // a send error.
                  Thread.Sleep(10000);
-                 await ScheduleNextJobAsync();
+                 try
+                 {
+                     await ScheduleNextJobAsync();
+                 }
+                 catch (Exception ex)
+                 {
+                     _logger.LogError(ex, "The next announcement was not scheduled.");
+                 }
                  timer?.Dispose();
              }, null, int_pos, TimeSpan.FromDays(1));
             }

@@ -110,6 +110,10 @@ public class ManagementCommsAndMonitorTests(AppFixture app)
         var recipient = await User("Nora", "Notified");
         var (hub, received) = await Listen(recipient.Email, recipient.Token);
         Assert.Contains("IndexPost", await admin.GetStringAsync("/Management/Notifications"));
+        // The push's own hub connection (listed with no user id) is closed once it has sent.
+        var guestSeen = false;
+        var guestGone = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.On<string>("UpdateUserList", users => { if (users.Contains("\"userId\": \"\"")) guestSeen = true; else if (guestSeen) guestGone.TrySetResult(); });
 
         // Pushed now, with a picture and a map point given as "longitude,latitude".
         var pushed = Unique("Gate closed");
@@ -126,6 +130,7 @@ public class ManagementCommsAndMonitorTests(AppFixture app)
         };
         Assert.Equal(HttpStatusCode.Redirect, (await admin.PostAsync("/Management/Notifications/IndexPost", send)).StatusCode);
         var (_, message, _) = await received;
+        await guestGone.Task.WaitAsync(TimeSpan.FromSeconds(20));
         await hub.DisposeAsync();
         var pushedId = (int)await app.Scalar("select Id from Notification where MessageBody like @body", new { body = "%" + pushed + "%" });
         var body = (string)await app.Scalar("select MessageBody from Notification where Id = @pushedId", new { pushedId });
