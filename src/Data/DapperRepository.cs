@@ -33,6 +33,13 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
     }
 
     /// <summary>
+    /// The properties Insert and Update write: those of System types, excluding NotMapped and
+    /// anything whose type name contains List.
+    /// </summary>
+    private static IEnumerable<PropertyInfo> ColumnProperties() =>
+        typeof(T).GetProperties().Where(prop => !Attribute.IsDefined(prop, typeof(NotMappedAttribute))).Where(prop => prop.PropertyType.FullName.StartsWith("System.") && !prop.PropertyType.FullName.Contains("List"));
+
+    /// <summary>
     /// Uses the signed-in user when authenticated; otherwise needs the Token and UserName headers
     /// and a cached login JSON for that token whose user name matches case-insensitively. Returns
     /// "" when nothing matches.
@@ -100,7 +107,7 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
         entity.CreatedDate = DateTime.Now;
         // Only properties of System types are used, excluding NotMapped and anything whose type
         // name contains List, e.g. "@Id,@CreatedDate,@IsDeleted,@UserId,@Body".
-        var allFieldsWithoutIdList = string.Join(",", typeof(T).GetProperties().Where(prop => !Attribute.IsDefined(prop, typeof(NotMappedAttribute))).Where(prop => prop.PropertyType.FullName.StartsWith("System.") && !prop.PropertyType.FullName.Contains("List")).Select(r => "@" + r.Name));
+        var allFieldsWithoutIdList = string.Join(",", ColumnProperties().Select(r => "@" + r.Name));
         var allFieldsWithoutId = allFieldsWithoutIdList;
         // Removing "@Id," relies on Id coming first in that list; the column list then has no "@"
         // prefixes.
@@ -175,9 +182,8 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
     public async Task<int> Update(T entity)
     {
         // Id, CreatedDate, UserId and IsDeleted are never overwritten, so ownership and deletion
-        // state stay as inserted; as in Insert, only properties of System types other than lists
-        // are set.
-        var allFieldsWithoutIdList = string.Join(",", typeof(T).GetProperties().Where(prop => !Attribute.IsDefined(prop, typeof(NotMappedAttribute))).Where(prop => prop.PropertyType.FullName.StartsWith("System.") && !prop.PropertyType.FullName.Contains("List")).Where(prop => prop.Name != "Id" && prop.Name != "CreatedDate" && prop.Name != "UserId" && prop.Name != "IsDeleted").Select(r => r.Name + "=@" + r.Name));
+        // state stay as inserted; only the columns Insert writes are set.
+        var allFieldsWithoutIdList = string.Join(",", ColumnProperties().Where(prop => prop.Name != "Id" && prop.Name != "CreatedDate" && prop.Name != "UserId" && prop.Name != "IsDeleted").Select(r => r.Name + "=@" + r.Name));
         var allFieldsWithoutId = allFieldsWithoutIdList;
         var query = "UPDATE [" + TableName + "] SET " + allFieldsWithoutId + "  WHERE Id = @Id and isdeleted=0";
         using var connection = new SqlConnection(_cs);

@@ -60,8 +60,7 @@ namespace Messenger.Hubs
             if (locked(() => _Users.Count <= 0 || !_Users.Any(r => r.UserId.ToLower() == userid.ToLower() && r.ConnectionId == Context.ConnectionId)))
             {
                 await JoinGuest(Guid.NewGuid().ToString(), username, userid);
-                var p = new { userId = userid };
-                var mygroups = await _messengerContext.Groups.GetQuery<string>("select distinct cast(GroupUniqueeId as varchar(36)) from [Group] g with(nolock) join GroupUser gu with(nolock) on  g.id=gu.GroupId and g.IsDeleted=0 and gu.IsDeleted=0 and gu.GroupUserId=@userId ", p, CommandType.Text);
+                var mygroups = await myGroupIds(userid);
                 foreach (var gr in mygroups)
                 {
                     await Groups.AddToGroupAsync(Context.ConnectionId, gr.ToLower());
@@ -237,8 +236,7 @@ namespace Messenger.Hubs
                     }
                 }
             }
-            var p = new { userId = userid };
-            var mygroups = await _messengerContext.Groups.GetQuery<string>("select distinct cast(GroupUniqueeId as varchar(36)) from [Group] g with(nolock) join GroupUser gu with(nolock) on  g.id=gu.GroupId and g.IsDeleted=0 and gu.IsDeleted=0 and gu.GroupUserId=@userId ", p, CommandType.Text);
+            var mygroups = await myGroupIds(userid);
             foreach(var gr in mygroups)
             {
                 await Groups.AddToGroupAsync(Context.ConnectionId, gr.ToLower());
@@ -248,13 +246,17 @@ namespace Messenger.Hubs
 
             await SendUserListUpdate();
         }
-        /// <summary>Whether the user is a member of the group, by the same query JoinUser joins the groups with.</summary>
+        /// <summary>The GroupUniqueeIds of the groups the user is a member of.</summary>
+        private async Task<List<string>> myGroupIds(string userId)
+        {
+            var p = new { userId };
+            return await _messengerContext.Groups.GetQuery<string>("select distinct cast(GroupUniqueeId as varchar(36)) from [Group] g with(nolock) join GroupUser gu with(nolock) on  g.id=gu.GroupId and g.IsDeleted=0 and gu.IsDeleted=0 and gu.GroupUserId=@userId ", p, CommandType.Text);
+        }
+        /// <summary>Whether the user is a member of the group, among the groups the hub joins it to.</summary>
         private async Task<bool> isGroupMember(UserDto user, string groupId)
         {
             if (user == null) return false;
-            var p = new { userId = user.UserId };
-            var mygroups = await _messengerContext.Groups.GetQuery<string>("select distinct cast(GroupUniqueeId as varchar(36)) from [Group] g with(nolock) join GroupUser gu with(nolock) on  g.id=gu.GroupId and g.IsDeleted=0 and gu.IsDeleted=0 and gu.GroupUserId=@userId ", p, CommandType.Text);
-            return mygroups != null && mygroups.Any(gr => gr.ToLower() == groupId.ToLower());
+            return (await myGroupIds(user.UserId)).Any(gr => gr.ToLower() == groupId.ToLower());
         }
         private void lastChangeUserAccess()
         {
