@@ -180,7 +180,7 @@ namespace Messenger.Controllers
             DataAccess dataAccess = new DataAccess(_cs);
             
             
-            DataTable datS= dataAccess.ProccessSqlValue("sp_getUserProfilePicNameAndFamily",
+            DataTable dt= dataAccess.ProccessSqlValue("sp_getUserProfilePicNameAndFamily",
                 new Microsoft.Data.SqlClient.SqlParameter[] {
                     new Microsoft.Data.SqlClient.SqlParameter("uid", uid)
                 }
@@ -191,19 +191,19 @@ namespace Messenger.Controllers
             string firstname = "";
             string lastname = "";
 
-            if(datS.Rows.Count > 0)
+            if(dt.Rows.Count > 0)
             {
-                if (!datS.Rows[0].IsNull("ProfilePic"))
+                if (!dt.Rows[0].IsNull("ProfilePic"))
                 {
-                    profilePic = "/ProfilePics/thumbnails/" + datS.Rows[0]["ProfilePic"].ToString();
+                    profilePic = "/ProfilePics/thumbnails/" + dt.Rows[0]["ProfilePic"].ToString();
                 }
-                if (!datS.Rows[0].IsNull("FirstName"))
+                if (!dt.Rows[0].IsNull("FirstName"))
                 {
-                    firstname = datS.Rows[0]["FirstName"].ToString();
+                    firstname = dt.Rows[0]["FirstName"].ToString();
                 }
-                if (!datS.Rows[0].IsNull("LastName"))
+                if (!dt.Rows[0].IsNull("LastName"))
                 {
-                    lastname = datS.Rows[0]["LastName"].ToString();
+                    lastname = dt.Rows[0]["LastName"].ToString();
                 }
             }
             else
