@@ -245,7 +245,7 @@ namespace Messenger.Controllers
 
                 var userToken = this.Request.Headers["Token"];
                 var userName = this.Request.Headers["UserName"];
-                string SessionVal = "";
+                string cachedLoginInput = "";
 
 
 
@@ -254,15 +254,15 @@ namespace Messenger.Controllers
 
                 if (!string.IsNullOrEmpty(userToken) && !string.IsNullOrEmpty(userName))
                 {
-                    MessLogginInput mess = null;
+                    MessLogginInput loginInput = null;
                     var cache = _serviceProvider.GetService<IMemoryCache>();
-                    if ((cache.TryGetValue(userToken.ToString(), out SessionVal) && !string.IsNullOrEmpty(SessionVal)
+                    if ((cache.TryGetValue(userToken.ToString(), out cachedLoginInput) && !string.IsNullOrEmpty(cachedLoginInput)
                         ))
                     {
-                        mess = JsonConvert.DeserializeObject<MessLogginInput>(SessionVal);
-                        if (mess != null && mess.UserName !=null && userName.ToString().ToLower() == mess.UserName.ToLower())
+                        loginInput = JsonConvert.DeserializeObject<MessLogginInput>(cachedLoginInput);
+                        if (loginInput != null && loginInput.UserName !=null && userName.ToString().ToLower() == loginInput.UserName.ToLower())
                         {
-                            return mess.UserId;
+                            return loginInput.UserId;
                         }
 
 
