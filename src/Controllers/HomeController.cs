@@ -397,14 +397,14 @@ namespace Messenger.Controllers
             }
 
 
-            var lastspend = await rep.UserLastSeen(contactId, userid);
+            var lastSeen = await rep.UserLastSeen(contactId, userid);
 
 
 
 
             return Json(new
             {
-                timestampLast = lastspend
+                timestampLast = lastSeen
             });
         }
 
@@ -954,13 +954,13 @@ namespace Messenger.Controllers
         {
             try
             {
-                MessengerRepository res = new MessengerRepository(_logger, _messengerContext, _cs,
+                MessengerRepository rep = new MessengerRepository(_logger, _messengerContext, _cs,
                      _hostingEnvironment, _serviceProvider);
 
                 string userid = GetUserId();
 
 
-                var stream = await res.GetFileAsync(userid, fileName, fileType, th);
+                var stream = await rep.GetFileAsync(userid, fileName, fileType, th);
 
                 if (stream != null)
                 {
