@@ -1118,7 +1118,6 @@ namespace Messenger.Controllers
                                 using (StreamReader tReader = new StreamReader(dataStreamResponse))
                                 {
                                     String sResponseFromServer = tReader.ReadToEnd();
-                                    string str = sResponseFromServer;
                                 }
                             }
                         }
