@@ -1123,9 +1123,9 @@ namespace Messenger.Controllers
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    string srp = ex2.Message;
+                    string message = ex.Message;
                 }
 
 
