@@ -590,12 +590,12 @@ namespace Messenger.Controllers
             }
 
 
-            var m1 = await rep.IndexShowInChat(showInChat, userid);
+            var showInChatModel = await rep.IndexShowInChat(showInChat, userid);
 
 
 
 
-            return View(m1);
+            return View(showInChatModel);
         }
 
 
