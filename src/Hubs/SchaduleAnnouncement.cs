@@ -91,40 +91,40 @@ namespace Messenger.Hubs
 
             // Runs the stored procedure once only to decide the delay. The timer callback runs it
             // again with Send, and sends the due rows that this second call returns and marks sent.
-            var qu = await _messengerContext.Announcements.GetQuery<AnnouncementDto>("sp_getNextAnnouncement"
+            var announcements = await _messengerContext.Announcements.GetQuery<AnnouncementDto>("sp_getNextAnnouncement"
             , null
             , System.Data.CommandType.StoredProcedure);
-            var item = qu.FirstOrDefault();
+            var item = announcements.FirstOrDefault();
 
             if (item != null)
             {
                 // مقداری صبر میکنیم
-                TimeSpan int_pos;
+                TimeSpan delay;
 
                 // A future ShowDate waits until that moment. A past or current one waits a random
                 // 1 to 5 seconds, since NextInt64(1, 6) excludes 6, giving 1000 to 5000 ms.
                 if (item.ShowDate > DateTime.Now)
                 {
-                    int_pos = item.ShowDate - DateTime.Now;
+                    delay = item.ShowDate - DateTime.Now;
                 }
                 else
                 {
-                    int_pos = TimeSpan.FromMilliseconds(Rnd.NextInt64(1, 6) * 1000);
+                    delay = TimeSpan.FromMilliseconds(Rnd.NextInt64(1, 6) * 1000);
                 }
 
 
                 // The period is one day, but the callback reschedules itself and then disposes
                 // this timer, so it normally fires only once.
                 timer = new Timer(
-             async (sss) =>
+             async (state) =>
              {
                  try
                  {
-                     var products = _messengerContext.Announcements.GetQuery<AnnouncementDto>("sp_getNextAnnouncement"
+                     var dueAnnouncements = _messengerContext.Announcements.GetQuery<AnnouncementDto>("sp_getNextAnnouncement"
                      , new { Send = true }
                      , System.Data.CommandType.StoredProcedure).Result;
 
-                     foreach (AnnouncementDto announcement in products) if (announcement != null && !string.IsNullOrEmpty(announcement.ToUserId))
+                     foreach (AnnouncementDto announcement in dueAnnouncements) if (announcement != null && !string.IsNullOrEmpty(announcement.ToUserId))
                          {
                              // Payload layout:
                              // CreatedDate;;;UserId;;;@@@announcementData:Duration:Body;;;Id;;;.
@@ -151,7 +151,7 @@ namespace Messenger.Hubs
                      _logger.LogError(ex, "The next announcement was not scheduled.");
                  }
                  timer?.Dispose();
-             }, null, int_pos, TimeSpan.FromDays(1));
+             }, null, delay, TimeSpan.FromDays(1));
             }
         }
     }
