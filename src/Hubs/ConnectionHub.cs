@@ -575,9 +575,9 @@ namespace Messenger.Hubs
 
         string ToCamelCase(string data)
         {
-            if (string.IsNullOrWhiteSpace(data) || char.IsLower(data[0] as char? ?? char.MinValue))
+            if (string.IsNullOrWhiteSpace(data) || char.IsLower(data[0]))
                 return data;
-            return char.ToLower(data[0] as char? ?? char.MinValue) + data.Substring(1);
+            return char.ToLower(data[0]) + data.Substring(1);
         }
 
 
