@@ -181,9 +181,9 @@ namespace Messenger.Hubs
             foreach (JObject item in jArray)
             {
                 var targettUsers = locked(() => _Users.Where(r=>r.UserId==item["userid"].ToString()).ToList());
-                foreach(var myUserId in targettUsers)
+                foreach(var targetUser in targettUsers)
                 {
-                    await Clients.Client(myUserId.ConnectionId).ShareScreenStoped(guid, item["callid"].ToString());
+                    await Clients.Client(targetUser.ConnectionId).ShareScreenStoped(guid, item["callid"].ToString());
                 }
 
                 lock (obj)
@@ -193,10 +193,10 @@ namespace Messenger.Hubs
                     {
                         for (int i = currentCall.Parties.Count - 1; i >= 0; i--)
                         {
-                            var device = currentCall.Parties[i];
-                            if (device.CallId == item["callid"].ToString())
+                            var party = currentCall.Parties[i];
+                            if (party.CallId == item["callid"].ToString())
                             {
-                                currentCall.Parties.Remove(device);
+                                currentCall.Parties.Remove(party);
                             }
                         }
                     }
@@ -584,21 +584,21 @@ namespace Messenger.Hubs
         public async Task NewMemberAndCaller(string guid,string targetConnectionIdStr,string callid)
         {
             await checkUserJoiner();
-            var targetConnectionId= JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
+            var targetConnection= JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
             lastChangeUserAccess();
             var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
-            var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId));
-            await AddMember(guid,callid,targetUser?.UserId ?? "",targetConnectionId.ConnectionId);
+            var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnection.ConnectionId));
+            await AddMember(guid,callid,targetUser?.UserId ?? "",targetConnection.ConnectionId);
         }
 
         public async Task OtherMemberSendRequirement(string guid, string targetConnectionIdStr,string callid)
         {
             _logger.LogInformation("=================================================================== OtherMemberSendRequirement ==============");
             await checkUserJoiner();
-            var targetConnectionId = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionIdStr));
+            var targetConnection = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionIdStr));
             lastChangeUserAccess();
             var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
-            var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId?.ConnectionId));
+            var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnection?.ConnectionId));
 
             if (callingUser == null)
             {
@@ -608,10 +608,10 @@ namespace Messenger.Hubs
 
             if (targetUser == null)
             {
-                var  e = locked(() => _CallConference.Count(c => c.Parties.Any(r => r.FirstConnectionId == callingUser.ConnectionId || r.SecondConnectionId == callingUser.ConnectionId)));
-                if (e == 0)
+                var  callerCallCount = locked(() => _CallConference.Count(c => c.Parties.Any(r => r.FirstConnectionId == callingUser.ConnectionId || r.SecondConnectionId == callingUser.ConnectionId)));
+                if (callerCallCount == 0)
                 {
-                    JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
+                    JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnection));
                     var json = ToNormalJson(parsedContent);
                     await Clients.Caller.CallEnded(guid, callid, json, $"The other user in your call has left.");
                     removeThisContextIdFromCallOffer(callid);
@@ -661,9 +661,9 @@ namespace Messenger.Hubs
 
             _logger.LogInformation("OtherMemberSendRequirement  before call OtherMemberAddCallId");
 
-            await Clients.Client(targetConnectionId.ConnectionId).OtherMemberAddCallId(guid, callingUser.ConnectionId, callingUser.UserId);
+            await Clients.Client(targetConnection.ConnectionId).OtherMemberAddCallId(guid, callingUser.ConnectionId, callingUser.UserId);
             _logger.LogInformation("OtherMemberSendRequirement  after call OtherMemberAddCallId targetConnectionId.UserId:"+
-                targetConnectionId.UserId+", targetConnectionId.ConnectionId:" + targetConnectionId.ConnectionId);
+                targetConnection.UserId+", targetConnectionId.ConnectionId:" + targetConnection.ConnectionId);
 
             await Clients.Client(callingUser.ConnectionId).OtherMemberCallIdAdded(guid, callid);
             _logger.LogInformation("OtherMemberSendRequirement  after call OtherMemberCallIdAdded callingUser.UserId:"+callingUser.UserId+ ", callingUser.ConnectionId:"+ callingUser.ConnectionId+", guid:"+guid+",callid:"+callid);
@@ -674,10 +674,10 @@ namespace Messenger.Hubs
         public async Task AnswerCallNewMember(string guid, bool acceptCall,string targetConnectionIdStr,string callid)
         {
                 await checkUserJoiner();
-                var targetConnectionId = JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
+                var targetConnection = JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
                 lastChangeUserAccess();
                 var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
-                var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId));
+                var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnection.ConnectionId));
 
                 if (callingUser == null)
                 {
@@ -687,10 +687,10 @@ namespace Messenger.Hubs
 
                 if (targetUser == null)
                 {
-                    var e = locked(() => _CallConference.Count(c => c.Parties.Any(r => r.FirstConnectionId == callingUser.ConnectionId || r.SecondConnectionId == callingUser.ConnectionId)));
-                    if (e == 0)
+                    var callerCallCount = locked(() => _CallConference.Count(c => c.Parties.Any(r => r.FirstConnectionId == callingUser.ConnectionId || r.SecondConnectionId == callingUser.ConnectionId)));
+                    if (callerCallCount == 0)
                     {
-                        JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
+                        JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnection));
                         var json = ToNormalJson(parsedContent);
                         await Clients.Caller.CallEnded(guid, callid, json, $"The other user in your call has left.");
                         removeThisContextIdFromCallOffer(callid);
@@ -701,7 +701,7 @@ namespace Messenger.Hubs
                 JToken parsedContent1 = JToken.Parse(JsonConvert.SerializeObject(callingUser));
                 var json1 = ToNormalJson(parsedContent1);
 
-                var data = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && targetConnectionId.ConnectionId == r.SecondConnectionId) || r.SecondConnectionId == Context.ConnectionId && targetConnectionId.ConnectionId == r.FirstConnectionId));
+                var data = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && targetConnection.ConnectionId == r.SecondConnectionId) || r.SecondConnectionId == Context.ConnectionId && targetConnection.ConnectionId == r.FirstConnectionId));
                 if (data!=null)
                 {
                     if (data.StartDate.Year <= 1)
@@ -711,22 +711,22 @@ namespace Messenger.Hubs
 
                 if (acceptCall)
                 {
-                    await Clients.Client(targetConnectionId.ConnectionId).CallAcceptedNewMember(guid,callid, json1);
+                    await Clients.Client(targetConnection.ConnectionId).CallAcceptedNewMember(guid,callid, json1);
                 }
                 else
                 {
                     JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(callingUser));
                     var json = ToNormalJson(parsedContent);
-                    await Clients.Client(targetConnectionId.ConnectionId).CallEnded(guid, callid, json, $"The user reject your call.");
+                    await Clients.Client(targetConnection.ConnectionId).CallEnded(guid, callid, json, $"The user reject your call.");
                 }
         }
         public async Task AnswerCall(string guid, bool acceptCall,string targetConnectionIdStr,string callid)
         {
                 await checkUserJoiner();
-                var targetConnectionId = JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
+                var targetConnection = JsonConvert.DeserializeObject<UserDto>(targetConnectionIdStr);
                 lastChangeUserAccess();
                 var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
-                var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnectionId.ConnectionId));
+                var targetUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == targetConnection.ConnectionId));
 
                 if (callingUser == null)
                 {
@@ -737,7 +737,7 @@ namespace Messenger.Hubs
                 if (targetUser == null)
                 {
                     
-                    JToken parsedContent2 = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
+                    JToken parsedContent2 = JToken.Parse(JsonConvert.SerializeObject(targetConnection));
                     var json2 = ToNormalJson(parsedContent2);
                     await Clients.Caller.CallEnded(guid, callid, json2, $"The other user in your call has left.");
                     removeThisContextIdFromCallOffer(callid);
@@ -749,19 +749,19 @@ namespace Messenger.Hubs
                 {
                     JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(callingUser));
                     var json = ToNormalJson(parsedContent);
-                    await Clients.Client(targetConnectionId.ConnectionId).CallDeclined(guid,callid, json, $"{callingUser.Username} did not accept your call.");
+                    await Clients.Client(targetConnection.ConnectionId).CallDeclined(guid,callid, json, $"{callingUser.Username} did not accept your call.");
                     removeThisContextIdFromCallOffer(callid);
                     return;
                 }
 
-                var isc = IsCurrentCall(callingUser, targetUser);
+                var isCurrentCall = IsCurrentCall(callingUser, targetUser);
 
-                if (!isc)
+                if (!isCurrentCall)
                 {
-                    var ct = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).Where(r => (r.FirstUserId == callingUser.UserId || r.SecondUserId == callingUser.UserId)).Count());
-                    if (ct < 1)
+                    var callerPartyCount = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).Where(r => (r.FirstUserId == callingUser.UserId || r.SecondUserId == callingUser.UserId)).Count());
+                    if (callerPartyCount < 1)
                     {
-                        JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
+                        JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnection));
                         var json = ToNormalJson(parsedContent);
                         removeThisContextIdFromCallOffer(callid);
                         await Clients.Caller.CallEnded(guid, callid, json, $"{targetUser.Username} has already hung up.");
@@ -772,10 +772,10 @@ namespace Messenger.Hubs
 
                     if (currentUserInCall != null)
                     {
-                        var ct2 = locked(() => _CallConference.Where(c => c.Parties.Any(r => r.FirstUserId.ToLower() == callingUser.UserId.ToLower() || r.SecondUserId.ToLower() == callingUser.UserId.ToLower())).Count());
-                        if (ct2 == 0)
+                        var callerCallCount = locked(() => _CallConference.Where(c => c.Parties.Any(r => r.FirstUserId.ToLower() == callingUser.UserId.ToLower() || r.SecondUserId.ToLower() == callingUser.UserId.ToLower())).Count());
+                        if (callerCallCount == 0)
                         {
-                            JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnectionId));
+                            JToken parsedContent = JToken.Parse(JsonConvert.SerializeObject(targetConnection));
                             var json = ToNormalJson(parsedContent);
                             await Clients.Caller.CallDeclined(guid,callid, json, $"{targetUser.Username} choose to accept someone elses call instead of yours :(");
                             return;
@@ -789,14 +789,14 @@ namespace Messenger.Hubs
 
 
 
-                var data = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && r.SecondConnectionId == targetConnectionId.ConnectionId) || (r.FirstConnectionId == targetConnectionId.ConnectionId && r.SecondConnectionId == Context.ConnectionId)));
+                var data = locked(() => _CallConference.Where(r => r.CallId == callid).SelectMany(r => r.Parties).FirstOrDefault(r => (r.FirstConnectionId == Context.ConnectionId && r.SecondConnectionId == targetConnection.ConnectionId) || (r.FirstConnectionId == targetConnection.ConnectionId && r.SecondConnectionId == Context.ConnectionId)));
                 if (data != null)
                 {
                     if (data.StartDate.Year <= 1)
                         data.StartDate = DateTime.Now;
                     data.IsAnswer = true;
                 }
-                await Clients.Client(targetConnectionId.ConnectionId).CallAccepted(guid, callid, json1);
+                await Clients.Client(targetConnection.ConnectionId).CallAccepted(guid, callid, json1);
                 await SendUserListUpdate();
         }
         private void removeThisContextIdFromCallOffer(string callid)
@@ -806,14 +806,14 @@ namespace Messenger.Hubs
                 var conferences = _CallConference.Where(r => r.Parties.Any(rr => rr.CallId==callid || rr.FirstConnectionId == Context.ConnectionId || rr.SecondConnectionId== Context.ConnectionId)).ToList();
                 for (int i = conferences.Count - 1; i >= 0; i--)
                 {
-                    var device = conferences[i];
+                    var conference = conferences[i];
 
-                    for (int j = device.Parties.Count - 1; j >= 0; j--)
+                    for (int j = conference.Parties.Count - 1; j >= 0; j--)
                     {
-                        var ccc = device.Parties[j];
-                        if (ccc.CallId == callid || ccc.FirstConnectionId == Context.ConnectionId || ccc.SecondConnectionId==Context.ConnectionId)
+                        var party = conference.Parties[j];
+                        if (party.CallId == callid || party.FirstConnectionId == Context.ConnectionId || party.SecondConnectionId==Context.ConnectionId)
                         {
-                            device.Parties.Remove(ccc);
+                            conference.Parties.Remove(party);
                         }
                     }
                 
@@ -821,8 +821,8 @@ namespace Messenger.Hubs
                 var voidConferences = _CallConference.Where(r => r.Parties.Count == 0).ToList();
                 for (int i = voidConferences.Count - 1; i >= 0; i--)
                 {
-                    var device = voidConferences[i];
-                    _CallConference.Remove(device);
+                    var conference = voidConferences[i];
+                    _CallConference.Remove(conference);
                 }
             }
         }
@@ -854,8 +854,8 @@ namespace Messenger.Hubs
                  iscallingNull = true;
             }
             
-            var pp = locked(() => _CallConference.SelectMany(e => e.Parties).Where(e => e.FirstUserId == callingUser.UserId || e.SecondUserId == callingUser.UserId).OrderByDescending(r => r.StartDate).ToList());
-            foreach(var CurrentCall in pp)
+            var callerParties = locked(() => _CallConference.SelectMany(e => e.Parties).Where(e => e.FirstUserId == callingUser.UserId || e.SecondUserId == callingUser.UserId).OrderByDescending(r => r.StartDate).ToList());
+            foreach(var CurrentCall in callerParties)
             {
                 if (!string.IsNullOrEmpty(CurrentCall.FirstConnectionId) && !string.IsNullOrEmpty(CurrentCall.SecondConnectionId))
                 {
@@ -899,14 +899,14 @@ namespace Messenger.Hubs
                 {
                     foreach (JObject item in jArray)
                     {
-                        var thisUserId = locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId));
+                        var thisUser = locked(() => _Users.FirstOrDefault(r => r.ConnectionId == Context.ConnectionId));
 
                         if (item.ContainsKey("connectionId") && item.ContainsKey("userid") && item.ContainsKey("callid"))
                         {
                             lock (obj) currentConference.Parties.Add(new TwoParty()
                             {
-                                FirstConnectionId = thisUserId.ConnectionId,
-                                FirstUserId = thisUserId.UserId,
+                                FirstConnectionId = thisUser.ConnectionId,
+                                FirstUserId = thisUser.UserId,
                                 SecondConnectionId = item["connectionId"].ToString(),
                                 SecondUserId = item["userid"].ToString(),
                                 StartDate = DateTime.Now,
@@ -931,11 +931,11 @@ namespace Messenger.Hubs
             _logger.LogInformation("SendSignal start");
             lastChangeUserAccess();
             var callingUser = locked(() => _Users.OrderByDescending(r => r.LastUsed).FirstOrDefault(u => u.ConnectionId == Context.ConnectionId));
-            var targetUserId = getTargetUserFromCallOffer(Context.ConnectionId, callid, iscaller,beforecallid);
-            _logger.LogInformation("SendSignal UserId:" + callingUser?.UserId + ", username:" + callingUser?.Username + " ,targetConnectionId:" + targetUserId);
+            var targetConnectionId = getTargetUserFromCallOffer(Context.ConnectionId, callid, iscaller,beforecallid);
+            _logger.LogInformation("SendSignal UserId:" + callingUser?.UserId + ", username:" + callingUser?.Username + " ,targetConnectionId:" + targetConnectionId);
 
 
-            if (callingUser == null || string.IsNullOrEmpty(targetUserId)) return;
+            if (callingUser == null || string.IsNullOrEmpty(targetConnectionId)) return;
 
             var currentUser = GetOtherUserInCall(callingUser.ConnectionId, iscaller, guid,callid);
 
@@ -946,7 +946,7 @@ namespace Messenger.Hubs
                 var json = ToNormalJson(parsedContent);
 
                 _logger.LogInformation("SendSignal userCall found:" + json);
-                await Clients.Client(targetUserId).ReceiveSignal(guid,callid, json, signal,beforecallid);
+                await Clients.Client(targetConnectionId).ReceiveSignal(guid,callid, json, signal,beforecallid);
             }
             else
             {
