@@ -111,7 +111,7 @@ namespace Messenger.Repositories
             myData.ShowInChatData = new ShowInChatDto();
 
 
-            var user = await ((MessengerContext)_messengerContext).Users
+            var user = await _messengerContext.Users
             .FirstOrDefaultAsync(r => r.Id == uid);
             if (user == null)
             {
@@ -272,7 +272,7 @@ namespace Messenger.Repositories
 
         public async Task SetStatus(string status, string uid)
         {
-            var user = await ((MessengerContext)_messengerContext).Users.FindAsync(uid);
+            var user = await _messengerContext.Users.FindAsync(uid);
             user.Status = status == "online" ? (byte)0 : status == "away" ? (byte)1 : status == "busy" ? (byte)2 : status == "offline" ? (byte)3 : 0;
 
             _messengerContext.Update<MessengerUser>(user);
@@ -293,7 +293,7 @@ namespace Messenger.Repositories
             var messAccess = await _messengerContext.Messeges.SelectQuery("sp_addMess", parpp, CommandType.StoredProcedure);
 
 
-            var userl = await ((MessengerContext)_messengerContext).Users.FindAsync(user);
+            var userl = await _messengerContext.Users.FindAsync(user);
             return messAccess;
 
         }
@@ -317,7 +317,7 @@ namespace Messenger.Repositories
         }
         public async Task< int?> GpsAndUserData(double latD, double longD, string gpsData, string userId, string wPass)
         {
-            if (wPass != null && wPass== "CHANGE_ME_MOBILE_PASSWORD" && await ((MessengerContext)_messengerContext).Users.FindAsync(userId) is MessengerUser user)
+            if (wPass != null && wPass== "CHANGE_ME_MOBILE_PASSWORD" && await _messengerContext.Users.FindAsync(userId) is MessengerUser user)
             {
                 await SaveAddressData(latD, longD, gpsData, userId);
                 var parpp = new
