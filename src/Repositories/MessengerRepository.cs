@@ -135,20 +135,20 @@ namespace Messenger.Repositories
         }
         public async Task<List<Message>> SetFCMToken(string token, string uid)
         {
-            var u = new { userId = uid, token };
-            var res = await _messengerContext.Messeges.SelectQuery("sp_setFCMToken", u, CommandType.StoredProcedure);
+            var par = new { userId = uid, token };
+            var res = await _messengerContext.Messeges.SelectQuery("sp_setFCMToken", par, CommandType.StoredProcedure);
             return res;
         }
         public async Task<List<Message>> SeenMessege(string contactId, string uid)
         {
-            var u = new { userId = uid, contactId };
-            var res = await _messengerContext.Messeges.SelectQuery("sp_seen_mess", u, CommandType.StoredProcedure);
+            var par = new { userId = uid, contactId };
+            var res = await _messengerContext.Messeges.SelectQuery("sp_seen_mess", par, CommandType.StoredProcedure);
             return res;
         }
         public async Task<List<Message>> GetSearchContent(string searchKey, string uid)
         {
-            var u = new { userId = uid, searchKey };
-            var res = await _messengerContext.Messeges.SelectQuery("sp_searchContent", u, CommandType.StoredProcedure);
+            var par = new { userId = uid, searchKey };
+            var res = await _messengerContext.Messeges.SelectQuery("sp_searchContent", par, CommandType.StoredProcedure);
             return res;
         }
         public async Task<object> CallLogUpdate(int Status, string ToUser, bool IsVideo, double? duration, string uid)
@@ -174,8 +174,8 @@ namespace Messenger.Repositories
         }
         public async Task<List<CallLogDto>> GetCall(string uid)
         {
-            var u = new { uid };
-            var res = await _messengerContext.CallLogs.GetQuery<CallLogDto>("sp_getCall", u, CommandType.StoredProcedure);
+            var par = new { uid };
+            var res = await _messengerContext.CallLogs.GetQuery<CallLogDto>("sp_getCall", par, CommandType.StoredProcedure);
             res.ForEach(item =>
             {
                 if (item.UserId.ToLower() == uid.ToLower())
@@ -201,8 +201,8 @@ namespace Messenger.Repositories
             {
                 mess = mess + "||" + caption;
             }
-            var u = new { userId = uid, toUserId = contactId, mess, isfile, replyId, forwardId, editId };
-            var res = await _messengerContext.Messeges.SelectQuery("sp_addMess", u, CommandType.StoredProcedure);
+            var par = new { userId = uid, toUserId = contactId, mess, isfile, replyId, forwardId, editId };
+            var res = await _messengerContext.Messeges.SelectQuery("sp_addMess", par, CommandType.StoredProcedure);
             return res;
         }
         public async Task<string> SeenNotif(string uid, int notifId, string wPass)
@@ -212,8 +212,8 @@ namespace Messenger.Repositories
             {
                 try
                 {
-                    var u = new { userId = uid, notifId };
-                    var res = await _messengerContext.Messeges.SelectQuery("sp_seen_notif", u, CommandType.StoredProcedure);
+                    var par = new { userId = uid, notifId };
+                    var res = await _messengerContext.Messeges.SelectQuery("sp_seen_notif", par, CommandType.StoredProcedure);
                     return "";
                 }
                 catch (Exception ex)
@@ -282,7 +282,7 @@ namespace Messenger.Repositories
         {
             string folderName = Path.Combine(_hostingEnvironment.ContentRootPath, "uploadData");
             var possibleFileName = FileService.GetFiles(audio_data.ToList(), folderName);
-            var parpp = new
+            var par = new
             {
                 userId = uid,
                 toUserId = user,
@@ -290,7 +290,7 @@ namespace Messenger.Repositories
                 isfile = true
             };
 
-            var messAccess = await _messengerContext.Messeges.SelectQuery("sp_addMess", parpp, CommandType.StoredProcedure);
+            var messAccess = await _messengerContext.Messeges.SelectQuery("sp_addMess", par, CommandType.StoredProcedure);
 
 
             var userl = await _messengerContext.Users.FindAsync(user);
@@ -320,12 +320,12 @@ namespace Messenger.Repositories
             if (wPass != null && wPass== "CHANGE_ME_MOBILE_PASSWORD" && await _messengerContext.Users.FindAsync(userId) is MessengerUser user)
             {
                 await SaveAddressData(latD, longD, gpsData, userId);
-                var parpp = new
+                var par = new
                 {
                     userId
                 };
 
-                var messAccess = await _messengerContext.Messeges.SelectQuery("sp_getMaxNotifId", parpp, CommandType.StoredProcedure);
+                var messAccess = await _messengerContext.Messeges.SelectQuery("sp_getMaxNotifId", par, CommandType.StoredProcedure);
                 if (messAccess.Count > 0)
                 {
                     return messAccess[0].Id;
@@ -765,7 +765,7 @@ namespace Messenger.Repositories
 
         public async Task<Models.OfflineDto> GetDataForOffline(string uid, int? minId, DateTime lastChangeOfUser, int minIdOfBody, string? editId = null, bool calllogupdate = false)
         {
-            var parpp = new
+            var bodyPar = new
             {
                 uid,
                 minId = minIdOfBody,
@@ -780,7 +780,7 @@ namespace Messenger.Repositories
                 lastChangeOfUser
 
             };
-            var d1 = await _messengerContext.Messeges.GetQuery<OfflineMessegeDto>("[sp_getOfflineMessege]", parpp, CommandType.StoredProcedure);
+            var d1 = await _messengerContext.Messeges.GetQuery<OfflineMessegeDto>("[sp_getOfflineMessege]", bodyPar, CommandType.StoredProcedure);
             var d2 = await _messengerContext.MessageAccesses.SelectQuery("[sp_getOfflineMessegeAccess]", par, CommandType.StoredProcedure);
             var d3 = await _messengerContext.MessageAccesses.GetQuery<ContactAndGroupDto>("[sp_getOfflineContactAndGroups]", new { uid, lastChangeOfUser }, CommandType.StoredProcedure);
             var d4 = await _messengerContext.MessageAccesses.GetQuery<OfflineCallLogDto>("[sp_getOfflineCallLog]", new { uid, lastChangeOfUser, lastcalllogUpdate = true }, CommandType.StoredProcedure);
