@@ -236,21 +236,21 @@ namespace Messenger.Repositories
                 if (notification.Count>0)
                 {
                     string links = "";
-                    string GroupIcons = "";
-                    string GroupBio = "";
+                    string messageBodies = "";
+                    string notificationIds = "";
                     links = string.Join(";;;", notification.Select(r => r.LinkUrl??""));
                     if (links.Replace(";;;", "").Length == 0)
                         links = "";
 
-                    GroupIcons  = string.Join(";;;", notification.Select(r => r.MessageBody??""));
-                    if (GroupIcons.Replace(";;;", "").Length == 0)
-                        GroupIcons = "";
+                    messageBodies  = string.Join(";;;", notification.Select(r => r.MessageBody??""));
+                    if (messageBodies.Replace(";;;", "").Length == 0)
+                        messageBodies = "";
 
-                    GroupBio = string.Join(";;;", notification.Select(r => r.NotificationId.ToString()));
-                    if (GroupBio.Replace(";;;", "").Length == 0)
-                        GroupBio = "";
+                    notificationIds = string.Join(";;;", notification.Select(r => r.NotificationId.ToString()));
+                    if (notificationIds.Replace(";;;", "").Length == 0)
+                        notificationIds = "";
 
-                    return (notification[0].Id,GroupIcons,links,GroupBio);
+                    return (notification[0].Id,messageBodies,links,notificationIds);
                 }
 
             }
@@ -263,8 +263,8 @@ namespace Messenger.Repositories
         public async Task<List<Message>> GetAccounts(string searchKey, string userid)
         {
             var par = new { userid, searchKey };
-            var messAccess = await _messengerContext.Messeges.SelectQuery("sp_getAccounts", par, CommandType.StoredProcedure);
-            return messAccess;
+            var accounts = await _messengerContext.Messeges.SelectQuery("sp_getAccounts", par, CommandType.StoredProcedure);
+            return accounts;
 
         }
 
@@ -290,11 +290,11 @@ namespace Messenger.Repositories
                 isfile = true
             };
 
-            var messAccess = await _messengerContext.Messeges.SelectQuery("sp_addMess", par, CommandType.StoredProcedure);
+            var messages = await _messengerContext.Messeges.SelectQuery("sp_addMess", par, CommandType.StoredProcedure);
 
 
             var userl = await _messengerContext.Users.FindAsync(user);
-            return messAccess;
+            return messages;
 
         }
         public string UploadFiles(IFormFileCollection files)
@@ -481,7 +481,7 @@ namespace Messenger.Repositories
                             GroupBIO = DataInput.GroupBIO,
                             GroupUniqueeId = Guid.NewGuid()
                         };
-                        int res = await _messengerContext.Groups.Insert(group);
+                        int groupId = await _messengerContext.Groups.Insert(group);
                         DataInput.GroupUserIds = DataInput.GroupUserIds ?? new List<string>();
                         if (!DataInput.GroupUserIds.Select(r => r.ToLower()).Contains(userid.ToLower()))
                         {
@@ -492,7 +492,7 @@ namespace Messenger.Repositories
                         {
                             var res2 = await _messengerContext.GroupUsers.Insert(new GroupUser
                             {
-                                GroupId = res,
+                                GroupId = groupId,
                                 GroupUserId = item,
 
                             });
@@ -522,12 +522,12 @@ namespace Messenger.Repositories
             var par = new { userid };
             var response = "sp_getAllValidUsers";
 
-            var messages = await _messengerContext.Messeges.GetQuery<MessengerUserDto>(response, par, CommandType.StoredProcedure);
-            messages.ForEach(r =>
+            var contacts = await _messengerContext.Messeges.GetQuery<MessengerUserDto>(response, par, CommandType.StoredProcedure);
+            contacts.ForEach(r =>
             {
                 r.ProfilePic = "/ProfilePics/thumbnails/" + (string.IsNullOrEmpty(r.ProfilePic) ? "user-profile.png" : r.ProfilePic);
             });
-            return messages;
+            return contacts;
 
         }
         public async Task<bool> CheckUserIsInvalid(string userid)
@@ -780,11 +780,11 @@ namespace Messenger.Repositories
                 lastChangeOfUser
 
             };
-            var d1 = await _messengerContext.Messeges.GetQuery<OfflineMessegeDto>("[sp_getOfflineMessege]", bodyPar, CommandType.StoredProcedure);
-            var d2 = await _messengerContext.MessageAccesses.SelectQuery("[sp_getOfflineMessegeAccess]", par, CommandType.StoredProcedure);
-            var d3 = await _messengerContext.MessageAccesses.GetQuery<ContactAndGroupDto>("[sp_getOfflineContactAndGroups]", new { uid, lastChangeOfUser }, CommandType.StoredProcedure);
-            var d4 = await _messengerContext.MessageAccesses.GetQuery<OfflineCallLogDto>("[sp_getOfflineCallLog]", new { uid, lastChangeOfUser, lastcalllogUpdate = true }, CommandType.StoredProcedure);
-            var contact = d3.SingleOrDefault(r => r.Id == uid);
+            var messages = await _messengerContext.Messeges.GetQuery<OfflineMessegeDto>("[sp_getOfflineMessege]", bodyPar, CommandType.StoredProcedure);
+            var messageAccesses = await _messengerContext.MessageAccesses.SelectQuery("[sp_getOfflineMessegeAccess]", par, CommandType.StoredProcedure);
+            var contactAndGroups = await _messengerContext.MessageAccesses.GetQuery<ContactAndGroupDto>("[sp_getOfflineContactAndGroups]", new { uid, lastChangeOfUser }, CommandType.StoredProcedure);
+            var callLogs = await _messengerContext.MessageAccesses.GetQuery<OfflineCallLogDto>("[sp_getOfflineCallLog]", new { uid, lastChangeOfUser, lastcalllogUpdate = true }, CommandType.StoredProcedure);
+            var contact = contactAndGroups.SingleOrDefault(r => r.Id == uid);
             if (contact != null)
             {
                 var me = await _messengerContext.Users.SingleAsync(r => r.Id == uid);
@@ -801,10 +801,10 @@ namespace Messenger.Repositories
            
             var offlineDto = new Models.OfflineDto()
             {
-                Messeges = d1,
-                MessegeAccesses = d2,
-                ContactAndGroups = d3,
-                CallLogs = d4,
+                Messeges = messages,
+                MessegeAccesses = messageAccesses,
+                ContactAndGroups = contactAndGroups,
+                CallLogs = callLogs,
                 Notifications = notif,
                 MessageReactions = messReact,
                 Surveys = surv,
