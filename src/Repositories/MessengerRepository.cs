@@ -343,9 +343,8 @@ namespace Messenger.Repositories
                 uid,
                 messid
             };
-            var response = "[sp_getReactionReport]";
 
-            var list = await _messengerContext.Messeges.GetQuery<ReactionReportDto>(response, par, System.Data.CommandType.StoredProcedure);
+            var list = await _messengerContext.Messeges.GetQuery<ReactionReportDto>("[sp_getReactionReport]", par, System.Data.CommandType.StoredProcedure);
             return list;
         }
         public async Task <string>SendEmoji(string messid, string emj, string uid)
@@ -356,9 +355,8 @@ namespace Messenger.Repositories
                 messid,
                 emj,
             };
-            var response = "[sp_sendEmoji]";
 
-            var list = await _messengerContext.Messeges.GetQuery<string>(response,par, System.Data.CommandType.StoredProcedure);
+            var list = await _messengerContext.Messeges.GetQuery<string>("[sp_sendEmoji]",par, System.Data.CommandType.StoredProcedure);
             return list.FirstOrDefault();
         }
         public async Task <List<EmojiDto>>GetEmoji(string originaluserId, string selecteduserid)
@@ -368,9 +366,8 @@ namespace Messenger.Repositories
                 uid = originaluserId,
                 selecteduserid
             };
-            var response = "[dbo].[sp_getContactEmoji]";
 
-            var emoj = await _messengerContext.Messeges.GetQuery<EmojiDto>(response, par, System.Data.CommandType.StoredProcedure);
+            var emoj = await _messengerContext.Messeges.GetQuery<EmojiDto>("[dbo].[sp_getContactEmoji]", par, System.Data.CommandType.StoredProcedure);
             return emoj;
         }
 
@@ -381,9 +378,8 @@ namespace Messenger.Repositories
                 userId = uid,
                 messid
             };
-            var response = "[sp_delMessage]";
 
-            var messages = await _messengerContext.Messeges.SelectQuery(response, par, System.Data.CommandType.StoredProcedure);
+            var messages = await _messengerContext.Messeges.SelectQuery("[sp_delMessage]", par, System.Data.CommandType.StoredProcedure);
             return messages;
         }
         public async Task<FileStream> GetFileAsync(string userId, string fileName, string fileType,bool th)
@@ -456,9 +452,8 @@ namespace Messenger.Repositories
                 IsGroup
 
             };
-            var response = "[sp_getContactMessage]";
 
-            var messages = await _messengerContext.Messeges.SelectQuery(response,par ,System.Data.CommandType.StoredProcedure);
+            var messages = await _messengerContext.Messeges.SelectQuery("[sp_getContactMessage]",par ,System.Data.CommandType.StoredProcedure);
             return messages;
 
 
@@ -512,17 +507,15 @@ namespace Messenger.Repositories
         {
             var par = new { userid, messId };
             
-            var response = "sp_getSeenListMess";
 
-            var messages = await _messengerContext.Messeges.GetQuery<SeenMessDto>(response, par, System.Data.CommandType.StoredProcedure);
-            return messages;
+            var seenList = await _messengerContext.Messeges.GetQuery<SeenMessDto>("sp_getSeenListMess", par, System.Data.CommandType.StoredProcedure);
+            return seenList;
         }
         public async Task<List<MessengerUserDto>> AllContact(string userid)
         {
             var par = new { userid };
-            var response = "sp_getAllValidUsers";
 
-            var contacts = await _messengerContext.Messeges.GetQuery<MessengerUserDto>(response, par, CommandType.StoredProcedure);
+            var contacts = await _messengerContext.Messeges.GetQuery<MessengerUserDto>("sp_getAllValidUsers", par, CommandType.StoredProcedure);
             contacts.ForEach(r =>
             {
                 r.ProfilePic = "/ProfilePics/thumbnails/" + (string.IsNullOrEmpty(r.ProfilePic) ? "user-profile.png" : r.ProfilePic);
@@ -543,9 +536,8 @@ namespace Messenger.Repositories
         }
         public async Task DeleteChat(string contactId, string userId)
         {
-            var response = "sp_deleteChat";
             var par = new { userId, contactId };
-            var messages = await _messengerContext.Messeges.SelectQuery(response, par, CommandType.StoredProcedure);
+            await _messengerContext.Messeges.SelectQuery("sp_deleteChat", par, CommandType.StoredProcedure);
         }
         public async Task<DateTime?> UserLastSeen(string contactId, string userid)
         {
@@ -560,9 +552,8 @@ namespace Messenger.Repositories
         }
         public async Task<ProfileDTO> Profile(string uid, int? minimumId, bool IsGroup, string userid)
         {
-            var response = "[sp_getProfileData]";
             var values = new { userId = userid, contactId = uid, minimumId, IsGroup };
-            var res = await _messengerContext.Messeges.SelectQuery(response, values, CommandType.StoredProcedure);
+            var res = await _messengerContext.Messeges.SelectQuery("[sp_getProfileData]", values, CommandType.StoredProcedure);
             List<DateTime> lastSeen = null;
             if (!IsGroup)
             {
