@@ -382,33 +382,33 @@ namespace Messenger.Hubs
 
                 var otherCallIds = locked(() => _CallConference.Where(r => r.CallId == CurrentCall.CallId).SelectMany(r => r.Parties).Select(r => r.FirstUserId).Union(_CallConference.Where(r => r.CallId == CurrentCall.CallId).SelectMany(r => r.Parties).Select(r => r.SecondUserId)).Select(r => r).GroupBy(r => r).Select(r => r.Key).ToList());
 
-                List<userForJavascript> listufj = new List<userForJavascript>();
+                List<userForJavascript> otherMembers = new List<userForJavascript>();
                 otherCallIds.ForEach((r) =>
                 {
                     if (r != callingUser.UserId && r != targetUser.UserId && r!= callingUser.UserId && r != targetUser.UserId)
                     {
-                        if (!listufj.Select(b => b.userid).Contains(r))
+                        if (!otherMembers.Select(b => b.userid).Contains(r))
                         {
-                            var userUfj = new userForJavascript();
-                            userUfj.userid = r;
+                            var otherMember = new userForJavascript();
+                            otherMember.userid = r;
                             var currentConn=locked(() => _CallConference.Where(s => s.CallId == CurrentCall.CallId).SelectMany(x => x.Parties).OrderByDescending(t=>t.StartDate).FirstOrDefault(t => t.FirstUserId == r));
                             var secondConn = locked(() => _CallConference.Where(y => y.CallId == CurrentCall.CallId).SelectMany(x => x.Parties).OrderByDescending(t => t.StartDate).FirstOrDefault(t => t.SecondUserId == r));
                             if (currentConn != null)
                             {
-                                userUfj.connectionid = currentConn.FirstConnectionId;
-                                userUfj.st = currentConn.StartDate;
+                                otherMember.connectionid = currentConn.FirstConnectionId;
+                                otherMember.st = currentConn.StartDate;
                             }
                             else if (secondConn != null)
                             {
-                                userUfj.connectionid = secondConn.SecondConnectionId;
-                                userUfj.st = secondConn.StartDate;
+                                otherMember.connectionid = secondConn.SecondConnectionId;
+                                otherMember.st = secondConn.StartDate;
                             }
-                            listufj.Add(userUfj);
+                            otherMembers.Add(otherMember);
                         }
                     }
                 });
 
-                JToken parsedContent2 = JToken.Parse(JsonConvert.SerializeObject(listufj));
+                JToken parsedContent2 = JToken.Parse(JsonConvert.SerializeObject(otherMembers));
                 userlist = ToNormalJson(parsedContent2);
 
             }
