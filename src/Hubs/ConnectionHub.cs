@@ -1087,7 +1087,7 @@ namespace Messenger.Hubs
             if (callingUser != null)
             {
                 var pars = new { userId = callingUser.UserId, contactId = senderid };
-                var mr = await _messengerContext.Messeges.SelectQuery("sp_seen_mess", pars, CommandType.StoredProcedure);
+                await _messengerContext.Messeges.SelectQuery("sp_seen_mess", pars, CommandType.StoredProcedure);
             }
 
             var toUsers = locked(() => _Users.Where(r => r.UserId.ToLower() == senderid.ToLower()).ToList());
@@ -1115,7 +1115,7 @@ namespace Messenger.Hubs
                 {
                     pars = new { GroupUserId = callingUser.UserId, groupuid = groupid };
                 }
-                var groupusers = await _messengerContext.GroupUserSeens.SelectQuery("sp_seenInGroup", pars, CommandType.StoredProcedure);
+                await _messengerContext.GroupUserSeens.SelectQuery("sp_seenInGroup", pars, CommandType.StoredProcedure);
                 
             }
             if (senderid == "all")

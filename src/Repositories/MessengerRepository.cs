@@ -293,7 +293,7 @@ namespace Messenger.Repositories
             var messages = await _messengerContext.Messeges.SelectQuery("sp_addMess", par, CommandType.StoredProcedure);
 
 
-            var userl = await _messengerContext.Users.FindAsync(user);
+            await _messengerContext.Users.FindAsync(user);
             return messages;
 
         }
@@ -485,7 +485,7 @@ namespace Messenger.Repositories
 
                         foreach (var item in DataInput.GroupUserIds)
                         {
-                            var res2 = await _messengerContext.GroupUsers.Insert(new GroupUser
+                            await _messengerContext.GroupUsers.Insert(new GroupUser
                             {
                                 GroupId = groupId,
                                 GroupUserId = item,
