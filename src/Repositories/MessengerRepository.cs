@@ -111,7 +111,7 @@ namespace Messenger.Repositories
             myData.ShowInChatData = new ShowInChatDto();
 
 
-            var user = await ((MessengerContext)_messengerContext).Users
+            var user = await _messengerContext.Users
             .FirstOrDefaultAsync(r => r.Id == uid);
             if (user == null)
             {
@@ -135,20 +135,20 @@ namespace Messenger.Repositories
         }
         public async Task<List<Message>> SetFCMToken(string token, string uid)
         {
-            var u = new { userId = uid, token };
-            var res = await _messengerContext.Messeges.SelectQuery("sp_setFCMToken", u, CommandType.StoredProcedure);
+            var par = new { userId = uid, token };
+            var res = await _messengerContext.Messeges.SelectQuery("sp_setFCMToken", par, CommandType.StoredProcedure);
             return res;
         }
         public async Task<List<Message>> SeenMessege(string contactId, string uid)
         {
-            var u = new { userId = uid, contactId };
-            var res = await _messengerContext.Messeges.SelectQuery("sp_seen_mess", u, CommandType.StoredProcedure);
+            var par = new { userId = uid, contactId };
+            var res = await _messengerContext.Messeges.SelectQuery("sp_seen_mess", par, CommandType.StoredProcedure);
             return res;
         }
         public async Task<List<Message>> GetSearchContent(string searchKey, string uid)
         {
-            var u = new { userId = uid, searchKey };
-            var res = await _messengerContext.Messeges.SelectQuery("sp_searchContent", u, CommandType.StoredProcedure);
+            var par = new { userId = uid, searchKey };
+            var res = await _messengerContext.Messeges.SelectQuery("sp_searchContent", par, CommandType.StoredProcedure);
             return res;
         }
         public async Task<object> CallLogUpdate(int Status, string ToUser, bool IsVideo, double? duration, string uid)
@@ -174,8 +174,8 @@ namespace Messenger.Repositories
         }
         public async Task<List<CallLogDto>> GetCall(string uid)
         {
-            var u = new { uid };
-            var res = await _messengerContext.CallLogs.GetQuery<CallLogDto>("sp_getCall", u, CommandType.StoredProcedure);
+            var par = new { uid };
+            var res = await _messengerContext.CallLogs.GetQuery<CallLogDto>("sp_getCall", par, CommandType.StoredProcedure);
             res.ForEach(item =>
             {
                 if (item.UserId.ToLower() == uid.ToLower())
@@ -201,8 +201,8 @@ namespace Messenger.Repositories
             {
                 mess = mess + "||" + caption;
             }
-            var u = new { userId = uid, toUserId = contactId, mess, isfile, replyId, forwardId, editId };
-            var res = await _messengerContext.Messeges.SelectQuery("sp_addMess", u, CommandType.StoredProcedure);
+            var par = new { userId = uid, toUserId = contactId, mess, isfile, replyId, forwardId, editId };
+            var res = await _messengerContext.Messeges.SelectQuery("sp_addMess", par, CommandType.StoredProcedure);
             return res;
         }
         public async Task<string> SeenNotif(string uid, int notifId, string wPass)
@@ -212,8 +212,8 @@ namespace Messenger.Repositories
             {
                 try
                 {
-                    var u = new { userId = uid, notifId };
-                    var res = await _messengerContext.Messeges.SelectQuery("sp_seen_notif", u, CommandType.StoredProcedure);
+                    var par = new { userId = uid, notifId };
+                    var res = await _messengerContext.Messeges.SelectQuery("sp_seen_notif", par, CommandType.StoredProcedure);
                     return "";
                 }
                 catch (Exception ex)
@@ -236,21 +236,21 @@ namespace Messenger.Repositories
                 if (notification.Count>0)
                 {
                     string links = "";
-                    string GroupIcons = "";
-                    string GroupBio = "";
+                    string messageBodies = "";
+                    string notificationIds = "";
                     links = string.Join(";;;", notification.Select(r => r.LinkUrl??""));
                     if (links.Replace(";;;", "").Length == 0)
                         links = "";
 
-                    GroupIcons  = string.Join(";;;", notification.Select(r => r.MessageBody??""));
-                    if (GroupIcons.Replace(";;;", "").Length == 0)
-                        GroupIcons = "";
+                    messageBodies  = string.Join(";;;", notification.Select(r => r.MessageBody??""));
+                    if (messageBodies.Replace(";;;", "").Length == 0)
+                        messageBodies = "";
 
-                    GroupBio = string.Join(";;;", notification.Select(r => r.NotificationId.ToString()));
-                    if (GroupBio.Replace(";;;", "").Length == 0)
-                        GroupBio = "";
+                    notificationIds = string.Join(";;;", notification.Select(r => r.NotificationId.ToString()));
+                    if (notificationIds.Replace(";;;", "").Length == 0)
+                        notificationIds = "";
 
-                    return (notification[0].Id,GroupIcons,links,GroupBio);
+                    return (notification[0].Id,messageBodies,links,notificationIds);
                 }
 
             }
@@ -263,8 +263,8 @@ namespace Messenger.Repositories
         public async Task<List<Message>> GetAccounts(string searchKey, string userid)
         {
             var par = new { userid, searchKey };
-            var messAccess = await _messengerContext.Messeges.SelectQuery("sp_getAccounts", par, CommandType.StoredProcedure);
-            return messAccess;
+            var accounts = await _messengerContext.Messeges.SelectQuery("sp_getAccounts", par, CommandType.StoredProcedure);
+            return accounts;
 
         }
 
@@ -272,7 +272,7 @@ namespace Messenger.Repositories
 
         public async Task SetStatus(string status, string uid)
         {
-            var user = await ((MessengerContext)_messengerContext).Users.FindAsync(uid);
+            var user = await _messengerContext.Users.FindAsync(uid);
             user.Status = status == "online" ? (byte)0 : status == "away" ? (byte)1 : status == "busy" ? (byte)2 : status == "offline" ? (byte)3 : 0;
 
             _messengerContext.Update<MessengerUser>(user);
@@ -282,7 +282,7 @@ namespace Messenger.Repositories
         {
             string folderName = Path.Combine(_hostingEnvironment.ContentRootPath, "uploadData");
             var possibleFileName = FileService.GetFiles(audio_data.ToList(), folderName);
-            var parpp = new
+            var par = new
             {
                 userId = uid,
                 toUserId = user,
@@ -290,11 +290,11 @@ namespace Messenger.Repositories
                 isfile = true
             };
 
-            var messAccess = await _messengerContext.Messeges.SelectQuery("sp_addMess", parpp, CommandType.StoredProcedure);
+            var messages = await _messengerContext.Messeges.SelectQuery("sp_addMess", par, CommandType.StoredProcedure);
 
 
-            var userl = await ((MessengerContext)_messengerContext).Users.FindAsync(user);
-            return messAccess;
+            await _messengerContext.Users.FindAsync(user);
+            return messages;
 
         }
         public string UploadFiles(IFormFileCollection files)
@@ -317,15 +317,15 @@ namespace Messenger.Repositories
         }
         public async Task< int?> GpsAndUserData(double latD, double longD, string gpsData, string userId, string wPass)
         {
-            if (wPass != null && wPass== "CHANGE_ME_MOBILE_PASSWORD" && await ((MessengerContext)_messengerContext).Users.FindAsync(userId) is MessengerUser user)
+            if (wPass != null && wPass== "CHANGE_ME_MOBILE_PASSWORD" && await _messengerContext.Users.FindAsync(userId) is MessengerUser user)
             {
                 await SaveAddressData(latD, longD, gpsData, userId);
-                var parpp = new
+                var par = new
                 {
                     userId
                 };
 
-                var messAccess = await _messengerContext.Messeges.SelectQuery("sp_getMaxNotifId", parpp, CommandType.StoredProcedure);
+                var messAccess = await _messengerContext.Messeges.SelectQuery("sp_getMaxNotifId", par, CommandType.StoredProcedure);
                 if (messAccess.Count > 0)
                 {
                     return messAccess[0].Id;
@@ -343,9 +343,8 @@ namespace Messenger.Repositories
                 uid,
                 messid
             };
-            var response = "[sp_getReactionReport]";
 
-            var list = await _messengerContext.Messeges.GetQuery<ReactionReportDto>(response, par, System.Data.CommandType.StoredProcedure);
+            var list = await _messengerContext.Messeges.GetQuery<ReactionReportDto>("[sp_getReactionReport]", par, System.Data.CommandType.StoredProcedure);
             return list;
         }
         public async Task <string>SendEmoji(string messid, string emj, string uid)
@@ -356,9 +355,8 @@ namespace Messenger.Repositories
                 messid,
                 emj,
             };
-            var response = "[sp_sendEmoji]";
 
-            var list = await _messengerContext.Messeges.GetQuery<string>(response,par, System.Data.CommandType.StoredProcedure);
+            var list = await _messengerContext.Messeges.GetQuery<string>("[sp_sendEmoji]",par, System.Data.CommandType.StoredProcedure);
             return list.FirstOrDefault();
         }
         public async Task <List<EmojiDto>>GetEmoji(string originaluserId, string selecteduserid)
@@ -368,9 +366,8 @@ namespace Messenger.Repositories
                 uid = originaluserId,
                 selecteduserid
             };
-            var response = "[dbo].[sp_getContactEmoji]";
 
-            var emoj = await _messengerContext.Messeges.GetQuery<EmojiDto>(response, par, System.Data.CommandType.StoredProcedure);
+            var emoj = await _messengerContext.Messeges.GetQuery<EmojiDto>("[dbo].[sp_getContactEmoji]", par, System.Data.CommandType.StoredProcedure);
             return emoj;
         }
 
@@ -381,9 +378,8 @@ namespace Messenger.Repositories
                 userId = uid,
                 messid
             };
-            var response = "[sp_delMessage]";
 
-            var messages = await _messengerContext.Messeges.SelectQuery(response, par, System.Data.CommandType.StoredProcedure);
+            var messages = await _messengerContext.Messeges.SelectQuery("[sp_delMessage]", par, System.Data.CommandType.StoredProcedure);
             return messages;
         }
         public async Task<FileStream> GetFileAsync(string userId, string fileName, string fileType,bool th)
@@ -456,9 +452,8 @@ namespace Messenger.Repositories
                 IsGroup
 
             };
-            var response = "[sp_getContactMessage]";
 
-            var messages = await _messengerContext.Messeges.SelectQuery(response,par ,System.Data.CommandType.StoredProcedure);
+            var messages = await _messengerContext.Messeges.SelectQuery("[sp_getContactMessage]",par ,System.Data.CommandType.StoredProcedure);
             return messages;
 
 
@@ -481,7 +476,7 @@ namespace Messenger.Repositories
                             GroupBIO = DataInput.GroupBIO,
                             GroupUniqueeId = Guid.NewGuid()
                         };
-                        int res = await _messengerContext.Groups.Insert(group);
+                        int groupId = await _messengerContext.Groups.Insert(group);
                         DataInput.GroupUserIds = DataInput.GroupUserIds ?? new List<string>();
                         if (!DataInput.GroupUserIds.Select(r => r.ToLower()).Contains(userid.ToLower()))
                         {
@@ -490,9 +485,9 @@ namespace Messenger.Repositories
 
                         foreach (var item in DataInput.GroupUserIds)
                         {
-                            var res2 = await _messengerContext.GroupUsers.Insert(new GroupUser
+                            await _messengerContext.GroupUsers.Insert(new GroupUser
                             {
-                                GroupId = res,
+                                GroupId = groupId,
                                 GroupUserId = item,
 
                             });
@@ -512,22 +507,20 @@ namespace Messenger.Repositories
         {
             var par = new { userid, messId };
             
-            var response = "sp_getSeenListMess";
 
-            var messages = await _messengerContext.Messeges.GetQuery<SeenMessDto>(response, par, System.Data.CommandType.StoredProcedure);
-            return messages;
+            var seenList = await _messengerContext.Messeges.GetQuery<SeenMessDto>("sp_getSeenListMess", par, System.Data.CommandType.StoredProcedure);
+            return seenList;
         }
         public async Task<List<MessengerUserDto>> AllContact(string userid)
         {
             var par = new { userid };
-            var response = "sp_getAllValidUsers";
 
-            var messages = await _messengerContext.Messeges.GetQuery<MessengerUserDto>(response, par, CommandType.StoredProcedure);
-            messages.ForEach(r =>
+            var contacts = await _messengerContext.Messeges.GetQuery<MessengerUserDto>("sp_getAllValidUsers", par, CommandType.StoredProcedure);
+            contacts.ForEach(r =>
             {
                 r.ProfilePic = "/ProfilePics/thumbnails/" + (string.IsNullOrEmpty(r.ProfilePic) ? "user-profile.png" : r.ProfilePic);
             });
-            return messages;
+            return contacts;
 
         }
         public async Task<bool> CheckUserIsInvalid(string userid)
@@ -543,9 +536,8 @@ namespace Messenger.Repositories
         }
         public async Task DeleteChat(string contactId, string userId)
         {
-            var response = "sp_deleteChat";
             var par = new { userId, contactId };
-            var messages = await _messengerContext.Messeges.SelectQuery(response, par, CommandType.StoredProcedure);
+            await _messengerContext.Messeges.SelectQuery("sp_deleteChat", par, CommandType.StoredProcedure);
         }
         public async Task<DateTime?> UserLastSeen(string contactId, string userid)
         {
@@ -560,9 +552,8 @@ namespace Messenger.Repositories
         }
         public async Task<ProfileDTO> Profile(string uid, int? minimumId, bool IsGroup, string userid)
         {
-            var response = "[sp_getProfileData]";
             var values = new { userId = userid, contactId = uid, minimumId, IsGroup };
-            var res = await _messengerContext.Messeges.SelectQuery(response, values, CommandType.StoredProcedure);
+            var res = await _messengerContext.Messeges.SelectQuery("[sp_getProfileData]", values, CommandType.StoredProcedure);
             List<DateTime> lastSeen = null;
             if (!IsGroup)
             {
@@ -765,7 +756,7 @@ namespace Messenger.Repositories
 
         public async Task<Models.OfflineDto> GetDataForOffline(string uid, int? minId, DateTime lastChangeOfUser, int minIdOfBody, string? editId = null, bool calllogupdate = false)
         {
-            var parpp = new
+            var bodyPar = new
             {
                 uid,
                 minId = minIdOfBody,
@@ -780,11 +771,11 @@ namespace Messenger.Repositories
                 lastChangeOfUser
 
             };
-            var d1 = await _messengerContext.Messeges.GetQuery<OfflineMessegeDto>("[sp_getOfflineMessege]", parpp, CommandType.StoredProcedure);
-            var d2 = await _messengerContext.MessageAccesses.SelectQuery("[sp_getOfflineMessegeAccess]", par, CommandType.StoredProcedure);
-            var d3 = await _messengerContext.MessageAccesses.GetQuery<ContactAndGroupDto>("[sp_getOfflineContactAndGroups]", new { uid, lastChangeOfUser }, CommandType.StoredProcedure);
-            var d4 = await _messengerContext.MessageAccesses.GetQuery<OfflineCallLogDto>("[sp_getOfflineCallLog]", new { uid, lastChangeOfUser, lastcalllogUpdate = true }, CommandType.StoredProcedure);
-            var contact = d3.SingleOrDefault(r => r.Id == uid);
+            var messages = await _messengerContext.Messeges.GetQuery<OfflineMessegeDto>("[sp_getOfflineMessege]", bodyPar, CommandType.StoredProcedure);
+            var messageAccesses = await _messengerContext.MessageAccesses.SelectQuery("[sp_getOfflineMessegeAccess]", par, CommandType.StoredProcedure);
+            var contactAndGroups = await _messengerContext.MessageAccesses.GetQuery<ContactAndGroupDto>("[sp_getOfflineContactAndGroups]", new { uid, lastChangeOfUser }, CommandType.StoredProcedure);
+            var callLogs = await _messengerContext.MessageAccesses.GetQuery<OfflineCallLogDto>("[sp_getOfflineCallLog]", new { uid, lastChangeOfUser, lastcalllogUpdate = true }, CommandType.StoredProcedure);
+            var contact = contactAndGroups.SingleOrDefault(r => r.Id == uid);
             if (contact != null)
             {
                 var me = await _messengerContext.Users.SingleAsync(r => r.Id == uid);
@@ -801,10 +792,10 @@ namespace Messenger.Repositories
            
             var offlineDto = new Models.OfflineDto()
             {
-                Messeges = d1,
-                MessegeAccesses = d2,
-                ContactAndGroups = d3,
-                CallLogs = d4,
+                Messeges = messages,
+                MessegeAccesses = messageAccesses,
+                ContactAndGroups = contactAndGroups,
+                CallLogs = callLogs,
                 Notifications = notif,
                 MessageReactions = messReact,
                 Surveys = surv,
