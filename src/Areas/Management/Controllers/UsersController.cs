@@ -109,10 +109,10 @@ namespace Messenger.Areas.Management.Controllers
                 {
                     PageParam.TopCount = -1;
                 }
-                List<MessengerUser> users1 = await recs.ToListAsync();
+                List<MessengerUser> matchingUsers = await recs.ToListAsync();
                 var companies = await _messengerContext.Companies.GetAll();
-                var sysrole = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
-                foreach (MessengerUser item in users1)
+                var currentuserid = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
+                foreach (MessengerUser item in matchingUsers)
                 {
                     var dto = new MessengerUserDto();
                     dto.PersonnelNo = item.PersonnelNo;
@@ -181,8 +181,8 @@ namespace Messenger.Areas.Management.Controllers
             ViewBag.ServerDate = DateTime.Now;
             var indexdto = new UserIndexDto();
             ShallowConvertClass.ShallowConvert(PageParam, indexdto);
-            var companies1 = await _messengerContext.Companies.GetAll();
-            indexdto.Companies = new SelectList(companies1, "Id", "Title");
+            var allCompanies = await _messengerContext.Companies.GetAll();
+            indexdto.Companies = new SelectList(allCompanies, "Id", "Title");
             var worklocation = await _messengerContext.WorkLocations.GetAll();
             indexdto.WorkLocations = new SelectList(worklocation, "Id", "Title");
             var departments = await _messengerContext.Departments.GetAll();
