@@ -326,13 +326,13 @@ namespace Messenger.Areas.Management.Controllers
             return View(data);
         }
 
-        private string SetMessengerUserValue(MessengerUser messengerUser, string dataValue, int i)
+        private string SetMessengerUserValue(MessengerUser messengerUser, string dataValue, int columnIndex)
         {
             var field = "";
             var error = "";
             try
             {
-                switch (i)
+                switch (columnIndex)
                 {
                     case 0:
                         field = "RowNo";
