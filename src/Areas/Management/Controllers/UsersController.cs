@@ -647,15 +647,14 @@ namespace Messenger.Areas.Management.Controllers
 
             if (!string.IsNullOrEmpty(userid))
             {
-                var uid = userid;
-                var userData = await _usersmgr.FindByIdAsync(uid);
+                var userData = await _usersmgr.FindByIdAsync(userid);
 
                 if (userData == null)
                 {
                     return NotFound($"Unable to load user with ID '{_usersmgr.GetUserId(User)}'.");
                 }
                 var data = await LoadAsync(userData);
-                data.UserId = uid;
+                data.UserId = userid;
                 return View(data);
             }
             else
@@ -679,7 +678,6 @@ namespace Messenger.Areas.Management.Controllers
             }
             var currentuserid = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
             var uid = Input.UserId;
-            Input.UserId = uid;
             MessengerUser user = null;
             if (string.IsNullOrWhiteSpace(uid))
             {
@@ -703,8 +701,7 @@ namespace Messenger.Areas.Management.Controllers
 
             if (ValidationHasError(Input))
             {
-                var r2 = await ShowError(uid, user);
-                return r2;
+                return await ShowError(uid, user);
             }
 
             if (Input.SystemRoleId != null && Input.SystemRoleId.ToLower() == "family")
@@ -734,8 +731,7 @@ namespace Messenger.Areas.Management.Controllers
                 if ((related!.CompanyId ?? 0) == 0)
                 {
                     ModelState.AddModelError("RelatedToId", "Related To user has not company! Please update releate to User before this user!");
-                    var r2 = await ShowError(uid, user);
-                    return r2;
+                    return await ShowError(uid, user);
                 }
 
             }
@@ -858,7 +854,7 @@ namespace Messenger.Areas.Management.Controllers
             {
                 var path = Path.Combine(_hostingEnvironment.WebRootPath, "ProfilePics");
                 user.ProfilePic = FileService.GetFiles(files.ToList(), path, true);
-                var r1 = await _usersmgr.UpdateAsync(user);
+                await _usersmgr.UpdateAsync(user);
             }
 
             if (Input.UserId == currentuserid)
