@@ -1079,11 +1079,11 @@ namespace Messenger.Areas.Management.Controllers
         }
     public IActionResult CreateQRCode(string QRCode)
         {
-            using QRCodeGenerator _qrCode = new QRCodeGenerator();
+            using QRCodeGenerator qrGenerator = new QRCodeGenerator();
 
-            using QRCodeData _qrCodeData = _qrCode.CreateQrCode(QRCode, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
+            using QRCodeData qrCodeData = qrGenerator.CreateQrCode(QRCode, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
 
-            using PngByteQRCode qrCode = new PngByteQRCode(_qrCodeData);
+            using PngByteQRCode qrCode = new PngByteQRCode(qrCodeData);
             byte[] qrCodeAsByteArr = qrCode.GetGraphic(20);
 
             ViewBag.Base64EncodeImage =
