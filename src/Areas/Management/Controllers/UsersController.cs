@@ -109,10 +109,10 @@ namespace Messenger.Areas.Management.Controllers
                 {
                     PageParam.TopCount = -1;
                 }
-                List<MessengerUser> users1 = await recs.ToListAsync();
+                List<MessengerUser> matchingUsers = await recs.ToListAsync();
                 var companies = await _messengerContext.Companies.GetAll();
-                var sysrole = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
-                foreach (MessengerUser item in users1)
+                var currentuserid = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
+                foreach (MessengerUser item in matchingUsers)
                 {
                     var dto = new MessengerUserDto();
                     dto.PersonnelNo = item.PersonnelNo;
@@ -181,8 +181,8 @@ namespace Messenger.Areas.Management.Controllers
             ViewBag.ServerDate = DateTime.Now;
             var indexdto = new UserIndexDto();
             ShallowConvertClass.ShallowConvert(PageParam, indexdto);
-            var companies1 = await _messengerContext.Companies.GetAll();
-            indexdto.Companies = new SelectList(companies1, "Id", "Title");
+            var allCompanies = await _messengerContext.Companies.GetAll();
+            indexdto.Companies = new SelectList(allCompanies, "Id", "Title");
             var worklocation = await _messengerContext.WorkLocations.GetAll();
             indexdto.WorkLocations = new SelectList(worklocation, "Id", "Title");
             var departments = await _messengerContext.Departments.GetAll();
@@ -326,13 +326,13 @@ namespace Messenger.Areas.Management.Controllers
             return View(data);
         }
 
-        private string SetMessengerUserValue(MessengerUser messengerUser, string dataValue, int i)
+        private string SetMessengerUserValue(MessengerUser messengerUser, string dataValue, int columnIndex)
         {
             var field = "";
             var error = "";
             try
             {
-                switch (i)
+                switch (columnIndex)
                 {
                     case 0:
                         field = "RowNo";
@@ -647,15 +647,14 @@ namespace Messenger.Areas.Management.Controllers
 
             if (!string.IsNullOrEmpty(userid))
             {
-                var uid = userid;
-                var userData = await _usersmgr.FindByIdAsync(uid);
+                var userData = await _usersmgr.FindByIdAsync(userid);
 
                 if (userData == null)
                 {
                     return NotFound($"Unable to load user with ID '{_usersmgr.GetUserId(User)}'.");
                 }
                 var data = await LoadAsync(userData);
-                data.UserId = uid;
+                data.UserId = userid;
                 return View(data);
             }
             else
@@ -679,7 +678,6 @@ namespace Messenger.Areas.Management.Controllers
             }
             var currentuserid = HttpContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
             var uid = Input.UserId;
-            Input.UserId = uid;
             MessengerUser user = null;
             if (string.IsNullOrWhiteSpace(uid))
             {
@@ -703,8 +701,7 @@ namespace Messenger.Areas.Management.Controllers
 
             if (ValidationHasError(Input))
             {
-                var r2 = await ShowError(uid, user);
-                return r2;
+                return await ShowError(uid, user);
             }
 
             if (Input.SystemRoleId != null && Input.SystemRoleId.ToLower() == "family")
@@ -734,8 +731,7 @@ namespace Messenger.Areas.Management.Controllers
                 if ((related!.CompanyId ?? 0) == 0)
                 {
                     ModelState.AddModelError("RelatedToId", "Related To user has not company! Please update releate to User before this user!");
-                    var r2 = await ShowError(uid, user);
-                    return r2;
+                    return await ShowError(uid, user);
                 }
 
             }
@@ -858,7 +854,7 @@ namespace Messenger.Areas.Management.Controllers
             {
                 var path = Path.Combine(_hostingEnvironment.WebRootPath, "ProfilePics");
                 user.ProfilePic = FileService.GetFiles(files.ToList(), path, true);
-                var r1 = await _usersmgr.UpdateAsync(user);
+                await _usersmgr.UpdateAsync(user);
             }
 
             if (Input.UserId == currentuserid)
@@ -1083,11 +1079,11 @@ namespace Messenger.Areas.Management.Controllers
         }
     public IActionResult CreateQRCode(string QRCode)
         {
-            using QRCodeGenerator _qrCode = new QRCodeGenerator();
+            using QRCodeGenerator qrGenerator = new QRCodeGenerator();
 
-            using QRCodeData _qrCodeData = _qrCode.CreateQrCode(QRCode, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
+            using QRCodeData qrCodeData = qrGenerator.CreateQrCode(QRCode, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1);
 
-            using PngByteQRCode qrCode = new PngByteQRCode(_qrCodeData);
+            using PngByteQRCode qrCode = new PngByteQRCode(qrCodeData);
             byte[] qrCodeAsByteArr = qrCode.GetGraphic(20);
 
             ViewBag.Base64EncodeImage =
