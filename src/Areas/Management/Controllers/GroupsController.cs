@@ -33,12 +33,12 @@ namespace Messenger.Areas.Management.Controllers
             var Group = (id != null && id > 0) ? (await _messengerContext.Groups.Get(id ?? 0)) : new Group();
             if (id != null && id > 0)
             {
-                var CurrentTechnicalTypePrtList = await _messengerContext.GroupUsers.SelectQuery("select * from groupuser where groupid=@groupId and isdeleted=0",
+                var currentMembers = await _messengerContext.GroupUsers.SelectQuery("select * from groupuser where groupid=@groupId and isdeleted=0",
                     new { groupId = id },
                     commandType: CommandType.Text);
                 // IDs are lowercased so the view can match them against the user list regardless
                 // of case.
-                Group.GroupUserIds = CurrentTechnicalTypePrtList.Select(r => (r.GroupUserId ?? "").ToLower()).ToList();
+                Group.GroupUserIds = currentMembers.Select(r => (r.GroupUserId ?? "").ToLower()).ToList();
             }
             // Only active, non-deleted users are offered, labelled as "First Last-PersonnelNo".
             Group.Users = new SelectList(await (from r in _messengerContext.Users where r.IsDeleted == false && r.IsActive == true select new MessengerUser { Id = r.Id, UserName = r.FirstName + " " + r.LastName + "-" + r.PersonnelNo }).ToListAsync(), "Id", "UserName");
@@ -81,7 +81,7 @@ namespace Messenger.Areas.Management.Controllers
                 {
                     Group.DateEdited = DateTime.Now;
                     var Updated = await _messengerContext.Groups.Update(Group);
-                    var CurrentTechnicalTypePrtList = await _messengerContext.GroupUsers.SelectQuery("select * from groupuser where groupid=@groupId and isdeleted=0",
+                    var currentMembers = await _messengerContext.GroupUsers.SelectQuery("select * from groupuser where groupid=@groupId and isdeleted=0",
                      new { groupId = Id },
                      commandType: CommandType.Text);
 
@@ -92,14 +92,14 @@ namespace Messenger.Areas.Management.Controllers
                     {
                         // A stored row with a null GroupUserId would throw here, unlike the GET
                         // action, which maps null to an empty string.
-                        if (CurrentTechnicalTypePrtList.Select(r => r.GroupUserId.ToString().ToLower()).Contains(r.ToLower()))
+                        if (currentMembers.Select(r => r.GroupUserId.ToString().ToLower()).Contains(r.ToLower()))
                             continue;
                         var rr = await _messengerContext.GroupUsers.Insert(new GroupUser { GroupId = Id, GroupUserId = r }, false, false);
                     }
                     // Removes active memberships whose user is no longer selected. The member list
                     // is loaded once, before any inserts, so users just added in the loop above
                     // are never removed here.
-                    foreach (var r in CurrentTechnicalTypePrtList)
+                    foreach (var r in currentMembers)
                     {
                         if (DataInput.GroupUserIds.Select(r => r.ToLower()).Contains(r.GroupUserId.ToString().ToLower()))
                             continue;
@@ -129,9 +129,9 @@ namespace Messenger.Areas.Management.Controllers
         [ValidateAntiForgeryToken]
         public async Task<IActionResult> Delete(int Id)
         {
-            var Object = await _messengerContext.Groups.Get(Id);
+            var group = await _messengerContext.Groups.Get(Id);
 
-            var Removed = await _messengerContext.Groups.Remove(Object);
+            var Removed = await _messengerContext.Groups.Remove(group);
             return RedirectToAction("Index", "Groups", new { area = "Management" });
         }
     }
