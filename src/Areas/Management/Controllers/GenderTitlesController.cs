@@ -29,16 +29,16 @@ namespace Messenger.Areas.Management.Controllers
         public async Task<IActionResult> AddEdit(int Id, string Title)
         {
             // This initial instance is always replaced by one of the two branches below.
-            Identity.Data.GenderTitle dep = new();
+            Identity.Data.GenderTitle genderTitle = new();
             if (Id > 0)
             {
                 // When editing, the stored row is loaded and only its Title is overwritten.
-                dep = await _messengerContext.GenderTitles.Get(Id);
-                dep.Title = Title;
+                genderTitle = await _messengerContext.GenderTitles.Get(Id);
+                genderTitle.Title = Title;
             }
             else
             {
-                dep = new Identity.Data.GenderTitle() { Title = Title };
+                genderTitle = new Identity.Data.GenderTitle() { Title = Title };
             }
             // An invalid post returns the form with the entity as built, keeping the submitted
             // Title.
@@ -46,15 +46,15 @@ namespace Messenger.Areas.Management.Controllers
             {
                 if (Id > 0)
                 {
-                    var result = await _messengerContext.GenderTitles.Update(dep);
+                    var result = await _messengerContext.GenderTitles.Update(genderTitle);
                 }
                 else
                 {
-                    var result = await _messengerContext.GenderTitles.Insert(dep);
+                    var result = await _messengerContext.GenderTitles.Insert(genderTitle);
                 }
                 return RedirectToAction(nameof(Index), controllerName: "GenderTitles", new { area = "Management" });
             }
-            return View(dep);
+            return View(genderTitle);
         }
         [HttpPost]
         [ValidateAntiForgeryToken]
