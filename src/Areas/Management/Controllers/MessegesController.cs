@@ -29,7 +29,7 @@ namespace Messenger.Areas.Management.Controllers
           
             var query = _messengerContext.Users.Where(r => r.IsDeleted == false && r.IsActive);
 
-            var query2 = await query.Select(r => new MessengerUser
+            var users = await query.Select(r => new MessengerUser
             {
                Id= r.Id,
                 UserName= r.FirstName +" "+ r.LastName + "-" + r.PersonnelNo
@@ -62,24 +62,24 @@ namespace Messenger.Areas.Management.Controllers
                     }
 
 
-                    // Always passed as null to the procedure as rv.
+                    // Always passed as null to the procedure as messAccId.
                     int? lastrow = null;
 
                     // A single row whose value is true is what marks ToUser as a group id; no row
                     // means it is treated as an employee id.
-                    var getlst = await _messengerContext.Groups.GetQuery<bool>("select cast(1 as bit) from [group] with(nolock) where GroupUniqueeId=@touserid", new
+                    var groupCheck = await _messengerContext.Groups.GetQuery<bool>("select cast(1 as bit) from [group] with(nolock) where GroupUniqueeId=@touserid", new
                     {
                         touserid = dataParam.ToUser
                     }, CommandType.Text);
 
                     var IsGroup = false;
 
-                    if(getlst != null && getlst.Count > 0 && getlst.First())
+                    if(groupCheck != null && groupCheck.Count > 0 && groupCheck.First())
                     {
                         IsGroup = true;
                     }
 
-                    var parameters1 = new
+                    var parameters = new
                     {
                        userId= dataParam.FromUser,
                        contactId= dataParam.ToUser,
@@ -88,18 +88,18 @@ namespace Messenger.Areas.Management.Controllers
                         IsGroup=IsGroup,
                        messAccId=lastrow 
                     };
-                    var procedureName1 = "[sp_getContactMessageForAdmin]";
+                    var procedureName = "[sp_getContactMessageForAdmin]";
 
 
 
                     // Any exception from the lookup or this call is swallowed, so the view still
                     // renders with the pick list and the submitted filters but no message list.
-                    var messegelist = await _messengerContext.Messeges.SelectQuery(procedureName1, parameters1, CommandType.StoredProcedure);
+                    var messegelist = await _messengerContext.Messeges.SelectQuery(procedureName, parameters, CommandType.StoredProcedure);
 
                     // Copies the submitted filters back so the form keeps the chosen employees and
                     // count.
                     ShallowConvertClass.ShallowConvert<AdminMessegeParameterDto, AdminMessegeDto>(dataParam, adminMessegeDto);
-                    adminMessegeDto.Users = new SelectList(query2, "Id", "UserName");
+                    adminMessegeDto.Users = new SelectList(users, "Id", "UserName");
                     adminMessegeDto.MessegeList = messegelist;
 
 
@@ -115,7 +115,7 @@ namespace Messenger.Areas.Management.Controllers
             // Reached when either employee is missing or the query failed; the model has no
             // message list.
             ShallowConvertClass.ShallowConvert<AdminMessegeParameterDto, AdminMessegeDto>(dataParam, adminMessegeDto);
-            adminMessegeDto.Users = new SelectList(query2, "Id", "UserName");
+            adminMessegeDto.Users = new SelectList(users, "Id", "UserName");
 
             return View(adminMessegeDto);
         }
@@ -125,7 +125,7 @@ namespace Messenger.Areas.Management.Controllers
 
             var query = _messengerContext.Users.Where(r => r.IsDeleted == false && r.IsActive);
 
-            var query2 = await query.Select(r => new MessengerUser
+            var users = await query.Select(r => new MessengerUser
             {
                 Id = r.Id,
                 UserName = r.FirstName + " " + r.LastName + "-" + r.PersonnelNo
@@ -157,7 +157,7 @@ namespace Messenger.Areas.Management.Controllers
 
 
                     ShallowConvertClass.ShallowConvert<AdminPersonFirstPageParameterDto, AdminPersonFirstPageDto>(dataParam, adminMessegeDto);
-                    adminMessegeDto.Users = new SelectList(query2, "Id", "UserName");
+                    adminMessegeDto.Users = new SelectList(users, "Id", "UserName");
                     adminMessegeDto.MessegeList = messegelist;
 
 
@@ -171,7 +171,7 @@ namespace Messenger.Areas.Management.Controllers
             }
             // Reached with no employee chosen or after a failure; the model has no message list.
             ShallowConvertClass.ShallowConvert<AdminPersonFirstPageParameterDto, AdminPersonFirstPageDto>(dataParam, adminMessegeDto);
-            adminMessegeDto.Users = new SelectList(query2, "Id", "UserName");
+            adminMessegeDto.Users = new SelectList(users, "Id", "UserName");
 
             return View(adminMessegeDto);
         }
