@@ -132,24 +132,24 @@ namespace Messenger.Areas.Management.Controllers
                     // Changes are copied onto the stored survey rather than saving the bound
                     // object, so fields outside this list, such as UserId and ToUsers, keep their
                     // stored values.
-                    var survey1 = await _context.Surveys.Get(survey.Id);
-                    survey1.Title = survey.Title;
-                    survey1.Question = survey.Question;
-                    survey1.Answer1 = survey.Answer1;
-                    survey1.Answer2 = survey.Answer2;
-                    survey1.Answer3 = survey.Answer3;
-                    survey1.Answer4 = survey.Answer4;
-                    survey1.Answer5 = survey.Answer5;
-                    survey1.Answer6 = survey.Answer6;
-                    survey1.CountOfAnswer = survey.CountOfAnswer;
-                    survey1.ShowResultToUser = survey.ShowResultToUser;
+                    var storedSurvey = await _context.Surveys.Get(survey.Id);
+                    storedSurvey.Title = survey.Title;
+                    storedSurvey.Question = survey.Question;
+                    storedSurvey.Answer1 = survey.Answer1;
+                    storedSurvey.Answer2 = survey.Answer2;
+                    storedSurvey.Answer3 = survey.Answer3;
+                    storedSurvey.Answer4 = survey.Answer4;
+                    storedSurvey.Answer5 = survey.Answer5;
+                    storedSurvey.Answer6 = survey.Answer6;
+                    storedSurvey.CountOfAnswer = survey.CountOfAnswer;
+                    storedSurvey.ShowResultToUser = survey.ShowResultToUser;
                     // Groups are rewritten from the posted selection each time, so unticking all
                     // groups clears the stored list.
-                    survey1.ToGroups = string.Join(",", ToGroupsId);
-                    survey1.IsActive = survey.IsActive;
-                    survey1.StartTime = survey.StartTime;
-                    survey1.EndTime = survey.EndTime;
-                    var obj = await _context.Surveys.Update(survey1);
+                    storedSurvey.ToGroups = string.Join(",", ToGroupsId);
+                    storedSurvey.IsActive = survey.IsActive;
+                    storedSurvey.StartTime = survey.StartTime;
+                    storedSurvey.EndTime = survey.EndTime;
+                    var obj = await _context.Surveys.Update(storedSurvey);
                 }
                 catch (DbUpdateConcurrencyException)
                 {
@@ -223,20 +223,20 @@ namespace Messenger.Areas.Management.Controllers
             // Empty strings replace null so the Split calls below always have a string to split.
             value.ToUsers = value.ToUsers ?? "";
             value.ToGroups = value.ToGroups ?? "";
-           var res=await  _context.Users.Select(r => new
+           var users=await  _context.Users.Select(r => new
             {
                 FullName = (r.FirstName + " " + r.LastName),
                 Id = r.Id
             }).ToListAsync();
             // Users whose first and last names are both empty or blank are left out, since their
             // display name would be only whitespace.
-            res = res.Where(r => (r.FullName ?? "").Trim() != "").ToList();
-            ViewBag.ToUsers = new MultiSelectList(res, "Id", "FullName", value.ToUsers.Split(','));
-            var resB = await _context.Groups.GetAll();
-            resB = resB.Where(r => (r.Title ?? "").Trim() != "").ToList();
+            users = users.Where(r => (r.FullName ?? "").Trim() != "").ToList();
+            ViewBag.ToUsers = new MultiSelectList(users, "Id", "FullName", value.ToUsers.Split(','));
+            var groups = await _context.Groups.GetAll();
+            groups = groups.Where(r => (r.Title ?? "").Trim() != "").ToList();
             // Groups are keyed by GroupUniqueeId, so ToGroups holds those values rather than
             // numeric ids.
-            ViewBag.ToGroups= new MultiSelectList(resB, nameof(Group.GroupUniqueeId), nameof(Group.Title), value.ToGroups.Split(','));
+            ViewBag.ToGroups= new MultiSelectList(groups, nameof(Group.GroupUniqueeId), nameof(Group.Title), value.ToGroups.Split(','));
         }
     }
 }
