@@ -68,7 +68,7 @@ namespace Messenger.Areas.Management.Controllers
                 // "a,b". With no selection an empty string is passed.
                 UserIdFilter = String.Join(",", dataParam.ToUserIds ?? new List<string> { "" });
 
-                var model1 = await _messengerContext.EntryExits.GetQuery<EntryExitDto>("sp_getEntryExitData",
+                model = await _messengerContext.EntryExits.GetQuery<EntryExitDto>("sp_getEntryExitData",
                             new
                             {
                                 UserIds = UserIdFilter,
@@ -78,8 +78,6 @@ namespace Messenger.Areas.Management.Controllers
                                 TopCount = TopCount
                             },
                             commandType: System.Data.CommandType.StoredProcedure);
-
-                model = model1;
             }
             // On a first visit with no parameters, TopCount is set to -1 so the form carries the
             // flag that triggers a search.

@@ -184,8 +184,7 @@ namespace Messenger.Areas.Management.Controllers
                             ToUserId = r
                         }).ToList()
                     };
-                    var x = await _messengerContext.Notifications.Insert(notif);
-                    notifId = x;
+                    notifId = await _messengerContext.Notifications.Insert(notif);
                     foreach (var item in dataInput.UsersIds)
                     {
                         await _messengerContext.NotificationAccesses.Insert(new NotificationAccess
