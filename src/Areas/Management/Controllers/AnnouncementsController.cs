@@ -102,19 +102,17 @@ namespace Messenger.Areas.Management.Controllers
                 {
                     List<int> deps =DepartmentId.Select(r=> int.Parse(r)).ToList();
 
-                    var depUsers = await _context.Users.Where(r=>deps.Contains(r.DepartmentId??0)).Select(r => r.Id).ToListAsync();
-                    userLst = depUsers;
+                    userLst = await _context.Users.Where(r=>deps.Contains(r.DepartmentId??0)).Select(r => r.Id).ToListAsync();
                 }
                 if (!(users is null) && users.Count > 0)
                 {
-                    List<string> user = users;
                     if (userLst is not null)
                     {
-                        userLst = userLst.Union(user).ToList();
+                        userLst = userLst.Union(users).ToList();
                     }
                     else
                     {
-                        userLst = user;
+                        userLst = users;
                     }
                 }
                 if (userLst != null && userLst.Count > 0)
