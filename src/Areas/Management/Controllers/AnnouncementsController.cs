@@ -7,6 +7,7 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Messenger.Areas.Identity.Data;
 using Messenger.Data;
+using Messenger.Data.Seeding;
 using Messenger.Hubs;
 using Messenger.Models;
 using Messenger.Services;
@@ -94,7 +95,7 @@ namespace Messenger.Areas.Management.Controllers
                 }
 
                 announcement.IsDeleted = false;
-                announcement.UserId = "00000000-0000-0000-0000-111111111111";
+                announcement.UserId = DataSeeder.SetupAdminId;
                 _context.Add(announcement);
                 await _context.SaveChangesAsync();
                 List<string> userLst=null;
