@@ -123,7 +123,6 @@ namespace Messenger.Areas.Management.Controllers
             var isAdmin = User.IsInRole("Admin");
 
 
-            var UserIdAgain = User.FindFirstValue(ClaimTypes.NameIdentifier);
             int notifId;
 
             if (ModelState.IsValid)
