@@ -60,17 +60,15 @@ namespace Messenger.Areas.Management.Controllers
 
             // Only active, non-deleted users appear in the picker, labelled "First
             // Last-PersonnelNo".
-            var UsersValue = _messengerContext.Users.Where(r => r.IsDeleted == false && r.IsActive == true)
+            var Users = await _messengerContext.Users.Where(r => r.IsDeleted == false && r.IsActive == true)
                 .Select(r => new MessengerUser()
                 {
                     Id = r.Id,
                     UserName = r.FirstName + " " + r.LastName + "-" + r.PersonnelNo
                 }).ToListAsync();
 
-            var Users = await UsersValue;
             dataInput.Users = new SelectList(Users, "Id", "UserName");
 
-            string ManagerId = User.FindFirstValue(ClaimTypes.NameIdentifier);
             string managerId = User.FindFirstValue(ClaimTypes.NameIdentifier);
             // Any TopCount other than -1 is forced to 20; -1 means "all" and becomes a cap of
             // 20,000,000 rows so the same top(@topCount) query serves both modes.

@@ -44,16 +44,14 @@ namespace Messenger.Areas.Management.Controllers
                 dataInput.Addresses = new List<LogAddressDto>();
             }
 
-            var UsersValue = _messengerContext.Users.Where(r => r.IsDeleted == false && r.IsActive == true)
+            var Users = await _messengerContext.Users.Where(r => r.IsDeleted == false && r.IsActive == true)
                 .Select(r => new MessengerUser()
                 {
                     Id = r.Id,
                     UserName = r.FirstName + " " + r.LastName + "-" + r.PersonnelNo
                 }).ToListAsync();
 
-            var Users = await UsersValue;
             dataInput.Users = new SelectList(Users, "Id", "UserName");
-            string ManagerId = User.FindFirstValue(ClaimTypes.NameIdentifier);
 
             string managerId = User.FindFirstValue(ClaimTypes.NameIdentifier);
 
