@@ -163,8 +163,8 @@ namespace Messenger.Areas.Management.Controllers
             var deps = await _context.Departments.GetAll();
             ViewBag.Departments = new SelectList(deps, "Id", "Title", DepartmentId);
 
-            var uss = await _context.Users.Select(r => new KeyValuePair<string, string>(r.Id, r.FirstName + " " + r.LastName)).ToListAsync();
-            ViewBag.Users = new SelectList(uss, "Key", "Value", users);
+            var userItems = await _context.Users.Select(r => new KeyValuePair<string, string>(r.Id, r.FirstName + " " + r.LastName)).ToListAsync();
+            ViewBag.Users = new SelectList(userItems, "Key", "Value", users);
 
         }
 

@@ -62,7 +62,7 @@ namespace Messenger.Areas.Management.Controllers
                 dataInput.UsersIds = dataInput.UsersIds ?? new List<string>();
                 // Selected user ids are sent as one comma-joined string, so an id containing a
                 // comma would split; an empty selection becomes an empty string.
-                var val = await _messengerContext.LogAddresses.SelectQuery("sp_getUserAddresses",
+                var userAddresses = await _messengerContext.LogAddresses.SelectQuery("sp_getUserAddresses",
                     new { FromDate = dataInput.FromDate, ToDate = dataInput.ToDate, UserId = String.Join(",", dataInput.UsersIds), CurrentUserId = managerId },
                     CommandType.StoredProcedure
                     );
@@ -71,7 +71,7 @@ namespace Messenger.Areas.Management.Controllers
                 var g = Guid.NewGuid();
                 // Only coordinates, date and username are copied; Id and address text are left
                 // unset.
-                val.ForEach(r =>
+                userAddresses.ForEach(r =>
                 {
                     LogAddressDto lad = new LogAddressDto();
                     lad.Lat = r.Latitude;
