@@ -7,6 +7,7 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Messenger.Areas.Identity.Data;
 using Messenger.Data;
+using Messenger.Data.Seeding;
 using Messenger.Hubs;
 using Messenger.Models;
 using Messenger.Services;
@@ -94,7 +95,7 @@ namespace Messenger.Areas.Management.Controllers
                 }
 
                 announcement.IsDeleted = false;
-                announcement.UserId = "00000000-0000-0000-0000-111111111111";
+                announcement.UserId = DataSeeder.SetupAdminId;
                 _context.Add(announcement);
                 await _context.SaveChangesAsync();
                 List<string> userLst=null;
@@ -102,19 +103,17 @@ namespace Messenger.Areas.Management.Controllers
                 {
                     List<int> deps =DepartmentId.Select(r=> int.Parse(r)).ToList();
 
-                    var depUsers = await _context.Users.Where(r=>deps.Contains(r.DepartmentId??0)).Select(r => r.Id).ToListAsync();
-                    userLst = depUsers;
+                    userLst = await _context.Users.Where(r=>deps.Contains(r.DepartmentId??0)).Select(r => r.Id).ToListAsync();
                 }
                 if (!(users is null) && users.Count > 0)
                 {
-                    List<string> user = users;
                     if (userLst is not null)
                     {
-                        userLst = userLst.Union(user).ToList();
+                        userLst = userLst.Union(users).ToList();
                     }
                     else
                     {
-                        userLst = user;
+                        userLst = users;
                     }
                 }
                 if (userLst != null && userLst.Count > 0)
@@ -164,8 +163,8 @@ namespace Messenger.Areas.Management.Controllers
             var deps = await _context.Departments.GetAll();
             ViewBag.Departments = new SelectList(deps, "Id", "Title", DepartmentId);
 
-            var uss = await _context.Users.Select(r => new KeyValuePair<string, string>(r.Id, r.FirstName + " " + r.LastName)).ToListAsync();
-            ViewBag.Users = new SelectList(uss, "Key", "Value", users);
+            var userItems = await _context.Users.Select(r => new KeyValuePair<string, string>(r.Id, r.FirstName + " " + r.LastName)).ToListAsync();
+            ViewBag.Users = new SelectList(userItems, "Key", "Value", users);
 
         }
 

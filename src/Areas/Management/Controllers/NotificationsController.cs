@@ -123,7 +123,6 @@ namespace Messenger.Areas.Management.Controllers
             var isAdmin = User.IsInRole("Admin");
 
 
-            var UserIdAgain = User.FindFirstValue(ClaimTypes.NameIdentifier);
             int notifId;
 
             if (ModelState.IsValid)
@@ -184,8 +183,7 @@ namespace Messenger.Areas.Management.Controllers
                             ToUserId = r
                         }).ToList()
                     };
-                    var x = await _messengerContext.Notifications.Insert(notif);
-                    notifId = x;
+                    notifId = await _messengerContext.Notifications.Insert(notif);
                     foreach (var item in dataInput.UsersIds)
                     {
                         await _messengerContext.NotificationAccesses.Insert(new NotificationAccess
