@@ -146,9 +146,9 @@ namespace Messenger.Data
         /// Null when the call returned no result sets; a DataSet with only empty tables still
         /// comes back.
         /// </summary>
-        internal DataSet GetDs(string query, SqlParameter[] sqlParameter, CommandType storedProcedure)
+        internal DataSet GetDs(string query, SqlParameter[] parameters, CommandType ct)
         {
-            var result = ProccessSqlDataset(query, sqlParameter, storedProcedure);
+            var result = ProccessSqlDataset(query, parameters, ct);
             if (result == null || result.Tables.Count == 0)
             {
                 return null;
