@@ -119,8 +119,7 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
             using var connection = new SqlConnection(_cs);
             connection.Open();
             // Returns the new identity; a failure is passed on to the caller.
-            var rows = await connection.ExecuteScalarAsync<int>(query, entity);
-            return rows;
+            return await connection.ExecuteScalarAsync<int>(query, entity);
         }
         catch (Exception ex)
         {
@@ -155,8 +154,7 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
         var query = "update [" + TableName + "] set isdeleted=1 WHERE Id = @Id and isdeleted=0";
         using var connection = new SqlConnection(_cs);
         connection.Open();
-        var rows = await connection.ExecuteAsync(query, new { entity.Id });
-        return rows;
+        return await connection.ExecuteAsync(query, new { entity.Id });
     }
 
     public async Task<IReadOnlyList<T>> GetAll()
@@ -175,21 +173,18 @@ internal class DapperRepository<T> : IDapperRepository<T> where T : BaseEntity
         var query = "SELECT * FROM [" + TableName + "] with(nolock) WHERE Id = @Id and isdeleted=0";
         using var connection = new SqlConnection(_cs);
         connection.Open();
-        var data = await connection.QuerySingleOrDefaultAsync<T>(query, new { Id = id });
-        return data;
+        return await connection.QuerySingleOrDefaultAsync<T>(query, new { Id = id });
     }
 
     public async Task<int> Update(T entity)
     {
         // Id, CreatedDate, UserId and IsDeleted are never overwritten, so ownership and deletion
         // state stay as inserted; only the columns Insert writes are set.
-        var allFieldsWithoutIdList = string.Join(",", ColumnProperties().Where(prop => prop.Name != "Id" && prop.Name != "CreatedDate" && prop.Name != "UserId" && prop.Name != "IsDeleted").Select(r => r.Name + "=@" + r.Name));
-        var allFieldsWithoutId = allFieldsWithoutIdList;
+        var allFieldsWithoutId = string.Join(",", ColumnProperties().Where(prop => prop.Name != "Id" && prop.Name != "CreatedDate" && prop.Name != "UserId" && prop.Name != "IsDeleted").Select(r => r.Name + "=@" + r.Name));
         var query = "UPDATE [" + TableName + "] SET " + allFieldsWithoutId + "  WHERE Id = @Id and isdeleted=0";
         using var connection = new SqlConnection(_cs);
         connection.Open();
-        var rows = await connection.ExecuteAsync(query, entity);
-        return rows;
+        return await connection.ExecuteAsync(query, entity);
     }
 
     /// <summary>
