@@ -48,9 +48,9 @@ namespace Messenger.Controllers
         /// Nothing is written when the exception is null. Service worker URLs are skipped so
         /// requests to that path do not fill the error log.
         /// </summary>
-        public void OnException(Exception filterContext, HttpContext context)
+        public void OnException(Exception exception, HttpContext context)
         {
-            if (filterContext != null)
+            if (exception != null)
             {
                 NameValueString currentUser = GetUser(context);
                 string Username = "", UserId = "";
@@ -61,8 +61,8 @@ namespace Messenger.Controllers
                 }
                 var item = new ExceptionLogger
                 {
-                    ExceptionMessage = filterContext.Message,
-                    ExceptionStackTrace = filterContext.StackTrace,
+                    ExceptionMessage = exception.Message,
+                    ExceptionStackTrace = exception.StackTrace,
                     Url = LoggerHandlerMethod.Url(context.Request),
                     PostParam = LoggerHandlerMethod.PostedParam(context.Request),
                     Username = Username,
@@ -96,19 +96,19 @@ namespace Messenger.Controllers
         /// Returns the signed-in user's NameIdentifier for both Name and Value. Otherwise it falls
         /// back to a cached mobile login, and returns null when neither applies.
         /// </summary>
-        private NameValueString GetUser(HttpContext filterContext)
+        private NameValueString GetUser(HttpContext httpContext)
         {
             //Get current login User
-            if (filterContext.User.Identity.IsAuthenticated)
+            if (httpContext.User.Identity.IsAuthenticated)
             {
-                return new NameValueString { Name = filterContext.User.FindFirstValue(ClaimTypes.NameIdentifier), Value = filterContext.User.FindFirstValue(ClaimTypes.NameIdentifier) };
+                return new NameValueString { Name = httpContext.User.FindFirstValue(ClaimTypes.NameIdentifier), Value = httpContext.User.FindFirstValue(ClaimTypes.NameIdentifier) };
             }
             else
             {
                 // Both the Token and UserName headers must be present before the cache is
                 // consulted.
-                StringValues Token = filterContext.Request.Headers["Token"];
-                StringValues UserName = filterContext.Request.Headers["UserName"];
+                StringValues Token = httpContext.Request.Headers["Token"];
+                StringValues UserName = httpContext.Request.Headers["UserName"];
                 string cachedLoginInput = "";
                 MessLogginInput input = null;
                 //check token cache in server memmory for web , ios , android connection
