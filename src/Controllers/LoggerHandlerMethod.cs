@@ -22,8 +22,7 @@ namespace Messenger.Controllers
         /// </summary>
         public static string getUrl(RouteValueDictionary routeValues)
         {
-            string UrlItem = (routeValues["Area"] ?? "").ToString() + (routeValues["Controller"] ?? "").ToString() + (routeValues["Action"] ?? "").ToString() + (routeValues["RedirectUrl"] ?? "").ToString();
-            return UrlItem;
+            return (routeValues["Area"] ?? "").ToString() + (routeValues["Controller"] ?? "").ToString() + (routeValues["Action"] ?? "").ToString() + (routeValues["RedirectUrl"] ?? "").ToString();
         }
 
         /// <summary>
@@ -36,8 +35,7 @@ namespace Messenger.Controllers
             string myIP = "";
             try
             {
-                IPAddress remoteIpAddress = request.HttpContext.Connection.RemoteIpAddress;
-                myIP = remoteIpAddress.ToString();
+                myIP = request.HttpContext.Connection.RemoteIpAddress.ToString();
             }
             catch (Exception)
             {
@@ -70,9 +68,8 @@ namespace Messenger.Controllers
             }
             catch (Exception)
             {
-                var Token = request.Headers["User-Agent"];
-                var os = Convert.ToString(Token[0]);
-                return os;
+                var userAgent = request.Headers["User-Agent"];
+                return userAgent[0];
             }
         }
 
@@ -85,17 +82,16 @@ namespace Messenger.Controllers
             string MyBrowser = "";
             try
             {
-                var Token = request.Headers["User-Agent"];
-                MyBrowser = Token.ToString();
+                var userAgent = request.Headers["User-Agent"];
+                MyBrowser = userAgent.ToString();
             }
             catch (Exception)
             {
             }
             try
             {
-                var Token = request.Headers["User-Agent"];
-                var os = Convert.ToString(Token[0]);
-                MyBrowser = MyBrowser + '-' + os;
+                var userAgent = request.Headers["User-Agent"];
+                MyBrowser = MyBrowser + '-' + userAgent[0];
             }
             catch (Exception)
             {
