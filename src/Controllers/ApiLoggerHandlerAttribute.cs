@@ -32,8 +32,7 @@ namespace Messenger.Controllers
         public static string Encrypt(string pass) {
             // Uses the 2b salt revision with the library's default work factor. Each call returns
             // a different hash for the same password.
-            string PasswordHash = BCrypt.Net.BCrypt.HashPassword(pass, BCrypt.Net.BCrypt.GenerateSalt(11, 'b'));
-             return PasswordHash;
+            return BCrypt.Net.BCrypt.HashPassword(pass, BCrypt.Net.BCrypt.GenerateSalt(11, 'b'));
         }
     }
 
@@ -79,14 +78,14 @@ namespace Messenger.Controllers
             // also skipped.
             if (context.Request.Method.ToLower() == "post" && !LoggerHandlerMethod.Url(context.Request).ToLower().Contains("Home/UploadFilesForMobile".ToLower()) && !LoggerHandlerMethod.Url(context.Request).ToLower().Contains("Home/UploadFile".ToLower()))
             {
-                var l = new Messenger.Controllers.LoggerHandlerAttribute(iConfiguration, serviceProvider);
+                var logger = new Messenger.Controllers.LoggerHandlerAttribute(iConfiguration, serviceProvider);
                 try
                 {
-                    l.OnActionExecuted(context);
+                    logger.OnActionExecuted(context);
                 }
                 catch (Exception ex)
                 {
-                    l.OnException(ex, context);
+                    logger.OnException(ex, context);
                 }
             }
 
@@ -202,12 +201,11 @@ namespace Messenger.Controllers
                    , new { token = headerToken, UserName = (await _usersmgr.FindByEmailAsync(headerUserName))?.UserName ?? headerUserName }
                    , System.Data.CommandType.StoredProcedure);
 
-                var resStat = stat;
-                if (resStat != null)
+                if (stat != null)
                 {
                     // The cached token is dropped only when the procedure reports a positive
                     // count. Otherwise it stays valid in memory until it expires.
-                    if (resStat.Count>0 && resStat.First() > 0)
+                    if (stat.Count>0 && stat.First() > 0)
                     {
                         try
                         {
