@@ -52,16 +52,16 @@ namespace Messenger.Services
         {
             if (context.HttpContext.User.Identity.IsAuthenticated == false)
             {
-                var r =await CheckAuthValidateAsync(context);
-                if (r == null)
+                var result =await CheckAuthValidateAsync(context);
+                if (result == null)
                 {
                     await next();
                 }
-                else if (r == "redirecttologin")
+                else if (result == "redirecttologin")
                 {
                     context.Result = new RedirectResult("/Identity/Account/Login");
                 }
-                else if (r == "Unauthorized")
+                else if (result == "Unauthorized")
                 {
                     context.Result = new RedirectResult("/Identity/Account/AccessDenied");
                 }
@@ -86,7 +86,7 @@ namespace Messenger.Services
             string headerUserName = context.HttpContext.Request.Headers["UserName"];
             MessLogginInput messLogginInput = null;
 
-            string sessionToken = "";
+            string cachedLoginInput = "";
             if (string.IsNullOrEmpty(headerToken) || string.IsNullOrEmpty(headerUserName))
             {
                 res.ResultCode = 401;
@@ -95,11 +95,11 @@ namespace Messenger.Services
                 return "redirecttologin";
 
             }
-            _memoryCache.TryGetValue(headerToken.ToString(), out sessionToken);
+            _memoryCache.TryGetValue(headerToken.ToString(), out cachedLoginInput);
             bool isSessionValidAndUser = false;
             try
             {
-                messLogginInput = JsonConvert.DeserializeObject<MessLogginInput>(sessionToken);
+                messLogginInput = JsonConvert.DeserializeObject<MessLogginInput>(cachedLoginInput);
                 if (messLogginInput != null && messLogginInput.UserName != null && headerUserName.ToString().ToLower() == messLogginInput.UserName.ToLower())
                 {
                     isSessionValidAndUser = true;
@@ -110,27 +110,27 @@ namespace Messenger.Services
                     }
                 }
             }
-            catch (Exception eee)
+            catch (Exception)
             {
 
             }
             if (!isSessionValidAndUser)
             {
-                if (string.IsNullOrEmpty(sessionToken))
+                if (string.IsNullOrEmpty(cachedLoginInput))
                 {
                     try
                     {
                         string uid = null;
                         Guid guid = Guid.Parse(headerToken);
-                        var isMobileValid = await _messengerContext.MobileSessionDatas.GetQuery<MobileSessionData>("sp_getMobileSessionByUidOrToken",new
+                        var mobileSessions = await _messengerContext.MobileSessionDatas.GetQuery<MobileSessionData>("sp_getMobileSessionByUidOrToken",new
                         {
                             userid = uid,
                             tokendata=guid,
                         }, CommandType.StoredProcedure);
 
-                        if (isMobileValid != null && isMobileValid.Count>0)
+                        if (mobileSessions != null && mobileSessions.Count>0)
                         {
-                            var mobileData = isMobileValid.First();
+                            var mobileData = mobileSessions.First();
                             // The UserName header must name the session's owner, by user name or e-mail.
                             var owner = await _messengerContext.Users.Where(r => r.Id == mobileData.UserId && (r.UserName == headerUserName || r.Email == headerUserName)).FirstOrDefaultAsync();
                             if (owner == null)
@@ -145,7 +145,7 @@ namespace Messenger.Services
                             return null;
                         }
                     }
-                    catch (Exception eee)
+                    catch (Exception)
                     {
                             
                     }
