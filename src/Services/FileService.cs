@@ -68,9 +68,8 @@ namespace Messenger.Services
                 throw (Ex);
             }
         }
-        public static string GetFiles(List<IFormFile> files, string fromForm, bool hashName = false)
+        public static string GetFiles(List<IFormFile> files, string path, bool hashName = false)
         {
-            var path = fromForm;
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -159,10 +158,10 @@ namespace Messenger.Services
                     {
                         using (var fileStream = file.OpenReadStream())
                         {
-                            Aspose.Words.Document pdfDocument;
-                            pdfDocument = new Aspose.Words.Document(fileStream);
+                            Aspose.Words.Document wordDocument;
+                            wordDocument = new Aspose.Words.Document(fileStream);
                             var saveFilePath = Path.Combine(path, "thumbnails", name.Substring(0, name.LastIndexOf('.')) + "2.jpg");
-                            FileService.ConvertWordtoImage(pdfDocument, saveFilePath);
+                            FileService.ConvertWordtoImage(wordDocument, saveFilePath);
                             FileService.CropDocORPDF(saveFilePath, saveFilePath.Substring(0, saveFilePath.Length - 5) + ".jpg");
                         }
                         using (var fileStream = new FileStream(tempPath, FileMode.Create))
@@ -387,12 +386,12 @@ namespace Messenger.Services
                         IXLWorksheet worksheet = workBook.Worksheets.First();
                         for (int i = 0; i < worksheet.Rows().Count(); i++)
                         {
-                            List<string> rows = new List<string>();
+                            List<string> row = new List<string>();
                             for (int j = 0; j < worksheet.Columns().Count(); j++)
                             {
-                                rows.Add(worksheet.Cell(getCellName(j,i)).Value.ToString());
+                                row.Add(worksheet.Cell(getCellName(j,i)).Value.ToString());
                             }
-                            datas.Add(rows);
+                            datas.Add(row);
                         }
                     }
                 }
@@ -405,14 +404,14 @@ namespace Messenger.Services
             List<List<string>> datas = FileService.ReadExcelData(filePath);
             DataTable dt = new DataTable();
             // read column
-            bool readColFinished = true;
+            bool readingColumns = true;
             foreach (var row in datas)
             {
                 string[] arrStr = new string[row.Count];
                 int colCount = 0;
                 foreach (var col in row)
                 {
-                    if (readColFinished)
+                    if (readingColumns)
                     {
                         dt.Columns.Add(col);
 
@@ -420,20 +419,19 @@ namespace Messenger.Services
                     else
                         arrStr[colCount++] = col;
                 }
-                if(readColFinished==false)
+                if(readingColumns==false)
                  dt.Rows.Add(arrStr);
-                readColFinished = false;
+                readingColumns = false;
             }
 
             return dt;
         }
 
-        private static string getCellName(int xx, int yy)
+        private static string getCellName(int column, int row)
         {
-            int x1 = xx / 26;
-            int x2 = xx % 26;
-            string cellname = (x1 > 0 ? Convert.ToChar(65 + (x1 - 1) ).ToString() : "") + "" + Convert.ToChar(65 + x2).ToString() + "" + (yy + 1).ToString();
-            return cellname;
+            int x1 = column / 26;
+            int x2 = column % 26;
+            return (x1 > 0 ? Convert.ToChar(65 + (x1 - 1) ).ToString() : "") + "" + Convert.ToChar(65 + x2).ToString() + "" + (row + 1).ToString();
         }
 
         public static bool IsInternetExplorer(string userAgent)
