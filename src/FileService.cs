@@ -19,9 +19,8 @@ namespace Messenger
     public class FileService
     {
       
-        public static string GetFiles(List<IFormFile> files, string fromForm)
+        public static string GetFiles(List<IFormFile> files, string WebRootPath)
         {
-            string WebRootPath = @fromForm;
 
             if (!Directory.Exists(WebRootPath))
             {
@@ -54,8 +53,8 @@ namespace Messenger
                  
                     while (System.IO.File.Exists(targetPath))
                     {
-                        string replace = r.Next(1, 99999).ToString() + fileName;
-                        targetPath = Path.Combine(WebRootPath, replace);
+                        string newFileName = r.Next(1, 99999).ToString() + fileName;
+                        targetPath = Path.Combine(WebRootPath, newFileName);
                     }
 
                     if (targetPath.LastIndexOf("\\") >= 0)

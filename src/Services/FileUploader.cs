@@ -48,8 +48,8 @@ namespace Messenger.Services
                             Random r = new Random();
                             while (System.IO.File.Exists(targetPath))
                             {
-                                string replace = r.Next(1, 99999).ToString() + fileName;
-                                targetPath = Path.Combine(WebRootPath, replace);
+                                string newFileName = r.Next(1, 99999).ToString() + fileName;
+                                targetPath = Path.Combine(WebRootPath, newFileName);
                             }
 
                             if (targetPath.LastIndexOf("\\") >= 0)
