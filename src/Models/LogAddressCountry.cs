@@ -96,9 +96,9 @@ namespace Messenger.Models
            
             foreach (var item in CountryBorders)
             {
-                foreach (var pp in item.Polygones)
+                foreach (var polygone in item.Polygones)
                 {
-                    if (AllCountryBorders.IsPointInPolygon(LastLatLon, pp))
+                    if (AllCountryBorders.IsPointInPolygon(LastLatLon, polygone))
                     {
                         return item.CountryName;
                     }
