@@ -12,7 +12,7 @@ namespace Messenger.Tests;
 
 /// <summary>
 /// The Management area's announcements, notifications, surveys, message monitoring, locations and
-/// entry/exit log (M5-M10), used by the setup admin in the browser, with the chat and guard
+/// entry/exit log, used by the setup admin in the browser, with the chat and guard
 /// clients that feed them.
 /// </summary>
 [Collection("app")]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Messenger.Tests;
 
-/// <summary>Management jobs M1-M4, as the setup admin does them in the browser.</summary>
+/// <summary>The Management area's dashboard, lookup tables, groups and users, as the setup admin uses them in the browser.</summary>
 [Collection("app")]
 public class ManagementLookupAndUserTests(AppFixture app)
 {
@@ -29,18 +29,18 @@ public class ManagementLookupAndUserTests(AppFixture app)
     }
 
     [Fact]
-    public async Task M1_DashboardCountsUsersByRoleWorkLocationAndLastLocation()
+    public async Task DashboardCountsUsersByRoleWorkLocationAndLastLocation()
     {
         var place = "Site " + Guid.NewGuid().ToString("N")[..8];
         var workLocation = (int)await app.Scalar("insert into WorkLocation (Title, IsDeleted) values (@place, 0); select cast(scope_identity() as int)", new { place });
-        var email = $"m1-{Guid.NewGuid():N}@mail.example";
+        var email = $"dash-{Guid.NewGuid():N}@mail.example";
         var id = await app.CreateUser(email, "Guard", "One", role: "Guards");
         await app.Scalar("update AspNetUsers set WorkLocationId = @workLocation where Id = @id", new { workLocation, id });
         // The user reports a position in Tehran from the chat.
         var user = await app.SignIn(email);
         await user.PostAsync("/Home/SaveAddress", new FormUrlEncodedContent(new Dictionary<string, string> { ["Latitude"] = "35.6892", ["Longitude"] = "51.389", ["Address"] = "t" }));
         // Another user's position is newer.
-        var other = $"m1-{Guid.NewGuid():N}@mail.example";
+        var other = $"dash-{Guid.NewGuid():N}@mail.example";
         await app.CreateUser(other, "Other", "One");
         await (await app.SignIn(other)).PostAsync("/Home/SaveAddress", new FormUrlEncodedContent(new Dictionary<string, string> { ["Latitude"] = "55.75", ["Longitude"] = "37.61", ["Address"] = "m" }));
 
@@ -56,7 +56,7 @@ public class ManagementLookupAndUserTests(AppFixture app)
     }
 
     [Fact]
-    public async Task M2_LookupScreensAddEditAndDeleteTitles()
+    public async Task LookupScreensAddEditAndDeleteTitles()
     {
         var admin = await app.SignIn();
         foreach (var table in new[] { "Company", "Building", "Department", "GenderTitle", "RelationShip" })
@@ -88,13 +88,13 @@ public class ManagementLookupAndUserTests(AppFixture app)
     }
 
     [Fact]
-    public async Task M3_GroupWithIconAndMembersIsCreatedEditedAndDeleted()
+    public async Task GroupWithIconAndMembersIsCreatedEditedAndDeleted()
     {
         var admin = await app.SignIn();
         var u1 = await app.CreateUser($"g1-{Guid.NewGuid():N}@mail.example", "Member", "One");
         var u2 = await app.CreateUser($"g2-{Guid.NewGuid():N}@mail.example", "Member", "Two");
         var title = "Group " + Guid.NewGuid().ToString("N")[..8];
-        var icon = $"m3-{Guid.NewGuid():N}.png";
+        var icon = $"icon-{Guid.NewGuid():N}.png";
         try
         {
             Redirected(await Post(admin, "/Management/Groups/AddEdit", "/Management/Groups/AddEdit",
@@ -128,7 +128,7 @@ public class ManagementLookupAndUserTests(AppFixture app)
     }
 
     [Fact]
-    public async Task M4_UserIsAddedWithFamilyEditedFilteredMappedAndDeletedAndTwoAreImported()
+    public async Task UserIsAddedWithFamilyEditedFilteredMappedAndDeletedAndTwoAreImported()
     {
         var admin = await app.SignIn();
         var tag = Guid.NewGuid().ToString("N")[..8];
