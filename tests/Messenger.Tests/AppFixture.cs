@@ -109,7 +109,7 @@ public sealed class AppFixture : WebApplicationFactory<Startup>
     public static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
         new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
 
-    /// <summary>One value straight from the app's database, to see what a job stored.</summary>
+    /// <summary>One value straight from the app's database, to see what a request stored.</summary>
     public async Task<object> Scalar(string sql, object parameters = null)
     {
         await using var connection = new SqlConnection(ConnectionString);

@@ -282,8 +282,8 @@ public class ChatPageAndHubTests(AppFixture app)
     [Fact]
     public async Task ChatPageListsContactsGroupsSosAndWindowNotificationsOnce()
     {
-        var c = await ChatJobTests.TwoUsersAndAGroup(app);
-        var sent = await ChatJobTests.Post(c.B, "/Home/sendMess", ("mess", "page hello"), ("contactId", c.AId));
+        var c = await ChatTests.TwoUsersAndAGroup(app);
+        var sent = await ChatTests.Post(c.B, "/Home/sendMess", ("mess", "page hello"), ("contactId", c.AId));
         await app.Scalar("update AspNetUsers set SOS = 1 where Id = @id", new { id = c.BId });
         await (await app.SignIn()).PostAsync("/Management/Notifications/IndexPost", Form(("MessageBody", "Drill " + c.Name), ("IsWindow", "true"), ("UsersIds", c.AId)));
 
@@ -299,7 +299,7 @@ public class ChatPageAndHubTests(AppFixture app)
 
         var shown = await c.A.GetStringAsync("/Home/Index?showInChat=" + sent[0].GetProperty("id"));
         Assert.Contains($"data-show=\"{c.BId}\" data-show-name=\"Ben {c.Name}\" data-show-group=\"\"", shown);
-        var group = await c.A.GetStringAsync("/Home/Index?showInChat=" + (await ChatJobTests.Post(c.B, "/Home/sendMess", ("mess", "to team"), ("contactId", c.Group)))[0].GetProperty("id"));
+        var group = await c.A.GetStringAsync("/Home/Index?showInChat=" + (await ChatTests.Post(c.B, "/Home/sendMess", ("mess", "to team"), ("contactId", c.Group)))[0].GetProperty("id"));
         Assert.Contains($"data-show-name=\"Team {c.Name}\" data-show-group=\"true\"", group);
 
         Assert.Equal("/", (await c.A.GetAsync("/Home/SetPermissionList?IsCameraPermission=false&IsMicrophonePermission=true")).Headers.Location!.ToString());
@@ -357,7 +357,7 @@ public class ChatPageAndHubTests(AppFixture app)
     [Fact]
     public async Task ProfileShowsTheUserOrGroupItsMediaLastSeenAndOwnBio()
     {
-        var c = await ChatJobTests.TwoUsersAndAGroup(app);
+        var c = await ChatTests.TwoUsersAndAGroup(app);
         try
         {
             await c.A.PostAsync("/Home/UploadFiles", Upload($"p{c.Name}.png", Png(), ("contactId", c.BId)));

@@ -14,9 +14,9 @@ namespace Messenger.Tests;
 /// </summary>
 public record Chat(HttpClient A, string AId, string AEmail, HttpClient B, string BId, string BEmail, string Group, string Name);
 
-/// <summary>Chat jobs through the stored procedures: read, send, seen, delete, reactions, search, surveys.</summary>
+/// <summary>The chat actions through the stored procedures: read, send, seen, delete, reactions, search, surveys.</summary>
 [Collection("app")]
-public class ChatJobTests(AppFixture app)
+public class ChatTests(AppFixture app)
 {
     public static async Task<JsonElement> Post(HttpClient client, string url, params (string Key, string Value)[] fields)
     {

@@ -7,9 +7,9 @@ using static Messenger.Tests.AppFixture;
 
 namespace Messenger.Tests;
 
-/// <summary>Jobs whose data goes through EF Core, Dapper, inline SQL and procedures as the app sends them.</summary>
+/// <summary>Requests whose data goes through EF Core, Dapper, inline SQL and procedures as the app sends them.</summary>
 [Collection("app")]
-public class StandInJobTests(AppFixture app)
+public class DataPathTests(AppFixture app)
 {
     [Fact]
     public async Task MobileLoginGivesATokenThatOpensTheChatApi()

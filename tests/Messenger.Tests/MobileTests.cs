@@ -4,13 +4,13 @@ using System.Text.Json;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
-using static Messenger.Tests.ChatJobTests;
+using static Messenger.Tests.ChatTests;
 
 namespace Messenger.Tests;
 
-/// <summary>Mobile and guard jobs: sending and syncing with a token, notifications, QR-code scans, the token fallback.</summary>
+/// <summary>The mobile and guard apps: sending and syncing with a token, notifications, QR-code scans, the token fallback.</summary>
 [Collection("app")]
-public class MobileJobTests(AppFixture app)
+public class MobileTests(AppFixture app)
 {
     const string WPass = "CHANGE_ME_MOBILE_PASSWORD";
 
