@@ -38,7 +38,7 @@ namespace SqlServerStandIn
                 Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{server.Port}");
                 stop.Wait();
             }
-            (engine as IDisposable)?.Dispose();
+            engine.Dispose();
             return 0;
         }
     }
