@@ -1123,9 +1123,8 @@ namespace Messenger.Controllers
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string message = ex.Message;
                 }
 
 
